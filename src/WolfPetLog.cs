@@ -15,6 +15,6 @@ public static class WolfPetLog
     [Conditional("WOLFPET_VERBOSE_LOG")]
     public static void Trace(object message)
     {
-        Debug.Log(message);
+        UnityEngine.Debug.Log(message);
     }
 }
