@@ -164,8 +164,8 @@ namespace UnityEngine
             if (handler != null) handler(line);
         }
 
-        // Destroys every object and clears input, log, sounds and the drawn list; time goes back to 0,
-        // the cursor is locked and hidden again and Random is seeded with 0.
+        // Destroys every object and clears input, log, sounds and the drawn list; the cursor is locked
+        // and hidden again and Random is seeded with 0. Time keeps running, as it does in one process.
         public static void Reset()
         {
             for (int round = 0; round < 5 && Object.Live.Count > 0; round++)
@@ -181,7 +181,6 @@ namespace UnityEngine
             held.Clear(); down.Clear(); up.Clear(); pendingDown.Clear(); pendingUp.Clear(); queued.Clear();
             mouse = Vector2.zero; dragButton = 0;
             Log.Clear(); Sounds.Clear(); Drawn = new List<DrawnControl>();
-            Time.time = Time.deltaTime = Time.unscaledTime = Time.realtimeSinceStartup = 0f; Time.frameCount = 0;
             Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false;
             GUI.Begin(null, null); GUI.FocusControl(null);
             RenderTexture.active = null;

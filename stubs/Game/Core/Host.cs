@@ -136,4 +136,47 @@ public partial class GameHost
 
     /// <summary>The game's open window groups (e.g. "ingameMenu").</summary>
     public static List<string> OpenWindows() { return new List<string>(Game.xui.OpenGroups); }
+
+    // ---- the player's keys and mouse ----
+
+    /// <summary>A key tap: down for one frame, then up.</summary>
+    public static void Press(KeyCode _key) { StandIn.KeyDown(_key); Step(); StandIn.KeyUp(_key); Step(); }
+
+    /// <summary>Holds a key down for the given game time, then lets it go.</summary>
+    public static void HoldKey(KeyCode _key, float _seconds) { StandIn.KeyDown(_key); Wait(_seconds); StandIn.KeyUp(_key); Step(); }
+
+    /// <summary>A left click at a screen point (GUI coordinates): press, a frame, release, a frame.</summary>
+    public static void ClickAt(Vector2 _pos, int _button = 0)
+    {
+        StandIn.MouseDown(_button, _pos); Step();
+        StandIn.MouseUp(_button, _pos); Step();
+    }
+
+    /// <summary>Clicks the drawn button whose text is (or, failing that, contains) the text; false when none is on screen.</summary>
+    public static bool Click(string _text)
+    {
+        DrawnControl hit = null;
+        foreach (DrawnControl c in StandIn.Drawn)
+            if (c.Kind == "Button" && c.Enabled && c.Text != null && string.Equals(c.Text.Trim(), _text, StringComparison.OrdinalIgnoreCase)) { hit = c; break; }
+        if (hit == null)
+            foreach (DrawnControl c in StandIn.Drawn)
+                if (c.Kind == "Button" && c.Enabled && c.Text != null && c.Text.IndexOf(_text, StringComparison.OrdinalIgnoreCase) >= 0) { hit = c; break; }
+        if (hit == null) return false;
+        ClickAt(new Vector2(hit.Rect.x + hit.Rect.width / 2f, hit.Rect.y + hit.Rect.height / 2f));
+        return true;
+    }
+
+    /// <summary>Uses the held item: a left click in the world at the middle of the screen.</summary>
+    public static void UseHeldItem() { ClickAt(new Vector2(Screen.width / 2f, Screen.height / 2f)); }
+
+    /// <summary>Types text into the focused text field.</summary>
+    public static void Type(string _text) { StandIn.TypeText(_text); Step(); }
+
+    /// <summary>What the screen shows: every drawn control with text, in drawing order.</summary>
+    public static List<string> ScreenText()
+    {
+        List<string> lines = new List<string>();
+        foreach (DrawnControl c in StandIn.Drawn) if (!string.IsNullOrEmpty(c.Text)) lines.Add(c.ToString());
+        return lines;
+    }
 }
