@@ -56,7 +56,7 @@ public static class Program
         Add("markers", "markers", a => GameHost.MapMarkers().ForEach(Say));
         Add("windows", "windows  (the game's open window groups)", a => GameHost.OpenWindows().ForEach(Say));
 
-        int logSeen = 0;
+        int logSeen = 0, soundSeen = 0;
         GameHost.Start(AppContext.BaseDirectory);
         Console.WriteLine("World ready; the local player is entity " + GameHost.Player.entityId + ". Type help for commands.");
         foreach (string l in ModManager.InitLog) Console.WriteLine("  log: " + l);
@@ -79,6 +79,7 @@ public static class Program
                 Say("error: " + ex.Message);
             }
             for (; logSeen < StandIn.Log.Count; logSeen++) Console.WriteLine("  log: " + StandIn.Log[logSeen]);
+            for (; soundSeen < StandIn.Sounds.Count; soundSeen++) Console.WriteLine("  sound: " + StandIn.Sounds[soundSeen]);
             List<string> screen = GameHost.ScreenText();
             if (a[0] != "screen" && !screen.SequenceEqual(lastScreen)) { Console.WriteLine("  screen:"); screen.ForEach(l => Console.WriteLine("  | " + l)); }
             lastScreen = screen;

@@ -131,8 +131,9 @@ public class EntityPlayerLocal : EntityPlayer
     private void UpdateCamera()
     {
         if (playerCamera == null) return;
-        playerCamera.transform.position = position + Vector3.up * EyeHeight;
-        playerCamera.transform.rotation = Quaternion.Euler(rotation.x, rotation.y, 0f);
+        // Set on the child: the player's transform carries position and heading (from each update).
+        playerCamera.transform.localPosition = Vector3.up * EyeHeight;
+        playerCamera.transform.localRotation = Quaternion.Euler(rotation.x, 0f, 0f);
     }
 }
 
