@@ -131,6 +131,7 @@ public static class Program
             Texture2D tex = skin.sharedMaterials[0].mainTexture as Texture2D;
             Say("material " + skin.sharedMaterials[0].name + (tex == null ? "" : " texture " + tex.name + " first pixel " + tex.GetPixels32()[0]));
         }
+        if (skin != null) Say((skin.enabled ? "shown" : "hidden") + ", " + (e.canCCMove ? "free to move" : "frozen") + (e.AttachedToEntity == null ? "" : ", riding " + e.AttachedToEntity.entityId));
         foreach (FieldInfo f in e.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance).Where(f => f.Name.StartsWith("WolfPet")))
             Say(f.Name + " = " + f.GetValue(e));
     }

@@ -23,10 +23,11 @@ namespace UnityEngine
         public int GetInstanceID() { return id; }
 
         public static void Destroy(Object obj) { Destroy(obj, 0f); }
+        // As in the engine, the object goes at the end of the frame (or after t), not at once.
         public static void Destroy(Object obj, float t)
         {
             if (obj == null) return;
-            if (t > 0f) StandIn.DestroyLater(obj, t); else obj.DestroyNow();
+            StandIn.DestroyLater(obj, t);
         }
         // There are no scene loads in the stand-in, so every object already survives them.
         public static void DontDestroyOnLoad(Object target) { }

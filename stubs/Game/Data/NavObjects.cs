@@ -49,7 +49,7 @@ public class NavObject
     {
         Vector3 p = TrackedPosition;
         return NavObjectClass.NavObjectClassName + " \"" + (Text ?? "") + "\" sprite=" + SpriteName
-            + " at " + p.x.ToString("F1") + ", " + p.y.ToString("F1") + ", " + p.z.ToString("F1");
+            + " at " + p.x.ToString("F1") + ", " + p.y.ToString("F1") + ", " + p.z.ToString("F1") + (TrackedEntity != null ? " on entity " + TrackedEntity.entityId : " (fixed)");
     }
 }
 
