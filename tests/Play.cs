@@ -13,8 +13,8 @@ static class Play
     static Play()
     {
         string home = Path.Combine(Path.GetTempPath(), "wolfpet-tests-" + Environment.ProcessId);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
     }
 
     public static EntityPlayerLocal Start()
