@@ -672,10 +672,12 @@ public class WolfPetStatusUi : MonoBehaviour
     /// </summary>
     void OnGUI()
     {
-        if (target == null) return;
+        // Compared as plain references: an unloaded wolf's destroyed object reads as null to
+        // Unity's ==, yet it must reach the check below and close the window.
+        if ((object)target == null) return;
         // Closes when the world is gone or the entity id no longer maps to this same wolf object,
         // for example after it was unloaded or replaced.
-        if (GameManager.Instance == null || GameManager.Instance.World == null || GameManager.Instance.World.GetEntity(target.entityId) != target)
+        if (GameManager.Instance == null || GameManager.Instance.World == null || !ReferenceEquals(GameManager.Instance.World.GetEntity(target.entityId), target))
         {
             Close();
             return;
