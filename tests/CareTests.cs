@@ -10,7 +10,7 @@ public class CareTests
     static Inventory Belt() { return (Inventory)typeof(EntityAlive).GetField("inventory", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(GameHost.Player); }
     static int InBag(string item) { return GameHost.Player.bag.GetItemCount(ItemClass.GetItem(item)); }
     static int OnBelt(string item) { return Belt().GetItemCount(ItemClass.GetItem(item)); }
-    static string LastToast() { return Play.Toasts().LastOrDefault() ?? ""; }
+    internal static string LastToast() { return Play.Toasts().LastOrDefault() ?? ""; }
     static float Flat(Vector3 a, Vector3 b) { a.y = b.y = 0f; return Vector3.Distance(a, b); }
 
     /// <summary>Steps frame by frame for the game time; true when the check held on some frame.</summary>
@@ -228,7 +228,7 @@ public class CareTests
         Assert.Equal(0, OnBelt("wolfpetPackedWolf") + InBag("wolfpetPackedWolf"));
     }
 
-    // The wolf's own data, but for where it stands, its roam anchor and the world tick it was last seen.
+    // The wolf's own data, but for its roam anchor, the world tick it was last seen and its wild taming (spent on the claim).
     static string[] Fields(EntityWolfPetK23G1C w)
     {
         string[] skip = { "WolfPetAnchor", "WolfPetLastWorldTick", "WolfPetWildTameTreats", "WolfPetWildTameCooldown" };

@@ -7,7 +7,6 @@ public class StatusTests
 {
     /// <summary>The texts the status window draws.</summary>
     static string[] Window() { return StandIn.Drawn.Where(c => c.Owner is WolfPetStatusUi && c.Kind != "Texture").Select(c => c.Text).ToArray(); }
-    static string LastToast() { return Play.Toasts().LastOrDefault() ?? ""; }
 
     static EntityWolfPetK23G1C OpenOnOwnedWolf()
     {
@@ -127,7 +126,7 @@ public class StatusTests
         Assert.True(wolf.WolfPetAnchorSet);
         Assert.True(Vector3.Distance(at, wolf.WolfPetAnchor) < 0.5f);
         Assert.Empty(Window());
-        Assert.Equal("Wolf released. It will stay here and can be claimed again.", LastToast());
+        Assert.Equal("Wolf released. It will stay here and can be claimed again.", CareTests.LastToast());
         Assert.Equal(new[] { "wolfpet_hold_e", "wolfpet_tame", "wolfpet_feed", "wolfpet_water", "wolfpet_heal" }, Play.MenuIds(wolf));
     }
 
@@ -162,7 +161,7 @@ public class StatusTests
         foreach (string[] c in clicks)
         {
             Assert.True(GameHost.Click(c[0]), c[0]);
-            if (c[1] != null) Assert.Equal(c[1], LastToast());
+            if (c[1] != null) Assert.Equal(c[1], CareTests.LastToast());
         }
         Assert.True(wolf.WolfPetBreedingEnabled);
         foreach (string mode in new[] { "STAY", "ROAM", "FOLLOW" })

@@ -172,11 +172,12 @@ public partial class GameHost
     /// <summary>Types text into the focused text field.</summary>
     public static void Type(string _text) { StandIn.TypeText(_text); Step(); }
 
-    /// <summary>What the screen shows: every drawn control with text, in drawing order.</summary>
+    /// <summary>What the screen shows: text fields and every drawn control with text, in drawing order, but plain colour fills (the white texture tinted).</summary>
     public static List<string> ScreenText()
     {
         List<string> lines = new List<string>();
-        foreach (DrawnControl c in StandIn.Drawn) if (!string.IsNullOrEmpty(c.Text)) lines.Add(c.ToString());
+        foreach (DrawnControl c in StandIn.Drawn)
+            if ((c.Kind == "TextField" || !string.IsNullOrEmpty(c.Text)) && !(c.Kind == "Texture" && c.Text == Texture2D.whiteTexture.name)) lines.Add(c.ToString());
         return lines;
     }
 }
