@@ -17,13 +17,19 @@ public class MapTests
         return Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     }
 
-    static string[] TrackingFiles() { return Directory.GetFiles(ConfigHome(), "WolfPet_*.dat", SearchOption.AllDirectories); }
+    /// <summary>The last-known file of this save, world and player: named by a hash of the three.</summary>
+    static string TrackingFile()
+    {
+        string scope = string.Join("|", "WolfPet-K3I", GamePrefs.GetString(EnumGamePrefs.GameName), GamePrefs.GetString(EnumGamePrefs.GameWorld), "platform:" + GameHost.LocalPlatformId);
+        byte[] hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(scope));
+        return Assert.Single(Directory.GetFiles(ConfigHome(), "WolfPet_" + Convert.ToHexString(hash, 0, 12).ToLowerInvariant() + ".dat", SearchOption.AllDirectories));
+    }
 
-    /// <summary>A fresh game with no last-known files left by earlier tests (the config folder must exist to be used).</summary>
+    /// <summary>A fresh game under a save name of its own, so no wolf of an earlier test is remembered.</summary>
     static void Start()
     {
         Directory.CreateDirectory(ConfigHome());
-        foreach (string f in TrackingFiles()) File.Delete(f);
+        GamePrefs.SetString(EnumGamePrefs.GameName, "MapTests-" + Guid.NewGuid().ToString("N"));
         Play.Start();
     }
 
@@ -31,7 +37,7 @@ public class MapTests
     static List<Record> Records()
     {
         List<Record> list = new List<Record>();
-        using (BinaryReader br = new BinaryReader(File.OpenRead(Assert.Single(TrackingFiles()))))
+        using (BinaryReader br = new BinaryReader(File.OpenRead(TrackingFile())))
         {
             Assert.Equal(0x574C5033, br.ReadInt32());
             Assert.Equal(2, br.ReadInt32());

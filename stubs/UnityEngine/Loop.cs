@@ -33,7 +33,7 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.deltaTime = deltaTime;
-            Time.time += deltaTime; Time.unscaledTime += deltaTime; Time.realtimeSinceStartup += deltaTime;
+            Time.elapsed += deltaTime;
             down.Clear(); up.Clear();
             foreach (KeyCode k in pendingDown) { down.Add(k); held.Add(k); }
             foreach (KeyCode k in pendingUp) { up.Add(k); held.Remove(k); }
@@ -190,10 +190,12 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; internal set; }
+        // Kept as a double so a long run of frames adds up exactly; read as float, as the engine gives it.
+        internal static double elapsed;
+        public static float time { get { return (float)elapsed; } }
         public static float deltaTime { get; internal set; }
-        public static float unscaledTime { get; internal set; }
-        public static float realtimeSinceStartup { get; internal set; }
+        public static float unscaledTime { get { return (float)elapsed; } }
+        public static float realtimeSinceStartup { get { return (float)elapsed; } }
         public static int frameCount { get; internal set; }
     }
 
