@@ -145,9 +145,13 @@ namespace UnityEngine
         {
             if (image != null) Draw("Texture", ToScreen(position), image.name, TakeName());
         }
+        // Recorded with the part of the texture drawn, in pixels from its bottom left: "name @x,y wxh".
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend)
         {
-            DrawTexture(position, image, ScaleMode.StretchToFill);
+            if (image == null) return;
+            int w = image.width, h = image.height;
+            Draw("Texture", ToScreen(position), image.name + " @" + Mathf.RoundToInt(texCoords.x * w) + "," + Mathf.RoundToInt(texCoords.y * h)
+                + " " + Mathf.RoundToInt(texCoords.width * w) + "x" + Mathf.RoundToInt(texCoords.height * h), TakeName());
         }
 
         public static void SetNextControlName(string name) { nextName = name; }

@@ -13,6 +13,8 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static int created;
         static readonly List<KeyValuePair<Object, float>> destroyLater = new List<KeyValuePair<Object, float>>();
+        // Assets the game makes once per process (not game objects); Reset spares them.
+        static readonly HashSet<Object> kept = new HashSet<Object>();
         static readonly Dictionary<Type, Dictionary<string, MethodInfo>> messages = new Dictionary<Type, Dictionary<string, MethodInfo>>();
         static readonly string[] MessageNames = { "Awake", "Start", "Update", "LateUpdate", "OnGUI", "OnDisable", "OnDestroy" };
 
@@ -164,18 +166,23 @@ namespace UnityEngine
             if (handler != null) handler(line);
         }
 
-        // Destroys every object and clears input, log, sounds and the drawn list; the cursor is locked
-        // and hidden again and Random is seeded with 0. Time keeps running, as it does in one process.
+        // An asset made once per process (e.g. the game's UI atlases and their textures) outlives Reset.
+        public static void KeepAcrossReset(Object asset) { if (asset != null) kept.Add(asset); }
+
+        // Destroys every object but the kept assets and clears input, log, sounds and the drawn list; the
+        // cursor is locked and hidden again and Random is seeded with 0. Time keeps running, as it does in one process.
         public static void Reset()
         {
-            for (int round = 0; round < 5 && Object.Live.Count > 0; round++)
+            for (int round = 0; round < 5 && Object.Live.Count > kept.Count; round++)
             {
-                foreach (Object o in Object.Live.ToArray())
+                // Newest first, so what was made later (e.g. a window) goes while what it uses still lives.
+                Object[] live = Object.Live.ToArray();
+                for (int i = live.Length - 1; i >= 0; i--)
                 {
-                    GameObject go = o as GameObject;
-                    if (go != null && go.transform.parent == null) o.DestroyNow();
+                    GameObject go = live[i] as GameObject;
+                    if (go != null && go.transform.parent == null) go.DestroyNow();
                 }
-                foreach (Object o in Object.Live.ToArray()) o.DestroyNow();
+                foreach (Object o in Object.Live.ToArray()) if (!kept.Contains(o)) o.DestroyNow();
             }
             behaviours.Clear(); destroyLater.Clear();
             held.Clear(); down.Clear(); up.Clear(); pendingDown.Clear(); pendingUp.Clear(); queued.Clear();

@@ -20,6 +20,9 @@ public partial class GameHost
     public static void Start(string _modFolder)
     {
         StandIn.Reset();
+        // The user's data and config folders exist on a player's machine; the mod keeps its files there.
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
         EntityClass.ResetToGameClasses();
         Mod = ModManager.LoadMod(_modFolder);
         Game = new GameObject("GameManager").AddComponent<GameManager>();

@@ -58,7 +58,7 @@ public class EntityPlayer : EntityAlive
     internal protected override void Init(EntityClass _ec)
     {
         base.Init(_ec);
-        bag = new Bag(45);
+        bag = new Bag(60);
         inventory = new Inventory(this, 10);
     }
     protected override void UpdateAI(float _dt) { }

@@ -43,20 +43,26 @@ public class UIAtlas : UnityEngine.Object
         texture.name = name + "_texture";
     }
 
-    private static UIAtlas Make(UIAtlas _atlas, string _name, List<string> _sprites)
+    private static UIAtlas Make(string _name, List<string> _sprites)
     {
-        if (_atlas == null) _atlas = new UIAtlas();
-        _atlas.name = _name;
-        _atlas.Fill(_sprites);
-        return _atlas;
+        UIAtlas atlas = new UIAtlas();
+        atlas.name = _name;
+        atlas.Fill(_sprites);
+        StandIn.KeepAcrossReset(atlas);
+        StandIn.KeepAcrossReset(atlas.texture);
+        return atlas;
     }
 
-    /// <summary>Builds (or rebuilds) the item icon atlas from the registered items and the UI atlas.</summary>
+    /// <summary>
+    /// Builds the item icon atlas from the registered items and the UI atlas once per process, as the
+    /// game loads them at its start; they live on across worlds.
+    /// </summary>
     public static void MakeGameAtlases()
     {
+        if (itemAtlas != null && uiAtlas != null) return;
         List<string> icons = new List<string>();
         foreach (ItemClass ic in ItemClass.GetAll()) icons.Add(ic.GetIconName());
-        itemAtlas = Make(itemAtlas, "ItemIconAtlas", icons);
-        uiAtlas = Make(uiAtlas, "UIAtlas", new List<string>(GameUiSprites));
+        itemAtlas = Make("ItemIconAtlas", icons);
+        uiAtlas = Make("UIAtlas", new List<string>(GameUiSprites));
     }
 }
