@@ -31,6 +31,8 @@ public static class Program
         Add("buse", "buse <x> <y> <z> <command|number>", a => Say(GameHost.UseBlock(P(a, 1), a[4]) ? "used " + a[4] : "not offered"));
         Add("remove", "remove <x> <y> <z>", a => Say(GameHost.RemoveBlock(P(a, 1)) ? "removed" : "nothing there"));
         Add("blocks", "blocks", a => GameHost.ListBlocks().ForEach(Say));
+        Add("kennel", "kennel <x> <y> <z>  (a kennel or bed: its info panel, row by row)", a => { Say(GameHost.UseBlock(P(a, 1), "wolfpet_kennel_info") ? "opened" : "not offered"); GameHost.Step();
+            foreach (var row in StandIn.Drawn.Where(c => c.Kind == "Label" && c.Owner != null && c.Owner.GetType().Name == "WolfPetKennelInfoPanel").GroupBy(c => Mathf.RoundToInt(c.Rect.y))) Say("| " + string.Join(" | ", row.Select(c => c.Text))); });
         Add("press", "press <key>  (a tap)", a => GameHost.Press(K(a[1])));
         Add("hold-key", "hold-key <key> <seconds>", a => GameHost.HoldKey(K(a[1]), F(a[2])));
         Add("keydown", "keydown <key>", a => { StandIn.KeyDown(K(a[1])); GameHost.Step(); });

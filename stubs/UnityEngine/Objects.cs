@@ -224,6 +224,8 @@ namespace UnityEngine
                 bool was = isActiveAndEnabled; on = value;
                 MonoBehaviour b = this as MonoBehaviour;
                 if (b != null && was && !isActiveAndEnabled) StandIn.Send(b, "OnDisable");
+                // An Animator switched back on plays its own animation again: the sampled pose ends.
+                if (value && this is Animator && gameObject != null) gameObject.StandInPose = null;
             }
         }
         public bool isActiveAndEnabled { get { return on && !destroyed && gameObject != null && gameObject.activeInHierarchy; } }
