@@ -247,7 +247,7 @@ public class CareTests
         Assert.Equal("Wolf is downed - heal before Take", LastToast());
         GameHost.GiveItem("medicalFirstAidBandage", 1);
         GameHost.Use(wolf, "wolfpet_heal");
-        Assert.True(GameHost.GiveItem("foodRawMeat", 50 * 45));   // every backpack slot taken
+        Assert.True(GameHost.GiveItem("foodRawMeat", 50 * GameHost.Player.bag.SlotCount));   // every backpack slot taken
         GameHost.Use(wolf, "wolfpet_take");
         Assert.Same(wolf, GameHost.World.GetEntity(wolf.entityId));
         Assert.Equal(0, InBag("wolfpetPackedWolf"));

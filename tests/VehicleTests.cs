@@ -73,7 +73,8 @@ public class VehicleTests
         GameHost.Wait(2.5f);
         Assert.True(Parked(wolf));
         Assert.Contains(StandIn.Log, l => l.Contains("RIDE_DROP_WAIT_SAFE_GROUND wolf=" + wolf.entityId));
-        GameHost.Wait(3f);
+        // The fallback comes on the first wolf tick (every 0.35 s) 5 s after the dismount.
+        for (int i = 0; i < 80 && !Shown(wolf); i++) GameHost.Step();
         Assert.True(Shown(wolf));
         Assert.Contains(StandIn.Log, l => l.Contains("RIDE_UNHIDE_FALLBACK wolf=" + wolf.entityId));
         Assert.True(Flat(wolf.position, parked) < 1.5f);
