@@ -17,12 +17,13 @@ public static class Program
     {
         Add("help", "help", a => { foreach (var c in Commands) Console.WriteLine("  " + c.Value.Usage); });
         Add("spawn", "spawn <class> <x> <z> [y]", a => Say("spawned " + Describe(GameHost.Spawn(a[1], V(a, 2)))));
+        Add("spawn-near", "spawn-near <class> <id> <dx> <dz>  (spawn beside an entity)", a => Say("spawned " + Describe(GameHost.Spawn(a[1], E(a[2]).position + V(a, 3)))));
         Add("list", "list", a => { foreach (Entity e in GameHost.Entities()) Say(Describe(e)); });
         Add("show", "show <id>  (an entity's state)", a => Show(E(a[1])));
         Add("give", "give <item> [count]", a => Say(GameHost.GiveItem(a[1], a.Length > 2 ? int.Parse(a[2]) : 1) ? "given" : "not given"));
         Add("hold", "hold <item|none>", a => Say(GameHost.HoldItem(a[1]) ? "holding " + a[1] : "not carried"));
         Add("items", "items", a => GameHost.ListItems().ForEach(Say));
-        Add("goto", "goto <x> <z>", a => { GameHost.Goto(V(a, 1)); GameHost.Step(); Say("at " + GameHost.Player.position); });
+        Add("goto", "goto <x> <z> | goto <id>  (1.5 m beside it)", a => { GameHost.Goto(a.Length > 2 ? V(a, 1) : E(a[1]).position + new Vector3(1.5f, 0f, 0f)); GameHost.Step(); Say("at " + GameHost.Player.position); });
         Add("face", "face <id> | face <x> <z>", a => { if (a.Length > 2) GameHost.Face(V(a, 1)); else GameHost.Face(E(a[1])); GameHost.Step(); Say("facing"); });
         Add("menu", "menu <id>", a => ShowMenu(E(a[1])));
         Add("use", "use <id> <command|number>", a => Say(GameHost.Use(E(a[1]), a[2]) ? "used " + a[2] : "not offered"));
@@ -46,6 +47,9 @@ public static class Program
         Add("wait", "wait <seconds>", a => GameHost.Wait(F(a[1])));
         Add("clock", "clock <hours>  (advance the world clock)", a => { GameHost.AdvanceClock((ulong)(F(a[1]) * 1000f)); GameHost.Step(); Say("worldTime " + GameHost.World.worldTime); });
         Add("hit", "hit <id> <amount> [by <id>] [melee|ranged]", a => Say("dealt " + GameHost.Hit((EntityAlive)E(a[1]), a.Contains("by") ? E(a[Array.IndexOf(a, "by") + 1]) : null, int.Parse(a[2]), a.Contains("ranged"))));
+        Add("seed", "seed <n>  (seed the engine's random numbers)", a => { UnityEngine.Random.InitState(int.Parse(a[1])); Say("seeded"); });
+        Add("health", "health <id> <hp>  (the game sets an entity's health)", a => { ((EntityAlive)E(a[1])).Health = int.Parse(a[2]); Say("health set"); });
+        Add("buff", "buff <id> <factor>  (a buff scaling the game's max health)", a => { ((EntityAlive)E(a[1])).Stats.Health.MaxScale = F(a[2]); Say("max health x" + a[2]); });
         Add("board", "board <vehicle id>", a => Say(GameHost.Board(E(a[1]) as EntityVehicle) ? "boarded" : "cannot board"));
         Add("drive", "drive <x> <z>", a => Say(GameHost.Drive(V(a, 1)) ? "driving" : "not in a vehicle"));
         Add("leave", "leave", a => Say(GameHost.Leave() ? "got off" : "not in a vehicle"));
@@ -105,7 +109,7 @@ public static class Program
     {
         EntityAlive a = e as EntityAlive;
         string s = e.entityId + " " + (e.EntityClass == null ? e.GetType().Name : e.EntityClass.entityClassName) + " at " + e.position.ToString("F1");
-        if (a != null) s += " health " + a.Health + "/" + a.GetMaxHealth() + (a.IsDead() ? " dead" : "");
+        if (a != null) s += " health " + a.Health + "/" + a.GetMaxHealth() + (a.IsDead() ? " dead" : "") + (a.GetAttackTarget() != null ? " target " + a.GetAttackTarget().entityId : "");
         FieldInfo owner = e.GetType().GetField("WolfPetOwnerKey");
         if (owner != null) s += " \"" + e.GetActivationText() + "\" owner=" + (owner.GetValue(e) as string ?? "") + " mode=" + e.GetType().GetField("WolfPetCommand").GetValue(e);
         return s;
@@ -123,6 +127,7 @@ public static class Program
     static void Show(Entity e)
     {
         Say(Describe(e));
+        if (e is EntityAlive) Say("attack time " + ((EntityAlive)e).GetMaxAttackTime() + " ticks, native max health " + ((EntityAlive)e).Stats.Health.ModifiedMax);
         Animator anim = e.GetComponentInChildren<Animator>(true);
         if (anim != null) Say("model scale " + anim.transform.localScale.ToString("F2") + " pose " + (anim.gameObject.StandInPose ?? "-"));
         SkinnedMeshRenderer skin = e.GetComponentInChildren<SkinnedMeshRenderer>(true);

@@ -36,10 +36,15 @@ public class EAIMeleeAttackTarget : EAIBase
     private float attackTimeout;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override bool CanExecute()
+    public override bool CanExecute() { return TargetWithin(EngageRange); }
+
+    /// <summary>A started attack goes on while the target lives within BiteReach.</summary>
+    public bool Continue() { return TargetWithin(BiteReach); }
+
+    private bool TargetWithin(float _range)
     {
         EntityAlive t = theEntity.GetAttackTarget();
-        return t != null && !t.IsDead() && theEntity.IsAttackValid() && Vector3.Distance(theEntity.position, t.position) <= EngageRange;
+        return t != null && !t.IsDead() && theEntity.IsAttackValid() && Vector3.Distance(theEntity.position, t.position) <= _range;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -166,7 +171,7 @@ public partial class EntityAlive
             if (meleeRunning) { meleeRunning = false; moveHelper.Stop(); }
             return;
         }
-        if (meleeTask.CanExecute())
+        if (meleeRunning ? meleeTask.Continue() : meleeTask.CanExecute())
         {
             if (!meleeRunning) { meleeRunning = true; meleeTask.Start(); }
             meleeTask.Update();

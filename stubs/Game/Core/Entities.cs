@@ -29,7 +29,9 @@ public class EntityActivationCommand
 public class Stat
 {
     public float Value, BaseMax;
-    public float ModifiedMax { get { return BaseMax; } }
+    /// <summary>A buff's factor on the max (1 without one).</summary>
+    public float MaxScale = 1f;
+    public float ModifiedMax { get { return BaseMax * MaxScale; } }
 }
 
 public class EntityStats { public Stat Health = new Stat(); }
