@@ -44,7 +44,7 @@ public static class Program
         Add("leftclick", "leftclick  (use the held item)", a => GameHost.UseHeldItem());
         Add("screen", "screen", a => { lastScreen = GameHost.ScreenText(); lastScreen.ForEach(l => Console.WriteLine("  | " + l)); });
         Add("wait", "wait <seconds>", a => GameHost.Wait(F(a[1])));
-        Add("clock", "clock <hours>  (advance the world clock)", a => { GameHost.AdvanceClock((ulong)(F(a[1]) * 1000f)); GameHost.Step(); Say("worldTime " + GameHost.World.worldTime); });
+        Add("clock", "clock <hours> [steps]  (advance the world clock, in steps with 0.4 s of play after each)", a => { GameHost.AdvanceClock((ulong)(F(a[1]) * 1000f), a.Length > 2 ? int.Parse(a[2]) : 1); GameHost.Step(); Say("worldTime " + GameHost.World.worldTime); });
         Add("hit", "hit <id> <amount> [by <id>] [melee|ranged]", a => Say("dealt " + GameHost.Hit((EntityAlive)E(a[1]), a.Contains("by") ? E(a[Array.IndexOf(a, "by") + 1]) : null, int.Parse(a[2]), a.Contains("ranged"))));
         Add("board", "board <vehicle id>", a => Say(GameHost.Board(E(a[1]) as EntityVehicle) ? "boarded" : "cannot board"));
         Add("drive", "drive <x> <z>", a => Say(GameHost.Drive(V(a, 1)) ? "driving" : "not in a vehicle"));
@@ -123,6 +123,8 @@ public static class Program
     static void Show(Entity e)
     {
         Say(Describe(e));
+        EntityAlive target = (e as EntityAlive)?.GetAttackTarget();
+        if (target != null) Say("attack target " + target.entityId);
         Animator anim = e.GetComponentInChildren<Animator>(true);
         if (anim != null) Say("model scale " + anim.transform.localScale.ToString("F2") + " pose " + (anim.gameObject.StandInPose ?? "-"));
         SkinnedMeshRenderer skin = e.GetComponentInChildren<SkinnedMeshRenderer>(true);

@@ -132,7 +132,11 @@ public partial class GameHost
 
     public static void SaveWorld(string _path) { World.Save(_path); }
     public static void LoadWorld(string _path) { World.Load(_path); }
-    public static void AdvanceClock(ulong _ticks) { World.worldTime += _ticks; }
+    /// <summary>Moves the clock forward as the game's time command does; in several steps with 0.4 s of play after each, so that what counts ticks sees every step.</summary>
+    public static void AdvanceClock(ulong _ticks, int _steps = 1)
+    {
+        for (int i = 0; i < _steps; i++) { World.worldTime += _ticks / (ulong)_steps + (i == 0 ? _ticks % (ulong)_steps : 0UL); if (_steps > 1) Wait(0.4f); }
+    }
 
     /// <summary>The game's open window groups (e.g. "ingameMenu").</summary>
     public static List<string> OpenWindows() { return new List<string>(Game.xui.OpenGroups); }
