@@ -47,7 +47,7 @@ public static class Program
         Add("leftclick", "leftclick  (use the held item)", a => GameHost.UseHeldItem());
         Add("screen", "screen", a => { lastScreen = GameHost.ScreenText(); lastScreen.ForEach(l => Console.WriteLine("  | " + l)); });
         Add("wait", "wait <seconds>", a => GameHost.Wait(F(a[1])));
-        Add("clock", "clock <hours>  (advance the world clock)", a => { GameHost.AdvanceClock((ulong)(F(a[1]) * 1000f)); GameHost.Step(); Say("worldTime " + GameHost.World.worldTime); });
+        Add("clock", "clock <hours> [steps]  (advance the world clock, in steps with 0.4 s of play after each)", a => { GameHost.AdvanceClock((ulong)(F(a[1]) * 1000f), a.Length > 2 ? int.Parse(a[2]) : 1); GameHost.Step(); Say("worldTime " + GameHost.World.worldTime); });
         Add("hit", "hit <id> <amount> [by <id>] [melee|ranged]", a => Say("dealt " + GameHost.Hit((EntityAlive)E(a[1]), a.Contains("by") ? E(a[Array.IndexOf(a, "by") + 1]) : null, int.Parse(a[2]), a.Contains("ranged"))));
         Add("seed", "seed <n>  (seed the engine's random numbers)", a => { UnityEngine.Random.InitState(int.Parse(a[1])); Say("seeded"); });
         Add("health", "health <id> <hp>  (the game sets an entity's health)", a => { ((EntityAlive)E(a[1])).Health = int.Parse(a[2]); Say("health set"); });
