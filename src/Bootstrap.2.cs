@@ -163,7 +163,7 @@ public static class WolfPetK23G1CActivatePatch
         if (id == "wolfpet_treat") { WolfPetK6Treat.Give(__instance as EntityWolfPetK23G1C, _playerFocusing); return false; }
         if (id == "wolfpet_kennel_go") { WolfPetK10Kennel.GoTo(__instance as EntityWolfPetK23G1C, _playerFocusing); return false; }
         if (id == "wolfpet_take") { WolfPetK23G1C.TakeWolf(__instance, _playerFocusing); return false; }
-        // Only follow, stay and free remain at this point; free maps to Free.
+        // Only follow, stay and free remain at this point.
         WolfPetK23G1C.SetMode(__instance, id == "wolfpet_follow" ? WolfPetK23G1C.Mode.Follow : id == "wolfpet_stay" ? WolfPetK23G1C.Mode.Stay : WolfPetK23G1C.Mode.Free);
         return false;
     }

@@ -221,7 +221,7 @@ public class WildTests
         // Size: the model is scaled by sex and size gene.
         float scale = WolfPetK11SexSize.AdultScale(wolf);
         Assert.InRange(scale, wolf.WolfPetSex == 1 ? 1.08f : 0.96f, wolf.WolfPetSex == 1 ? 1.12f : 1f);
-        Assert.Equal(scale, wolf.GetComponentInChildren<Animator>(true).transform.localScale.x, 4);
+        Assert.Equal(scale, wolf.GetComponentInChildren<Animator>(true).transform.localScale.x, 3);   // rewritten only when it is off by more than 0.001
         // Fur tint: the wolf wears its own recoloured copy; the shared material is left as it was.
         Material worn = skin.sharedMaterials[0];
         Assert.NotSame(shared, worn);
