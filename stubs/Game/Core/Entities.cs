@@ -185,7 +185,7 @@ public partial class EntityAlive : Entity
 {
     protected EntityMoveHelper moveHelper;
     protected GamePath.PathNavigate navigator;
-    protected Inventory inventory;
+    protected internal Inventory inventory;
     public EntityStats Stats = new EntityStats();
     public bool MovementRunning;
     internal float moveSpeed = 1f, moveSpeedAggro = 1f, deathTime = -1f;

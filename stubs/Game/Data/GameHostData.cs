@@ -2,36 +2,15 @@
 // example and the tests drive it (place, look at, use and remove blocks; give, hold and list
 // items; map markers). Not the real game.
 using System.Collections.Generic;
-using System.Reflection;
 
 public partial class GameHost
 {
-    private static World DataWorld() { return GameManager.Instance == null ? null : GameManager.Instance.World; }
-
-    private static EntityPlayerLocal DataLocalPlayer()
-    {
-        World w = DataWorld();
-        if (w == null) return null;
-        foreach (EntityPlayer p in w.Players.list)
-        {
-            EntityPlayerLocal local = p as EntityPlayerLocal;
-            if (local != null) return local;
-        }
-        return null;
-    }
-
-    private static Inventory DataToolbelt(EntityAlive _entity)
-    {
-        FieldInfo f = typeof(EntityAlive).GetField("inventory", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        return _entity == null || f == null ? null : f.GetValue(_entity) as Inventory;
-    }
-
     // ---- blocks ----
 
     /// <summary>Places the named block in an air cell; false for an unknown name or a taken cell.</summary>
     public static bool PlaceBlock(string _blockName, Vector3i _pos)
     {
-        World w = DataWorld();
+        World w = World;
         Block b = Block.GetBlockByName(_blockName, true);
         if (w == null || b == null || b.blockID == 0 || w.GetBlock(_pos).type != 0) return false;
         w.SetBlock(_pos, new BlockValue(b.blockID));
@@ -41,20 +20,20 @@ public partial class GameHost
     /// <summary>The block's focus text, or null for air.</summary>
     public static string BlockText(Vector3i _pos)
     {
-        World w = DataWorld();
+        World w = World;
         BlockValue v = w == null ? BlockValue.Air : w.GetBlock(_pos);
         Block b = v.Block;
-        return v.type == 0 || b == null ? null : b.GetActivationText(w, v, _pos, DataLocalPlayer());
+        return v.type == 0 || b == null ? null : b.GetActivationText(w, v, _pos, Player);
     }
 
     /// <summary>The block's activation menu as the player sees it (command ids, disabled ones marked).</summary>
     public static List<string> BlockCommands(Vector3i _pos)
     {
         List<string> texts = new List<string>();
-        World w = DataWorld();
+        World w = World;
         BlockValue v = w == null ? BlockValue.Air : w.GetBlock(_pos);
         Block b = v.Block;
-        EntityPlayerLocal player = DataLocalPlayer();
+        EntityPlayerLocal player = Player;
         if (v.type == 0 || b == null || !b.HasBlockActivationCommands(w, v, _pos, player)) return texts;
         BlockActivationCommand[] cmds = b.GetBlockActivationCommands(w, v, _pos, player);
         if (cmds != null) foreach (BlockActivationCommand c in cmds) texts.Add(c.enabled ? c.text : c.text + " (disabled)");
@@ -64,10 +43,10 @@ public partial class GameHost
     /// <summary>Picks a command of the block's menu (by id, or by its 1-based number); false when not offered.</summary>
     public static bool UseBlock(Vector3i _pos, string _command)
     {
-        World w = DataWorld();
+        World w = World;
         BlockValue v = w == null ? BlockValue.Air : w.GetBlock(_pos);
         Block b = v.Block;
-        EntityPlayerLocal player = DataLocalPlayer();
+        EntityPlayerLocal player = Player;
         if (v.type == 0 || b == null || player == null || !b.HasBlockActivationCommands(w, v, _pos, player)) return false;
         BlockActivationCommand[] cmds = b.GetBlockActivationCommands(w, v, _pos, player) ?? new BlockActivationCommand[0];
         int number;
@@ -80,7 +59,7 @@ public partial class GameHost
     /// <summary>Removes (destroys) the block in the cell; false when it is air.</summary>
     public static bool RemoveBlock(Vector3i _pos)
     {
-        World w = DataWorld();
+        World w = World;
         return w != null && w.RemoveBlock(_pos);
     }
 
@@ -88,7 +67,7 @@ public partial class GameHost
     public static List<string> ListBlocks()
     {
         List<string> lines = new List<string>();
-        World w = DataWorld();
+        World w = World;
         if (w != null)
             foreach (KeyValuePair<Vector3i, BlockValue> p in w.GetChangedBlocks())
                 if (p.Key.y >= 0) lines.Add(p.Value + " at " + p.Key);
@@ -100,7 +79,7 @@ public partial class GameHost
     /// <summary>Adds new items to the local player's backpack; false for an unknown item or no room.</summary>
     public static bool GiveItem(string _itemName, int _count)
     {
-        EntityPlayerLocal player = DataLocalPlayer();
+        EntityPlayerLocal player = Player;
         ItemValue item = ItemClass.GetItem(_itemName, true);
         return player != null && player.bag != null && item.type != 0 && _count > 0 && player.bag.AddItem(new ItemStack(item, _count));
     }
@@ -111,8 +90,8 @@ public partial class GameHost
     /// </summary>
     public static bool HoldItem(string _itemName)
     {
-        EntityPlayerLocal player = DataLocalPlayer();
-        Inventory belt = DataToolbelt(player);
+        EntityPlayerLocal player = Player;
+        Inventory belt = player == null ? null : player.inventory;
         if (player == null || belt == null) return false;
         bool empty = string.IsNullOrEmpty(_itemName) || _itemName == "none";
         ItemClass ic = empty ? null : ItemClass.GetItemClass(_itemName, true);
@@ -141,8 +120,8 @@ public partial class GameHost
     public static List<string> ListItems()
     {
         List<string> lines = new List<string>();
-        EntityPlayerLocal player = DataLocalPlayer();
-        Inventory belt = DataToolbelt(player);
+        EntityPlayerLocal player = Player;
+        Inventory belt = player == null ? null : player.inventory;
         if (belt != null)
         {
             lines.Add("Toolbelt (holding slot " + belt.holdingItemIdx + ": " + belt.holdingItemStack + ")");
