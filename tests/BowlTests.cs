@@ -8,20 +8,13 @@ using Xunit;
 
 public class BowlTests
 {
-    static int games;
-
-    /// <summary>A new game under its own name, so its bowl stock file is its own.</summary>
+    /// <summary>A new game (a save of its own, so its bowl stock file is its own); its save name.</summary>
     static string NewGame()
     {
         Play.Start();
-        string name = "BowlGame" + ++games;
-        GamePrefs.SetString(EnumGamePrefs.GameName, name);
-        return name;
+        return GamePrefs.GetString(EnumGamePrefs.GameName);
     }
-
-    static int Carried(string item) { return GameHost.Player.bag.GetItemCount(ItemClass.GetItem(item)); }
-    static bool Shown(string text) { return StandIn.Drawn.Any(c => c.Text == text); }
-    static bool WindowOpen() { return Shown("BOWL STORAGE"); }
+    static bool WindowOpen() { return Play.Shown("BOWL STORAGE"); }
 
     // Cell centres of the window's grids, measured from their section titles (cells 68 px, 4 px apart).
     static Vector2 Cell(string title, float below, int i)
@@ -87,7 +80,7 @@ public class BowlTests
         Assert.Equal("Food Bowl (3/64)", GameHost.BlockText(food));
         Assert.True(GameHost.UseBlock(water, "wolfpet_bowl_pickup"));
         Assert.Null(GameHost.BlockText(water));
-        Assert.Equal(1, Carried("wolfpetWaterBowl"));
+        Assert.Equal(1, Play.Carried("wolfpetWaterBowl"));
 
         // Removing the block deletes its stock: a bowl placed there again is empty.
         Assert.True(GameHost.RemoveBlock(food));
@@ -99,21 +92,21 @@ public class BowlTests
     public void H2_BowlWindow()
     {
         Vector3i bowl = NewGameAtFoodBowl(("foodRawMeat", 10));
-        Assert.True(Shown("FOOD BOWL") && Shown("0 / 64"));
+        Assert.True(Play.Shown("FOOD BOWL") && Play.Shown("0 / 64"));
 
         // Drag the whole stack into the bowl, then back into the backpack.
         Drag(BagSlot(0), BowlSlot(1));
-        Assert.True(Shown("10 / 64") && Shown("Stored 10 x Raw Meat"));
-        Assert.Equal(0, Carried("foodRawMeat"));
+        Assert.True(Play.Shown("10 / 64") && Play.Shown("Stored 10 x Raw Meat"));
+        Assert.Equal(0, Play.Carried("foodRawMeat"));
         Drag(BowlSlot(0), BagSlot(20));
-        Assert.True(Shown("0 / 64") && Shown("Returned 10 x Raw Meat"));
-        Assert.Equal(10, Carried("foodRawMeat"));
+        Assert.True(Play.Shown("0 / 64") && Play.Shown("Returned 10 x Raw Meat"));
+        Assert.Equal(10, Play.Carried("foodRawMeat"));
 
         // Each item's icon is its cell of the game's item icon atlas.
         UIAtlas atlas = Resources.FindObjectsOfTypeAll(typeof(UIAtlas)).Cast<UIAtlas>().First(a => a.name == "ItemIconAtlas");
         UIAtlasSprite s = atlas.GetSprite("foodRawMeat");
         string icon = "ItemIconAtlas_texture @" + s.x + "," + (atlas.texture.height - s.y - s.height) + " 64x64";
-        Assert.True(Shown(icon));
+        Assert.True(Play.Shown(icon));
 
         Assert.True(GameHost.Click("X"));
         Assert.False(WindowOpen());
@@ -122,7 +115,7 @@ public class BowlTests
         NewGame();
         GameHost.PlaceBlock("wolfpetFoodBowl", bowl);
         Open(bowl);
-        Assert.True(Shown(icon));
+        Assert.True(Play.Shown(icon));
     }
 
     [Fact]
@@ -131,41 +124,41 @@ public class BowlTests
         NewGameAtFoodBowl(("foodRawMeat", 10), ("drinkJarBoiledWater", 2));
 
         Click(BagSlot(0), 1);                      // right click: one
-        Assert.Equal(9, Carried("foodRawMeat"));
+        Assert.Equal(9, Play.Carried("foodRawMeat"));
         Drag(BagSlot(0), BowlSlot(0), true);       // Ctrl-drag: half, rounded up
-        Assert.Equal(4, Carried("foodRawMeat"));
-        Assert.True(Shown("6 / 64"));
+        Assert.Equal(4, Play.Carried("foodRawMeat"));
+        Assert.True(Play.Shown("6 / 64"));
         Click(BagSlot(0), 0, true);                // Shift-click: all
-        Assert.Equal(0, Carried("foodRawMeat"));
+        Assert.Equal(0, Play.Carried("foodRawMeat"));
         Click(BowlSlot(0), 1);                     // and back: one, then all
-        Assert.Equal(1, Carried("foodRawMeat"));
+        Assert.Equal(1, Play.Carried("foodRawMeat"));
         Click(BowlSlot(0), 0, true);
-        Assert.Equal(10, Carried("foodRawMeat"));
-        Assert.True(Shown("0 / 64"));
+        Assert.Equal(10, Play.Carried("foodRawMeat"));
+        Assert.True(Play.Shown("0 / 64"));
 
         // Water does not go into a food bowl; a drag released off the bowl moves nothing.
         Click(BagSlot(1), 0, true);
-        Assert.True(Shown("This item does not belong in this bowl."));
-        Assert.Equal(2, Carried("drinkJarBoiledWater"));
+        Assert.True(Play.Shown("This item does not belong in this bowl."));
+        Assert.Equal(2, Play.Carried("drinkJarBoiledWater"));
         Drag(BagSlot(0), new Vector2(1300f, 600f));
-        Assert.Equal(10, Carried("foodRawMeat"));
+        Assert.Equal(10, Play.Carried("foodRawMeat"));
 
         // The second page: the wheel and the arrows; a stack there is used by its own slot.
         Click(BagSlot(0), 0, true);
         GameHost.GiveItem("meleeToolClub", 48);
         GameHost.GiveItem("foodGrilledMeat", 4);   // slot 49: the second page's fifth cell
-        Assert.True(Shown("Page 1 / 2"));
+        Assert.True(Play.Shown("Page 1 / 2"));
         StandIn.Scroll(BagSlot(0), 1f); GameHost.Step();
-        Assert.True(Shown("Page 2 / 2"));
+        Assert.True(Play.Shown("Page 2 / 2"));
         Click(BagSlot(4), 0, true);
-        Assert.True(Shown("Stored 4 x Grilled Meat") && Shown("14 / 64"));
-        Assert.True(GameHost.Click("<") && Shown("Page 1 / 2"));
-        Assert.True(GameHost.Click(">") && Shown("Page 2 / 2"));
+        Assert.True(Play.Shown("Stored 4 x Grilled Meat") && Play.Shown("14 / 64"));
+        Assert.True(GameHost.Click("<") && Play.Shown("Page 1 / 2"));
+        Assert.True(GameHost.Click(">") && Play.Shown("Page 2 / 2"));
 
         // A full backpack takes nothing back.
         GameHost.GiveItem("meleeToolClub", 11);
         Click(BowlSlot(0), 1);
-        Assert.True(Shown("Cannot withdraw. Make room in your backpack first.") && Shown("14 / 64"));
+        Assert.True(Play.Shown("Cannot withdraw. Make room in your backpack first.") && Play.Shown("14 / 64"));
 
         // Esc closes the window and opens no game menu.
         GameHost.Press(KeyCode.Escape);
@@ -179,11 +172,11 @@ public class BowlTests
         NewGameAtFoodBowl(("foodRawMeat", 50), ("foodGrilledMeat", 20));
         Click(BagSlot(0), 0, true);
         Click(BagSlot(1), 0, true);
-        Assert.True(Shown("Stored 14 x Grilled Meat") && Shown("64 / 64"));
-        Assert.Equal(6, Carried("foodGrilledMeat"));
+        Assert.True(Play.Shown("Stored 14 x Grilled Meat") && Play.Shown("64 / 64"));
+        Assert.Equal(6, Play.Carried("foodGrilledMeat"));
         Click(BagSlot(1), 1);
-        Assert.True(Shown("Cannot store: item not supported, bowl full or bag changed."));
-        Assert.Equal(6, Carried("foodGrilledMeat"));
+        Assert.True(Play.Shown("Cannot store: item not supported, bowl full or bag changed."));
+        Assert.Equal(6, Play.Carried("foodGrilledMeat"));
     }
 
     /// <summary>
@@ -214,7 +207,7 @@ public class BowlTests
         wolf.WolfPetHunger = 50f;   // as after 100 minutes of game time
         Assert.True(EatsWithin(30f, HomeBowl));
         Assert.InRange(wolf.WolfPetHunger, 84f, 85f);
-        Assert.True(Planar(wolf.position, new Vector3(5.5f, 0f, 3.5f)) <= 1.9f);
+        Assert.True(Play.Flat(wolf.position, new Vector3(5.5f, 0f, 3.5f)) <= 1.9f);
     }
 
     static int Portions(Vector3i bowl) { return int.Parse(GameHost.BlockText(bowl).Split('(')[1].Split('/')[0]); }
@@ -231,7 +224,6 @@ public class BowlTests
         return false;
     }
 
-    static float Planar(Vector3 a, Vector3 b) { a.y = b.y; return (a - b).magnitude; }
 
     [Fact]
     public void H4_NoBowlTripWhenStayingRecalledOrDefending()
@@ -244,7 +236,7 @@ public class BowlTests
         Vector3 spot = wolf.position;
         wolf.WolfPetHunger = 50f;
         Assert.False(EatsWithin(15f, HomeBowl));
-        Assert.True(Planar(wolf.position, spot) < 0.5f);
+        Assert.True(Play.Flat(wolf.position, spot) < 0.5f);
         GameHost.Press(KeyCode.L);
         Assert.True(EatsWithin(30f, HomeBowl));
 
@@ -252,7 +244,7 @@ public class BowlTests
         wolf.WolfPetHunger = 50f;
         GameHost.Goto(new Vector3(-8f, 0f, -2f));
         GameHost.Press(KeyCode.X);
-        for (int i = 0; i < 200 && Planar(wolf.position, GameHost.Player.position) > 2.8f; i++)
+        for (int i = 0; i < 200 && Play.Flat(wolf.position, GameHost.Player.position) > 2.8f; i++)
         {
             GameHost.Step();
             Assert.Equal("Food Bowl (2/64)", GameHost.BlockText(HomeBowl));
@@ -330,8 +322,7 @@ public class BowlTests
         GameHost.SaveWorld(save);
 
         // Next session of the same game: the world is loaded and the stock read back from the file.
-        Play.Start();
-        GamePrefs.SetString(EnumGamePrefs.GameName, game);
+        Play.Start(game);
         GameHost.LoadWorld(save);
         Assert.Equal("Water Bowl (6/64)", GameHost.BlockText(bowl));
         Assert.Contains("[WolfPet K16k24b] BOWL_SESSION_OPEN scope=" + scope + " file=existing stations=1 portions=6", StandIn.Log);
@@ -354,8 +345,7 @@ public class BowlTests
         File.WriteAllBytes(file, damaged);
 
         // The next session cannot read the stock: the bowl shows "?", keeps its block and does not open.
-        Play.Start();
-        GamePrefs.SetString(EnumGamePrefs.GameName, game);
+        Play.Start(game);
         GameHost.PlaceBlock("wolfpetFoodBowl", bowl);
         Assert.Equal("Food Bowl (?/64)", GameHost.BlockText(bowl));
         Assert.True(GameHost.UseBlock(bowl, "wolfpet_bowl_pickup")); GameHost.Step();

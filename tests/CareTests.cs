@@ -8,10 +8,7 @@ using Xunit;
 public class CareTests
 {
     static Inventory Belt() { return (Inventory)typeof(EntityAlive).GetField("inventory", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(GameHost.Player); }
-    static int InBag(string item) { return GameHost.Player.bag.GetItemCount(ItemClass.GetItem(item)); }
     static int OnBelt(string item) { return Belt().GetItemCount(ItemClass.GetItem(item)); }
-    internal static string LastToast() { return Play.Toasts().LastOrDefault() ?? ""; }
-    static float Flat(Vector3 a, Vector3 b) { a.y = b.y = 0f; return Vector3.Distance(a, b); }
 
     /// <summary>Steps frame by frame for the game time; true when the check held on some frame.</summary>
     static bool Sometime(float seconds, Func<bool> check)
@@ -31,19 +28,19 @@ public class CareTests
         Assert.True(Sometime(3f, () => wolf.getNavigator().HasPath()));
         StandIn.KeyUp(KeyCode.W);
         GameHost.Wait(4f);
-        Assert.InRange(Flat(wolf.position, player.position), 1f, 3f);
+        Assert.InRange(Play.Flat(wolf.position, player.position), 1f, 3f);
         // Stay: the wolf halts where it is while the owner walks on.
         Assert.True(GameHost.Use(wolf, "wolfpet_stay"));
         Vector3 at = wolf.position;
         GameHost.HoldKey(KeyCode.W, 3f);
         GameHost.Wait(2f);
         Assert.Equal(1, wolf.WolfPetCommand);
-        Assert.True(Flat(wolf.position, at) < 0.1f);
+        Assert.True(Play.Flat(wolf.position, at) < 0.1f);
         // Free: it roams about its anchor.
         Assert.True(GameHost.Use(wolf, "wolfpet_free"));
         Assert.Equal(2, wolf.WolfPetCommand);
-        Assert.True(Sometime(20f, () => Flat(wolf.position, at) > 2.5f));
-        Assert.True(Flat(wolf.position, at) < 18f);
+        Assert.True(Sometime(20f, () => Play.Flat(wolf.position, at) > 2.5f));
+        Assert.True(Play.Flat(wolf.position, at) < 18f);
     }
 
     [Fact]
@@ -62,7 +59,7 @@ public class CareTests
         GameHost.Goto(player.position + new Vector3(25f, 0f, 0f));
         Assert.True(Sometime(1f, () => wolf.MovementRunning));
         GameHost.Wait(8f);
-        Assert.True(Flat(wolf.position, player.position) < 3f);
+        Assert.True(Play.Flat(wolf.position, player.position) < 3f);
     }
 
     [Fact]
@@ -74,7 +71,7 @@ public class CareTests
         Vector3 anchor = wolf.WolfPetAnchor;
         wolf.SetPosition(anchor + new Vector3(25f, 0f, 0f));   // pushed far from its spot
         GameHost.Wait(5f);
-        Assert.True(Flat(wolf.position, anchor) < 18.5f);
+        Assert.True(Play.Flat(wolf.position, anchor) < 18.5f);
         Assert.Equal(anchor, wolf.WolfPetAnchor);
     }
 
@@ -91,8 +88,8 @@ public class CareTests
         Assert.True(GameHost.Use(wolf, "wolfpet_water"));
         Assert.Equal(100f, wolf.WolfPetHunger);
         Assert.Equal(100f, wolf.WolfPetThirst);
-        Assert.Equal(1, InBag("foodBoiledMeat"));
-        Assert.Equal(0, InBag("drinkJarPureMineralWater"));
+        Assert.Equal(1, Play.Carried("foodBoiledMeat"));
+        Assert.Equal(0, Play.Carried("drinkJarPureMineralWater"));
         GameHost.Step();
         Assert.Equal(new[] { "Boiled Meat -1  |  Wolf Hunger +" + (100f - hunger).ToString("0.#"), "Pure Mineral Water -1  |  Wolf Thirst +" + (100f - thirst).ToString("0.#") }, Play.Toasts());
         // Heal lifts a downed wolf to 40 HP.
@@ -101,9 +98,9 @@ public class CareTests
         Assert.True(GameHost.Use(wolf, "wolfpet_heal"));
         Assert.False(wolf.WolfPetDowned);
         Assert.Equal(40, wolf.Health);
-        Assert.Equal(0, InBag("medicalFirstAidBandage"));
+        Assert.Equal(0, Play.Carried("medicalFirstAidBandage"));
         GameHost.Step();
-        Assert.Equal("First Aid Bandage -1  |  Wolf HP +40", LastToast());
+        Assert.Equal("First Aid Bandage -1  |  Wolf HP +40", Play.LastToast());
     }
 
     [Fact]
@@ -116,11 +113,11 @@ public class CareTests
         GameHost.GiveItem("foodRawMeat", 1); GameHost.GiveItem("foodGrilledMeat", 1);
         wolf.WolfPetHunger = 20f;
         GameHost.Use(wolf, "wolfpet_feed");               // raw meat is listed first: the backpack's
-        Assert.Equal(new[] { 0, 1, 1 }, new[] { InBag("foodRawMeat"), OnBelt("foodRawMeat"), InBag("foodGrilledMeat") });
+        Assert.Equal(new[] { 0, 1, 1 }, new[] { Play.Carried("foodRawMeat"), OnBelt("foodRawMeat"), Play.Carried("foodGrilledMeat") });
         Assert.Equal(55f, wolf.WolfPetHunger);
         GameHost.Wait(1.1f);
         GameHost.Use(wolf, "wolfpet_feed");               // then the toolbelt's, still before grilled
-        Assert.Equal(new[] { 0, 1 }, new[] { OnBelt("foodRawMeat"), InBag("foodGrilledMeat") });
+        Assert.Equal(new[] { 0, 1 }, new[] { OnBelt("foodRawMeat"), Play.Carried("foodGrilledMeat") });
         Assert.Equal(90f, wolf.WolfPetHunger);
     }
 
@@ -136,17 +133,17 @@ public class CareTests
         GameHost.Use(wolf, "wolfpet_water");              // nothing to drink
         GameHost.Step();
         Assert.Equal(new[] { "Wolf Hunger is already full", "Wolf HP is already full", "Missing compatible wolf drink" }, Play.Toasts());
-        Assert.Equal(3, InBag("foodRawMeat"));
-        Assert.Equal(1, InBag("medicalFirstAidBandage"));
+        Assert.Equal(3, Play.Carried("foodRawMeat"));
+        Assert.Equal(1, Play.Carried("medicalFirstAidBandage"));
         // Within a second of the last feed nothing happens; after it one piece is taken.
         wolf.WolfPetHunger = 10f;
         GameHost.Wait(0.5f);
         GameHost.Use(wolf, "wolfpet_feed");
-        Assert.Equal(3, InBag("foodRawMeat"));
+        Assert.Equal(3, Play.Carried("foodRawMeat"));
         GameHost.Wait(0.6f);
         GameHost.Use(wolf, "wolfpet_feed");
         GameHost.Use(wolf, "wolfpet_feed");
-        Assert.Equal(2, InBag("foodRawMeat"));
+        Assert.Equal(2, Play.Carried("foodRawMeat"));
         Assert.InRange(wolf.WolfPetHunger, 44.9f, 45f);
     }
 
@@ -159,9 +156,9 @@ public class CareTests
         GameHost.GiveItem("wolfpetChewBone", 2);
         Assert.True(GameHost.Use(wolf, "wolfpet_treat"));
         Assert.Equal(bond + 10f, wolf.WolfPetBond);
-        Assert.Equal(1, InBag("wolfpetChewBone"));
+        Assert.Equal(1, Play.Carried("wolfpetChewBone"));
         GameHost.Step();
-        Assert.Equal("Wolf Treat -1  |  Bond +10!", LastToast());
+        Assert.Equal("Wolf Treat -1  |  Bond +10!", Play.LastToast());
     }
 
     [Fact]
@@ -181,7 +178,7 @@ public class CareTests
         GameHost.Wait(1790f);
         GameHost.Use(wolf, "wolfpet_treat");
         GameHost.Step();
-        Assert.Equal("Wolf Treat cooling down", LastToast());
+        Assert.Equal("Wolf Treat cooling down", Play.LastToast());
         GameHost.Wait(10f);
         float bond = wolf.WolfPetBond;
         GameHost.Use(wolf, "wolfpet_treat");
@@ -189,7 +186,7 @@ public class CareTests
         GameHost.Hit(wolf, null, 10000);
         GameHost.Use(wolf, "wolfpet_treat");              // downed: nothing
         Assert.Equal(bond + 10f, wolf.WolfPetBond);
-        Assert.Equal(1, InBag("wolfpetChewBone"));
+        Assert.Equal(1, Play.Carried("wolfpetChewBone"));
     }
 
     [Fact]
@@ -224,8 +221,8 @@ public class CareTests
         Assert.NotEqual(wolf.entityId, placed.entityId);
         Assert.Equal(before, Fields(placed));
         Assert.Equal(health, placed.Health);
-        Assert.InRange(Flat(placed.position, player.position), 1.9f, 3.3f);
-        Assert.Equal(0, OnBelt("wolfpetPackedWolf") + InBag("wolfpetPackedWolf"));
+        Assert.InRange(Play.Flat(placed.position, player.position), 1.9f, 3.3f);
+        Assert.Equal(0, OnBelt("wolfpetPackedWolf") + Play.Carried("wolfpetPackedWolf"));
     }
 
     // The wolf's own data, but for its roam anchor, the world tick it was last seen and its wild taming (spent on the claim).
@@ -244,13 +241,13 @@ public class CareTests
         GameHost.Hit(wolf, null, 10000);
         GameHost.Use(wolf, "wolfpet_take");
         GameHost.Step();
-        Assert.Equal("Wolf is downed - heal before Take", LastToast());
+        Assert.Equal("Wolf is downed - heal before Take", Play.LastToast());
         GameHost.GiveItem("medicalFirstAidBandage", 1);
         GameHost.Use(wolf, "wolfpet_heal");
         Assert.True(GameHost.GiveItem("foodRawMeat", 50 * GameHost.Player.bag.SlotCount));   // every backpack slot taken
         GameHost.Use(wolf, "wolfpet_take");
         Assert.Same(wolf, GameHost.World.GetEntity(wolf.entityId));
-        Assert.Equal(0, InBag("wolfpetPackedWolf"));
+        Assert.Equal(0, Play.Carried("wolfpetPackedWolf"));
         Assert.Contains(StandIn.Log, l => l.Contains("TAKE_BAG_FULL"));
     }
 

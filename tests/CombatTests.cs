@@ -7,8 +7,6 @@ using Xunit;
 public class CombatTests
 {
     static EntityZombie Zombie(Vector3 at) { return (EntityZombie)GameHost.Spawn("zombieBoe", at); }
-    static bool Logged(string text) { return StandIn.Log.Any(l => l.Contains(text)); }
-    static string Pose(Entity e) { return e.GetComponentInChildren<Animator>(true).gameObject.StandInPose ?? ""; }
 
     /// <summary>The player stands off from the entity, holds the item, faces it and left-clicks.</summary>
     static void Strike(Entity e, string item, float standOff)
@@ -56,7 +54,7 @@ public class CombatTests
         Assert.Equal(1, wolf.Health);
         Assert.False(wolf.IsDead());
         GameHost.Step();
-        Assert.StartsWith("animal_wolf_death", Pose(wolf));
+        Assert.StartsWith("animal_wolf_death", Play.Pose(wolf));
         Assert.Equal(0, GameHost.Hit(wolf, null, 50));
         EntityZombie zombie = Zombie(wolf.position + new Vector3(0f, 0f, 1f));
         GameHost.Wait(3f);
@@ -77,7 +75,7 @@ public class CombatTests
         int hp = wolf.Health;
         Strike(wolf, "meleeToolClub", 1.5f);
         Assert.Equal(hp, wolf.Health);                  // the owner's club
-        Assert.True(Logged("OWNER_FF_BLOCKED wolf=" + wolf.entityId));
+        Assert.True(Play.Logged("OWNER_FF_BLOCKED wolf=" + wolf.entityId));
         EntityPlayer friend = GameHost.AddRemotePlayer("Steam_76561190000000002", wolf.position + new Vector3(0f, 0f, 2f));
         GameHost.MakeParty(player, friend);
         Assert.Equal(0, GameHost.Hit(wolf, friend, 30));   // a party member
@@ -200,14 +198,14 @@ public class CombatTests
         wolf.Stats.Health.MaxScale = 0.5f;              // a buff halves the game's max: the game clips health
         GameHost.Wait(1f);
         Assert.Equal(max, wolf.Health);
-        Assert.True(Logged("HP_NATIVE_CLIP_PROTECTED wolf=" + wolf.entityId));
+        Assert.True(Play.Logged("HP_NATIVE_CLIP_PROTECTED wolf=" + wolf.entityId));
         Assert.InRange(wolf.Stats.Health.ModifiedMax, max - 0.3f, max + 0.3f);
         GameHost.Hit(wolf, null, 100);
         GameHost.Step();
         wolf.Health = max;                              // a rise the mod did not approve
         GameHost.Step();
         Assert.Equal(max - 100, wolf.Health);
-        Assert.True(Logged("HP_UNAPPROVED_GAIN_BLOCKED wolf=" + wolf.entityId));
+        Assert.True(Play.Logged("HP_UNAPPROVED_GAIN_BLOCKED wolf=" + wolf.entityId));
         GameHost.Use(wolf, "wolfpet_status");           // a named wolf's max is logged at save and load
         GameHost.Step();
         GameHost.Click("RENAME");
@@ -217,8 +215,8 @@ public class CombatTests
         string file = System.IO.Path.GetTempFileName();
         GameHost.SaveWorld(file);
         GameHost.LoadWorld(file);
-        Assert.True(Logged("HP_MAX_WORLD_SAVE wolf=" + wolf.entityId + " name=Rex hp=" + (max - 100) + " fixedMax=" + max));
-        Assert.True(Logged("HP_MAX_WORLD_READ wolf=" + wolf.entityId + " name=Rex streamVer=16 savedCurrent=" + (max - 100)));
+        Assert.True(Play.Logged("HP_MAX_WORLD_SAVE wolf=" + wolf.entityId + " name=Rex hp=" + (max - 100) + " fixedMax=" + max));
+        Assert.True(Play.Logged("HP_MAX_WORLD_READ wolf=" + wolf.entityId + " name=Rex streamVer=16 savedCurrent=" + (max - 100)));
     }
 
     [Fact]

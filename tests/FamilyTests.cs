@@ -20,7 +20,7 @@ public class FamilyTests
         GameHost.Wait(3f);
         foreach (EntityWolfPetK23G1C w in new[] { mother, father })
         {
-            Window(w, "HOME");
+            Play.Status(w, "HOME");
             GameHost.Click("ASSIGN HOME");
             GameHost.Click("BREEDING: OFF");
             GameHost.Click("STAY");
@@ -29,13 +29,6 @@ public class FamilyTests
         return new[] { mother, father };
     }
 
-    /// <summary>Opens the wolf's status window on a tab.</summary>
-    static void Window(EntityWolfPetK23G1C w, string tab)
-    {
-        GameHost.Use(w, "wolfpet_status");
-        GameHost.Step();
-        GameHost.Click(tab);
-    }
 
     /// <summary>The text of the first label on screen that starts with the words.</summary>
     static string Label(string start) { return StandIn.Drawn.Where(c => c.Text != null && c.Text.StartsWith(start)).Select(c => c.Text).FirstOrDefault(); }
@@ -97,7 +90,7 @@ public class FamilyTests
         Play.Start();
         Pair();
         EntityWolfPetK23G1C pup = Litter()[0];
-        Window(pup, "GENETICS");
+        Play.Status(pup, "GENETICS");
         int max = pup.GetMaxHealth(), newbornCap = Mathf.RoundToInt(max * 0.38f);
         Assert.Equal("AGE HP LIMIT   " + newbornCap + " / " + max + "     STAGE   NEWBORN", Label("AGE HP LIMIT"));
         Assert.Equal(newbornCap, pup.Health);
@@ -112,7 +105,7 @@ public class FamilyTests
         {
             GameHost.AdvanceClock(24000);
             GameHost.Wait(0.4f);
-            Window(pup, "OVERVIEW");
+            Play.Status(pup, "OVERVIEW");
             Assert.Equal(stages[day] + " (" + (day + 1) + ".0d)", After("LIFE STAGE"));
             GameHost.Press(KeyCode.Escape);
         }
@@ -134,7 +127,7 @@ public class FamilyTests
         Assert.Contains("Natural breeding allowed. No pregnancy is guaranteed.", Play.Toasts());
         Assert.True(Days(() => mother.WolfPetGestationSeconds >= 0f));
         Assert.Contains("A wolf is expecting puppies!", Play.Toasts());
-        Window(mother, "HOME");
+        Play.Status(mother, "HOME");
         Assert.EndsWith("|  EXPECTING PUPPIES", Label("HOME: "));
         GameHost.Press(KeyCode.Escape);
         float left = mother.WolfPetGestationSeconds;
@@ -153,12 +146,12 @@ public class FamilyTests
             Assert.Equal("Wolf Pup", pup.GetActivationText());
         }
         // The litter switched the mother's breeding off; a pup cannot have it on.
-        Window(pups[0], "HOME");
+        Play.Status(pups[0], "HOME");
         GameHost.Click("BREEDING: OFF");
         Assert.Contains("Breeding can only be enabled for an adult wolf.", Play.Toasts());
         Assert.NotNull(Label("BREEDING: OFF"));
         GameHost.Press(KeyCode.Escape);
-        Window(mother, "HOME");
+        Play.Status(mother, "HOME");
         Assert.NotNull(Label("BREEDING: OFF"));
     }
 
@@ -169,13 +162,13 @@ public class FamilyTests
         EntityWolfPetK23G1C[] pair = Pair();
         EntityWolfPetK23G1C mother = pair[0], father = pair[1];
         // The father's breeding switched off again.
-        Window(father, "HOME");
+        Play.Status(father, "HOME");
         GameHost.Click("BREEDING: ON");
         Assert.Contains("Natural breeding disabled.", Play.Toasts());
         GameHost.Press(KeyCode.Escape);
         System.Func<bool> pregnant = () => mother.WolfPetGestationSeconds >= 0f;
         Assert.False(Days(pregnant, 30));
-        Window(father, "HOME");
+        Play.Status(father, "HOME");
         GameHost.Click("BREEDING: OFF");
         GameHost.Press(KeyCode.Escape);
         // Bond below 75.
@@ -270,7 +263,7 @@ public class FamilyTests
         // A day resting at home, the owner away: +3.
         GameHost.Goto(new Vector3(3f, 0f, -1f));
         GameHost.PlaceBlock("wolfpetKennel", Kennel);
-        Window(wolf, "HOME");
+        Play.Status(wolf, "HOME");
         GameHost.Click("ASSIGN HOME");
         GameHost.Click("GO HOME");
         GameHost.Press(KeyCode.Escape);

@@ -5,13 +5,8 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-public class HomeTests : IDisposable
+public class HomeTests
 {
-    // Each test plays a game of its own, so no wolf remembered in another test's game shows at its homes.
-    readonly string game = GamePrefs.GetString(EnumGamePrefs.GameName);
-    public HomeTests() { GamePrefs.SetString(EnumGamePrefs.GameName, "HomeTests-" + Guid.NewGuid().ToString("N")); }
-    public void Dispose() { GamePrefs.SetString(EnumGamePrefs.GameName, game); }
-
     static readonly Vector3 Spot = new Vector3(10.5f, 0f, 10.5f);
     static readonly Vector3i Cell = new Vector3i(12, 0, 12);
 
@@ -22,7 +17,7 @@ public class HomeTests : IDisposable
         GameHost.Goto(Spot);
         GameHost.Wait(3f);
         GameHost.PlaceBlock(block, Cell);
-        HomeTab(wolf);
+        Play.Status(wolf, "HOME");
         GameHost.Click("ASSIGN HOME");
         CloseWindow();
         return wolf;
@@ -36,26 +31,15 @@ public class HomeTests : IDisposable
         return wolf;
     }
 
-    static void HomeTab(EntityWolfPetK23G1C wolf) { GameHost.Use(wolf, "wolfpet_status"); GameHost.Step(); GameHost.Click("HOME"); }
     static void CloseWindow() { GameHost.Press(KeyCode.Escape); GameHost.Wait(0.2f); }
-    static bool Shown(string text) { return StandIn.Drawn.Any(c => c.Text == text); }
-    static string Toast() { return Play.Toasts().LastOrDefault(); }
-    static string Pose(EntityWolfPetK23G1C wolf) { return wolf.GetComponentInChildren<Animator>(true).gameObject.StandInPose; }
-    static float Flat(Vector3 a, Vector3 b) { a.y = b.y; return Vector3.Distance(a, b); }
 
-    /// <summary>Steps until the condition holds (true) or the game time runs out (false).</summary>
-    static bool WaitFor(Func<bool> done, float seconds)
-    {
-        for (float t = 0f; t < seconds; t += GameHost.Dt) { if (done()) return true; GameHost.Step(); }
-        return done();
-    }
 
     /// <summary>The wolf walks after the player to the point, a few metres at a time.</summary>
     static void Lead(EntityWolfPetK23G1C wolf, Vector3 to)
     {
         Vector3 from = GameHost.Player.position;
-        int steps = Mathf.CeilToInt(Flat(from, to) / 8f);
-        for (int i = 1; i <= steps; i++) { GameHost.Goto(from + (to - from) * (i / (float)steps)); WaitFor(() => Flat(wolf.position, GameHost.Player.position) < 4f, 20f); }
+        int steps = Mathf.CeilToInt(Play.Flat(from, to) / 8f);
+        for (int i = 1; i <= steps; i++) { GameHost.Goto(from + (to - from) * (i / (float)steps)); Play.WaitFor(() => Play.Flat(wolf.position, GameHost.Player.position) < 4f, 20f); }
     }
 
     [Fact]
@@ -91,7 +75,7 @@ public class HomeTests : IDisposable
         theirs.WolfPetKennelPos = mine.WolfPetKennelPos;
         Assert.False(GameHost.UseBlock(Cell, "wolfpet_kennel_pickup"));
         GameHost.Step();
-        Assert.Equal("This kennel belongs to another player's wolf.", Toast());
+        Assert.Equal("This kennel belongs to another player's wolf.", Play.LastToast());
         Assert.Equal("Wolf Kennel", GameHost.BlockText(Cell));
         Assert.True(mine.WolfPetKennelSet);
 
@@ -109,7 +93,7 @@ public class HomeTests : IDisposable
         EntityWolfPetK23G1C home = HomedWolf();
         EntityWolfPetK23G1C away = Play.OwnedWolf(Spot.x + 2f, Spot.z + 2f);
         GameHost.Goto(Spot); GameHost.Wait(3f);
-        HomeTab(away); GameHost.Click("ASSIGN HOME"); CloseWindow();
+        Play.Status(away, "HOME"); GameHost.Click("ASSIGN HOME"); CloseWindow();
         Lead(away, Spot + new Vector3(110f, 0f, 0f));          // the second wolf is left to stay far away
         GameHost.Use(away, "wolfpet_stay");
         Lead(home, Spot);
@@ -120,12 +104,12 @@ public class HomeTests : IDisposable
 
         Assert.True(GameHost.UseBlock(Cell, "wolfpet_kennel_info"));
         GameHost.Step();
-        Assert.True(Shown("WOLF HOME  |  INFO"));
-        Assert.True(Shown("Loaded: 1   |   Last-known distant: 1"));
+        Assert.True(Play.Shown("WOLF HOME  |  INFO"));
+        Assert.True(Play.Shown("Loaded: 1   |   Last-known distant: 1"));
         foreach (string cell in new[] { "Wolf #" + home.entityId, "Stay / At Home", "20%", "PREGNANT", "Wolf #" + away.entityId, "LAST", "--" })
-            Assert.True(Shown(cell), cell);
+            Assert.True(Play.Shown(cell), cell);
         Assert.True(GameHost.Click("CLOSE"));
-        Assert.False(Shown("WOLF HOME  |  INFO"));
+        Assert.False(Play.Shown("WOLF HOME  |  INFO"));
     }
 
     [Fact]
@@ -135,24 +119,24 @@ public class HomeTests : IDisposable
         GameHost.PlaceBlock("wolfpetKennel", Cell);
         Assert.True(GameHost.UseBlock(Cell, "wolfpet_kennel_info"));
         GameHost.Step();
-        Assert.True(Shown("No known wolves assigned to this home."));
+        Assert.True(Play.Shown("No known wolves assigned to this home."));
         CloseWindow();
-        Assert.False(Shown("WOLF HOME  |  INFO"));
+        Assert.False(Play.Shown("WOLF HOME  |  INFO"));
 
         EntityWolfPetK23G1C wolf = HomedWolf();                // following, male or unknown, then going home
         wolf.WolfPetSex = 1;
         GameHost.UseBlock(Cell, "wolfpet_kennel_info"); GameHost.Step();
-        Assert.True(Shown("Follow") && Shown("N/A") && Shown("100%"));
+        Assert.True(Play.Shown("Follow") && Play.Shown("N/A") && Play.Shown("100%"));
         CloseWindow();
         Lead(wolf, Spot + new Vector3(15f, 0f, 0f));
         GameHost.Use(wolf, "wolfpet_kennel_go");
         GameHost.UseBlock(Cell, "wolfpet_kennel_info"); GameHost.Step();
-        Assert.True(Shown("Going Home"));
+        Assert.True(Play.Shown("Going Home"));
         CloseWindow();
         wolf.WolfPetSex = 2;
         GameHost.Hit(wolf, null, 5000);
         GameHost.UseBlock(Cell, "wolfpet_kennel_info"); GameHost.Step();
-        Assert.True(Shown("Downed") && Shown("NO"));
+        Assert.True(Play.Shown("Downed") && Play.Shown("NO"));
         CloseWindow();          // left open, the panel would keep the input lock past the next Start (its player is gone first)
     }
 
@@ -163,23 +147,23 @@ public class HomeTests : IDisposable
         EntityWolfPetK23G1C wolf = Play.OwnedWolf();
         GameHost.Goto(Spot); GameHost.Wait(3f);
         GameHost.PlaceBlock("wolfpetKennel", new Vector3i(10, 0, 22));    // 12 m ahead of the player, whom the wolf follows from behind
-        HomeTab(wolf);
+        Play.Status(wolf, "HOME");
         GameHost.Click("ASSIGN HOME");
-        Assert.Equal("No Wolf Home (Kennel or Bed) within 6m of you or wolf.", Toast());
+        Assert.Equal("No Wolf Home (Kennel or Bed) within 6m of you or wolf.", Play.LastToast());
         Assert.False(wolf.WolfPetKennelSet);
         CloseWindow();
 
         GameHost.PlaceBlock("wolfpetBed", Cell);
-        HomeTab(wolf);
+        Play.Status(wolf, "HOME");
         GameHost.Click("ASSIGN HOME");
-        Assert.Equal("Home assigned! Use Stay near your wolf home to rest.", Toast());
+        Assert.Equal("Home assigned! Use Stay near your wolf home to rest.", Play.LastToast());
         Assert.Equal(new Vector3(12.5f, 0.5f, 12.5f), wolf.WolfPetKennelPos);
-        Assert.True(Shown("ASSIGNMENT   ASSIGNED"));
+        Assert.True(Play.Shown("ASSIGNMENT   ASSIGNED"));
         GameHost.Click("REMOVE HOME");
-        Assert.Equal("Select CONFIRM REMOVE within 8s to clear this wolf's home.", Toast());
+        Assert.Equal("Select CONFIRM REMOVE within 8s to clear this wolf's home.", Play.LastToast());
         GameHost.Wait(7f);
         Assert.True(GameHost.Click("CONFIRM REMOVE"));
-        Assert.Equal("Home removed for this wolf. Bed / Kennel stays placed.", Toast());
+        Assert.Equal("Home removed for this wolf. Bed / Kennel stays placed.", Play.LastToast());
         Assert.False(wolf.WolfPetKennelSet);
         Assert.Equal("Wolf Bed", GameHost.BlockText(Cell));
     }
@@ -189,24 +173,24 @@ public class HomeTests : IDisposable
     {
         Play.Start();
         EntityWolfPetK23G1C wolf = Play.OwnedWolf();
-        HomeTab(wolf);
+        Play.Status(wolf, "HOME");
         GameHost.Click("REMOVE HOME");                          // no home: told so, nothing armed
-        Assert.Equal("This wolf has no assigned home.", Toast());
-        Assert.False(Shown("CONFIRM REMOVE"));
+        Assert.Equal("This wolf has no assigned home.", Play.LastToast());
+        Assert.False(Play.Shown("CONFIRM REMOVE"));
         CloseWindow();
 
         GameHost.Goto(Spot); GameHost.Wait(3f);
         GameHost.PlaceBlock("wolfpetKennel", Cell);
-        HomeTab(wolf);
+        Play.Status(wolf, "HOME");
         GameHost.Click("ASSIGN HOME");
         GameHost.Click("REMOVE HOME");
         GameHost.Wait(8.5f);                                    // too late: the button is back to REMOVE HOME
-        Assert.False(Shown("CONFIRM REMOVE"));
+        Assert.False(Play.Shown("CONFIRM REMOVE"));
         GameHost.Click("REMOVE HOME");
         Assert.True(wolf.WolfPetKennelSet);
-        Assert.True(Shown("CONFIRM REMOVE"));
+        Assert.True(Play.Shown("CONFIRM REMOVE"));
         GameHost.Click("ASSIGN HOME");                          // another home action disarms it
-        Assert.False(Shown("CONFIRM REMOVE"));
+        Assert.False(Play.Shown("CONFIRM REMOVE"));
         Assert.True(wolf.WolfPetKennelSet);
     }
 
@@ -218,15 +202,15 @@ public class HomeTests : IDisposable
         Lead(wolf, Spot + new Vector3(20f, 0f, 0f));
         Assert.True(GameHost.Use(wolf, "wolfpet_kennel_go"));
         GameHost.Step();
-        Assert.Equal("Go Home: Wolf", Toast());
+        Assert.Equal("Go Home: Wolf", Play.LastToast());
         Assert.Equal((int)WolfPetK23G1C.Mode.Stay, wolf.WolfPetCommand);
-        Assert.True(WaitFor(() => Flat(wolf.position, wolf.WolfPetKennelPos) <= 3f, 30f));
+        Assert.True(Play.WaitFor(() => Play.Flat(wolf.position, wolf.WolfPetKennelPos) <= 3f, 30f));
         GameHost.Wait(10f);
-        Assert.True(Flat(wolf.position, wolf.WolfPetKennelPos) <= 5f);
+        Assert.True(Play.Flat(wolf.position, wolf.WolfPetKennelPos) <= 5f);
         Assert.Equal((int)WolfPetK23G1C.Mode.Stay, wolf.WolfPetCommand);
         Assert.True(wolf.WolfPetHomeLifeEnabled);
-        HomeTab(wolf);
-        Assert.True(Shown("CURRENT ORDER   GO HOME"));
+        Play.Status(wolf, "HOME");
+        Assert.True(Play.Shown("CURRENT ORDER   GO HOME"));
     }
 
     [Fact]
@@ -235,17 +219,17 @@ public class HomeTests : IDisposable
         Play.Start();
         EntityWolfPetK23G1C wolf = HomedWolf();
         Lead(wolf, Spot + new Vector3(20f, 0f, 0f));
-        HomeTab(wolf);
+        Play.Status(wolf, "HOME");
         GameHost.Click("GO HOME");
-        Assert.Equal("Go Home: Wolf", Toast());
+        Assert.Equal("Go Home: Wolf", Play.LastToast());
         CloseWindow();
-        Assert.True(WaitFor(() => Flat(wolf.position, wolf.WolfPetKennelPos) <= 3f, 30f));
+        Assert.True(Play.WaitFor(() => Play.Flat(wolf.position, wolf.WolfPetKennelPos) <= 3f, 30f));
 
         GameHost.Use(wolf, "wolfpet_follow");
         Lead(wolf, Spot + new Vector3(20f, 0f, 0f));
         GameHost.Press(KeyCode.L);
-        Assert.Equal("Go Home: 1/1 wolves", Toast());
-        Assert.True(WaitFor(() => Flat(wolf.position, wolf.WolfPetKennelPos) <= 3f, 30f));
+        Assert.Equal("Go Home: 1/1 wolves", Play.LastToast());
+        Assert.True(Play.WaitFor(() => Play.Flat(wolf.position, wolf.WolfPetKennelPos) <= 3f, 30f));
         Assert.Equal((int)WolfPetK23G1C.Mode.Stay, wolf.WolfPetCommand);
     }
 
@@ -255,25 +239,25 @@ public class HomeTests : IDisposable
         Play.Start();
         EntityWolfPetK23G1C wolf = Play.OwnedWolf();
         GameHost.Use(wolf, "wolfpet_kennel_go"); GameHost.Step();
-        Assert.Equal("Assign a Wolf Home first (Wolf Status)", Toast());
+        Assert.Equal("Assign a Wolf Home first (Wolf Status)", Play.LastToast());
         GameHost.Press(KeyCode.L);
-        Assert.Equal("Go Home: 0/1 wolves (1 skipped)", Toast());
+        Assert.Equal("Go Home: 0/1 wolves (1 skipped)", Play.LastToast());
         Assert.Equal((int)WolfPetK23G1C.Mode.Follow, wolf.WolfPetCommand);
 
         GameHost.Goto(Spot); GameHost.Wait(3f);
         GameHost.PlaceBlock("wolfpetKennel", Cell);
-        HomeTab(wolf); GameHost.Click("ASSIGN HOME"); CloseWindow();
+        Play.Status(wolf, "HOME"); GameHost.Click("ASSIGN HOME"); CloseWindow();
         Lead(wolf, Spot + new Vector3(60f, 0f, 0f));
         GameHost.Use(wolf, "wolfpet_kennel_go"); GameHost.Step();
-        Assert.Equal("Go Home: wolf is over 50m from its home", Toast());
+        Assert.Equal("Go Home: wolf is over 50m from its home", Play.LastToast());
         GameHost.Press(KeyCode.L);
-        Assert.Equal("Go Home: 0/1 wolves (1 over 50m from home)", Toast());
+        Assert.Equal("Go Home: 0/1 wolves (1 over 50m from home)", Play.LastToast());
         Assert.Equal((int)WolfPetK23G1C.Mode.Follow, wolf.WolfPetCommand);
 
         GameHost.Use(wolf, "wolfpet_stay");
         GameHost.Goto(GameHost.Player.position + new Vector3(40f, 0f, 0f)); GameHost.Step();
         GameHost.Press(KeyCode.L);
-        Assert.Equal("No owned wolves within 35m", Toast());
+        Assert.Equal("No owned wolves within 35m", Play.LastToast());
     }
 
     [Fact]
@@ -282,11 +266,11 @@ public class HomeTests : IDisposable
         Play.Start();
         EntityWolfPetK23G1C wolf = HurtWolfSentHome();
         int hp = wolf.Health;
-        Assert.True(WaitFor(() => wolf.Health > hp, 90f));      // the first minute of rest
+        Assert.True(Play.WaitFor(() => wolf.Health > hp, 90f));      // the first minute of rest
         float bond = wolf.WolfPetBond;
         hp = wolf.Health;
         float start = Time.time;
-        Assert.True(WaitFor(() => wolf.Health > hp, 70f));      // and the next
+        Assert.True(Play.WaitFor(() => wolf.Health > hp, 70f));      // and the next
         Assert.InRange(Time.time - start, 55f, 65f);
         Assert.Equal(hp + Mathf.RoundToInt(wolf.GetMaxHealth() * 0.01f), wolf.Health);
         Assert.Equal(bond + 0.5f, wolf.WolfPetBond);
@@ -312,7 +296,7 @@ public class HomeTests : IDisposable
         GameHost.Wait(130f);
         Assert.Equal(hp, wolf.Health);
         GameHost.Use(wolf, "wolfpet_kennel_go");
-        Assert.True(WaitFor(() => wolf.Health > hp, 130f));
+        Assert.True(Play.WaitFor(() => wolf.Health > hp, 130f));
     }
 
     [Fact]
@@ -325,15 +309,15 @@ public class HomeTests : IDisposable
         Dictionary<string, string> clip = new Dictionary<string, string> { { "SLEEP", "animal_wolf_idleSleep" }, { "WAKE", "animal_wolf_idleSleepToIdle" }, { "SIT", "animal_wolf_sitIdle" } };
         HashSet<string> seen = new HashSet<string>();
         List<string> wrong = new List<string>();
-        Assert.True(WaitFor(() =>
+        Assert.True(Play.WaitFor(() =>
         {
-            string phase = WolfPetK10HomeLife.Status(wolf).Split(' ')[0], pose = Pose(wolf), want;
+            string phase = WolfPetK10HomeLife.Status(wolf).Split(' ')[0], pose = Play.Pose(wolf), want;
             seen.Add(phase);
             if (clip.TryGetValue(phase, out want) ? pose == null || !pose.StartsWith(want + " @") : pose != null) wrong.Add(phase + ": " + pose);
             return seen.IsSupersetOf(new[] { "IDLE", "STROLL", "SLEEP", "WAKE", "SIT" });
         }, 7200f), string.Join(",", seen));
         Assert.Empty(wrong);
-        Assert.True(Flat(wolf.position, wolf.WolfPetKennelPos) <= 5f);
+        Assert.True(Play.Flat(wolf.position, wolf.WolfPetKennelPos) <= 5f);
     }
 
     [Fact]
@@ -342,14 +326,14 @@ public class HomeTests : IDisposable
         Play.Start();
         EntityWolfPetK23G1C wolf = HomedWolf("wolfpetBed");
         GameHost.Use(wolf, "wolfpet_kennel_go");
-        Assert.True(WaitFor(() => WolfPetK10HomeLife.Status(wolf).StartsWith("BEDAPPROACH"), 1200f));
-        Assert.True(WaitFor(() => WolfPetK10HomeLife.Status(wolf).StartsWith("SLEEP"), 28f));
-        Assert.True(Flat(wolf.position, wolf.WolfPetKennelPos) < 0.8f);
+        Assert.True(Play.WaitFor(() => WolfPetK10HomeLife.Status(wolf).StartsWith("BEDAPPROACH"), 1200f));
+        Assert.True(Play.WaitFor(() => WolfPetK10HomeLife.Status(wolf).StartsWith("SLEEP"), 28f));
+        Assert.True(Play.Flat(wolf.position, wolf.WolfPetKennelPos) < 0.8f);
         GameHost.Step();
-        Assert.StartsWith("animal_wolf_idleSleep @", Pose(wolf));
+        Assert.StartsWith("animal_wolf_idleSleep @", Play.Pose(wolf));
         GameHost.Use(wolf, "wolfpet_follow");                  // leaving home gives the model back
         GameHost.Step();
-        Assert.Null(Pose(wolf));
+        Assert.Null(Play.Pose(wolf));
         Assert.Equal("INACTIVE", WolfPetK10HomeLife.Status(wolf));
     }
 }

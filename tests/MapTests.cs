@@ -25,14 +25,6 @@ public class MapTests
         return Assert.Single(Directory.GetFiles(ConfigHome(), "WolfPet_" + Convert.ToHexString(hash, 0, 12).ToLowerInvariant() + ".dat", SearchOption.AllDirectories));
     }
 
-    /// <summary>A fresh game under a save name of its own, so no wolf of an earlier test is remembered.</summary>
-    static void Start()
-    {
-        Directory.CreateDirectory(ConfigHome());
-        GamePrefs.SetString(EnumGamePrefs.GameName, "MapTests-" + Guid.NewGuid().ToString("N"));
-        Play.Start();
-    }
-
     /// <summary>The records of the one last-known file (magic, version 2, scope, count, records).</summary>
     static List<Record> Records()
     {
@@ -61,17 +53,10 @@ public class MapTests
 
     static bool Loaded(EntityWolfPetK23G1C w) { return ReferenceEquals(GameHost.World.GetEntity(w.entityId), w); }
 
-    /// <summary>Opens the wolf's status window on a tab.</summary>
-    static void Status(EntityWolfPetK23G1C wolf, string tab)
-    {
-        GameHost.Use(wolf, "wolfpet_status");
-        GameHost.Step();
-        Assert.True(GameHost.Click(tab));
-    }
 
     static void Release(EntityWolfPetK23G1C wolf)
     {
-        Status(wolf, "OVERVIEW");
+        Play.Status(wolf, "OVERVIEW");
         Assert.True(GameHost.Click("UNCLAIM..."));
         GameHost.Type("RELEASE");
         Assert.True(GameHost.Click("RELEASE WOLF"));
@@ -80,7 +65,7 @@ public class MapTests
     [Fact]
     public void J1_MapMarkers()
     {
-        Start();
+        Play.Start();
         EntityWolfPetK23G1C wolf = Play.OwnedWolf();
         GameHost.Wait(1f);
         NavObject marker = Assert.Single(Markers());
@@ -104,7 +89,7 @@ public class MapTests
     [Fact]
     public void J2_LastKnown()
     {
-        Start();
+        Play.Start();
         EntityWolfPetK23G1C wolf = Play.OwnedWolf();
         GameHost.Use(wolf, "wolfpet_stay");
         GameHost.Wait(1f);
@@ -126,10 +111,10 @@ public class MapTests
     [Fact]
     public void J2_FileHoldsTheWolvesPerPlayerSessionAndWorld_ReadBackNextSession()
     {
-        Start();
+        Play.Start();
         EntityWolfPetK23G1C wolf = Play.OwnedWolf();
         Kennel();
-        Status(wolf, "HOME");
+        Play.Status(wolf, "HOME");
         Assert.True(GameHost.Click("ASSIGN HOME"));
         Assert.True(GameHost.Click("RENAME (R)"));
         GameHost.Type("Rex");
@@ -148,20 +133,20 @@ public class MapTests
         GameHost.SaveWorld(save);
 
         // Another save, another world, another player: none of this player's wolves are remembered.
-        foreach (EnumGamePrefs pref in new[] { EnumGamePrefs.GameName, EnumGamePrefs.GameWorld })
-        {
-            string before = GamePrefs.GetString(pref);
-            GamePrefs.SetString(pref, "Other");
-            try { Play.Start(); GameHost.Wait(1f); Assert.Empty(Markers()); }
-            finally { GamePrefs.SetString(pref, before); }
-        }
+        string game = GamePrefs.GetString(EnumGamePrefs.GameName), world = GamePrefs.GetString(EnumGamePrefs.GameWorld);
         Play.Start();
+        GameHost.Wait(1f);
+        Assert.Empty(Markers());
+        GamePrefs.SetString(EnumGamePrefs.GameWorld, "Other");
+        try { Play.Start(game); GameHost.Wait(1f); Assert.Empty(Markers()); }
+        finally { GamePrefs.SetString(EnumGamePrefs.GameWorld, world); }
+        Play.Start(game);
         GameHost.Player.platformUserIdentifier = new PlatformUserIdentifierAbs("Someone_Else");
         GameHost.Wait(1f);
         Assert.Empty(Markers());
 
         // A new session of the same save and world: the file is read back, the wolf shown where it was.
-        Play.Start();
+        Play.Start(game);
         GameHost.Wait(1f);
         NavObject ghost = Assert.Single(Markers());
         Assert.Null(ghost.TrackedEntity);
@@ -175,7 +160,7 @@ public class MapTests
     [Fact]
     public void J2_ReleaseTakeAndStrayForgetTheWolf()
     {
-        Start();
+        Play.Start();
         EntityWolfPetK23G1C first = Play.OwnedWolf(2f, 0f), second = Play.OwnedWolf(-2f, 0f);
         GameHost.Wait(5f);
         Assert.Equal(2, Records().Count);
@@ -205,10 +190,10 @@ public class MapTests
     [Fact]
     public void J2_RemovedHomeClearsTheRememberedHomes()
     {
-        Start();
+        Play.Start();
         EntityWolfPetK23G1C wolf = Play.OwnedWolf();
         Vector3i kennel = Kennel();
-        Status(wolf, "HOME");
+        Play.Status(wolf, "HOME");
         Assert.True(GameHost.Click("ASSIGN HOME"));
         GameHost.Press(KeyCode.Escape);
         // The wolf follows the owner far from its home and stays there; the owner goes back home.

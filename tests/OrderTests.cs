@@ -32,9 +32,7 @@ public class OrderTests
         GameHost.Step();
     }
 
-    static float Gap(Entity a, Entity b) { Vector3 d = a.position - b.position; d.y = 0f; return d.magnitude; }
-    static string Toast() { return Play.Toasts().LastOrDefault(); }
-    static void WaitUntil(System.Func<bool> done, float seconds) { for (float t = 0f; t < seconds && !done(); t += GameHost.Dt) GameHost.Step(); }
+    static float Gap(Entity a, Entity b) { return Play.Flat(a.position, b.position); }
 
     [Fact]
     public void E1_RecallWithWhistle()
@@ -43,10 +41,10 @@ public class OrderTests
         EntityWolfPetK23G1C wolf = Play.OwnedWolf();
         LeaveAt(wolf, wolf.position + new Vector3(20f, 0f, 0f));
         GameHost.Press(KeyCode.X);
-        Assert.Equal("Whistle! Come back! (1)", Toast());
+        Assert.Equal("Whistle! Come back! (1)", Play.LastToast());
         Assert.Contains("WolfPet_HumanStyleWhistle_R16 1.00s", StandIn.Sounds);
         Assert.True(WolfPetK25R13Orders.IsRecalling(wolf));
-        WaitUntil(() => !WolfPetK25R13Orders.IsRecalling(wolf), 15f);
+        Play.WaitFor(() => !WolfPetK25R13Orders.IsRecalling(wolf), 15f);
         Assert.True(Gap(wolf, player) < 2.8f);
         Assert.Equal(Follow, wolf.WolfPetCommand);
 
@@ -54,7 +52,7 @@ public class OrderTests
         GameHost.HoldKey(KeyCode.X, 0.5f);
         Assert.Contains(GameHost.ScreenText(), l => l.Contains("WHISTLE - CHOOSE WOLF"));
         Assert.True(GameHost.Click("Wolf #" + wolf.entityId));
-        Assert.Equal("Come back, Wolf #" + wolf.entityId + "!", Toast());
+        Assert.Equal("Come back, Wolf #" + wolf.entityId + "!", Play.LastToast());
         Assert.True(WolfPetK25R13Orders.IsRecalling(wolf));
         Assert.Equal(2, StandIn.Sounds.Count);
     }
@@ -66,20 +64,20 @@ public class OrderTests
         EntityWolfPetK23G1C[] w = Pack(2);
         LeaveAt(w[0], w[0].position);
         GameHost.Goto(w[1].position + new Vector3(-30f, 0f, 0f));   // w[1] follows, w[0] stays
-        WaitUntil(() => Gap(w[1], player) < 2.8f, 20f);
+        Play.WaitFor(() => Gap(w[1], player) < 2.8f, 20f);
         LeaveAt(w[1], w[1].position + new Vector3(-20f, 0f, 0f));   // w[1] at 20 m, w[0] over 35 m
         Assert.True(Gap(w[0], player) > 35f);
         GameHost.HoldKey(KeyCode.X, 0.4f);                           // released before 0.42 s: a tap
-        Assert.Equal("Whistle! Come back! (1)", Toast());
+        Assert.Equal("Whistle! Come back! (1)", Play.LastToast());
         Assert.True(WolfPetK25R13Orders.IsRecalling(w[1]));
         Assert.False(WolfPetK25R13Orders.IsRecalling(w[0]));
 
         GameHost.Goto(player.position + new Vector3(-50f, 0f, 0f));  // nobody within 35 m
         GameHost.HoldKey(KeyCode.X, 0.5f);
-        Assert.Equal("No active owned wolves within 35m", Toast());
+        Assert.Equal("No active owned wolves within 35m", Play.LastToast());
         Assert.DoesNotContain(GameHost.ScreenText(), l => l.Contains("CHOOSE WOLF"));
         GameHost.Press(KeyCode.X);
-        Assert.Equal("No active owned wolves within 35m", Toast());
+        Assert.Equal("No active owned wolves within 35m", Play.LastToast());
         Assert.Single(StandIn.Sounds);                               // no whistle without a wolf
     }
 
@@ -90,20 +88,20 @@ public class OrderTests
         EntityWolfPetK23G1C[] w = Pack(2);
         GameHost.Step();
         GameHost.Press(KeyCode.J);
-        Assert.Equal("Pack STAY: 2 wolves", Toast());
+        Assert.Equal("Pack STAY: 2 wolves", Play.LastToast());
         Assert.All(w, x => Assert.Equal(Stay, x.WolfPetCommand));
 
         foreach (var x in w) GameHost.Use(x, "wolfpet_follow");
         GameHost.HoldKey(KeyCode.J, 0.5f);
         Assert.Contains(GameHost.ScreenText(), l => l.Contains("STAY - CHOOSE WOLF"));
         Assert.True(GameHost.Click("Wolf #" + w[1].entityId));
-        Assert.Equal("Wolf #" + w[1].entityId + ": STAY!", Toast());
+        Assert.Equal("Wolf #" + w[1].entityId + ": STAY!", Play.LastToast());
         Assert.Equal(Follow, w[0].WolfPetCommand);
         Assert.Equal(Stay, w[1].WolfPetCommand);
 
         GameHost.HoldKey(KeyCode.J, 0.5f);
         Assert.True(GameHost.Click("STAY ALL"));
-        Assert.Equal("Pack STAY: 2 wolves", Toast());
+        Assert.Equal("Pack STAY: 2 wolves", Play.LastToast());
         Assert.All(w, x => Assert.Equal(Stay, x.WolfPetCommand));
     }
 
@@ -115,7 +113,7 @@ public class OrderTests
         EntityAlive zombie = (EntityAlive)GameHost.Spawn("zombieBoe", player.position + new Vector3(0f, 0f, 15f));
         GameHost.Face(zombie);
         GameHost.Press(KeyCode.K);
-        Assert.Equal("Pack ATTACK: 2/2 wolves", Toast());
+        Assert.Equal("Pack ATTACK: 2/2 wolves", Play.LastToast());
         Assert.All(w, x => { Assert.True(WolfPetK25R13Orders.HasManualAttack(x)); Assert.Same(zombie, x.GetAttackTarget()); });
         GameHost.Hit(zombie, player, 1000);
         GameHost.Wait(0.5f);                                          // the wolf's tick runs every 0.35 s
@@ -126,7 +124,7 @@ public class OrderTests
         GameHost.HoldKey(KeyCode.K, 0.5f);
         Assert.Contains(GameHost.ScreenText(), l => l.Contains("ATTACK - CHOOSE WOLF"));
         Assert.True(GameHost.Click("Wolf #" + w[0].entityId));
-        Assert.StartsWith("Wolf #" + w[0].entityId + ": Attack!", Toast());
+        Assert.StartsWith("Wolf #" + w[0].entityId + ": Attack!", Play.LastToast());
         Assert.True(WolfPetK25R13Orders.HasManualAttack(w[0]));
         Assert.False(WolfPetK25R13Orders.HasManualAttack(w[1]));
 
@@ -134,9 +132,9 @@ public class OrderTests
         GameHost.Spawn("zombieBoe", player.position + new Vector3(0f, 0f, 20f));
         GameHost.Face(player.position + new Vector3(0f, 1.6f, -10f));   // back to the zombie
         GameHost.Press(KeyCode.K);
-        Assert.Equal("Face a zombie BEFORE pressing K (max 45m)", Toast());
+        Assert.Equal("Face a zombie BEFORE pressing K (max 45m)", Play.LastToast());
         GameHost.HoldKey(KeyCode.K, 0.5f);
-        Assert.Equal("Face a zombie BEFORE holding K", Toast());
+        Assert.Equal("Face a zombie BEFORE holding K", Play.LastToast());
         Assert.DoesNotContain(GameHost.ScreenText(), l => l.Contains("CHOOSE WOLF"));
     }
 
@@ -149,7 +147,7 @@ public class OrderTests
         EntityAlive zombie = (EntityAlive)GameHost.Spawn("zombieBoe", player.position + new Vector3(34f, 0f, 0f));
         GameHost.Face(zombie);
         GameHost.Press(KeyCode.K);                                    // player 34 m, wolf 44 m away
-        Assert.Equal("No wolf able to attack (check distance / puppy defense)", Toast());
+        Assert.Equal("No wolf able to attack (check distance / puppy defense)", Play.LastToast());
         Assert.False(WolfPetK25R13Orders.HasManualAttack(wolf));
 
         EntityAlive near = (EntityAlive)GameHost.Spawn("zombieBoe", wolf.position + new Vector3(0f, 0f, 12f));
@@ -157,7 +155,7 @@ public class OrderTests
         StandIn.KeyDown(KeyCode.K); GameHost.Step();
         GameHost.Face(player.position + new Vector3(-10f, 1.6f, 0f)); // turned away before the release
         StandIn.KeyUp(KeyCode.K); GameHost.Step();
-        Assert.Equal("Pack ATTACK: 1/1 wolves", Toast());
+        Assert.Equal("Pack ATTACK: 1/1 wolves", Play.LastToast());
         Assert.Same(near, wolf.GetAttackTarget());
     }
 
@@ -167,10 +165,10 @@ public class OrderTests
         EntityPlayerLocal player = Play.Start();
         EntityWolfPetK23G1C wolf = Play.OwnedWolf();
         GameHost.Press(KeyCode.L);
-        Assert.Equal("Go Home: 0/1 wolves (1 skipped)", Toast());
+        Assert.Equal("Go Home: 0/1 wolves (1 skipped)", Play.LastToast());
         GameHost.HoldKey(KeyCode.L, 0.5f);
         Assert.True(GameHost.Click("Wolf #" + wolf.entityId));
-        Assert.Equal("Wolf #" + wolf.entityId + ": Assign a Wolf Home first (Wolf Status)", Toast());
+        Assert.Equal("Wolf #" + wolf.entityId + ": Assign a Wolf Home first (Wolf Status)", Play.LastToast());
 
         Vector3i cell = new Vector3i(Mathf.FloorToInt(player.position.x) + 1, 0, Mathf.FloorToInt(player.position.z) + 1);
         Assert.True(GameHost.PlaceBlock("wolfpetKennel", cell));
@@ -182,10 +180,10 @@ public class OrderTests
         Assert.True(wolf.WolfPetKennelSet);
 
         GameHost.Goto(player.position + new Vector3(20f, 0f, 0f));
-        WaitUntil(() => Gap(wolf, player) < 2.8f, 20f);
+        Play.WaitFor(() => Gap(wolf, player) < 2.8f, 20f);
         GameHost.Press(KeyCode.L);
-        Assert.Equal("Go Home: 1/1 wolves", Toast());
-        WaitUntil(() => !WolfPetK10Kennel.IsHeadingHome(wolf.entityId), 20f);
+        Assert.Equal("Go Home: 1/1 wolves", Play.LastToast());
+        Play.WaitFor(() => !WolfPetK10Kennel.IsHeadingHome(wolf.entityId), 20f);
         Assert.True((wolf.position - wolf.WolfPetKennelPos).magnitude < 3f);
         Assert.Equal(Stay, wolf.WolfPetCommand);
 
@@ -193,7 +191,7 @@ public class OrderTests
         GameHost.HoldKey(KeyCode.L, 0.5f);
         Assert.Contains(GameHost.ScreenText(), l => l.Contains("GO HOME - CHOOSE WOLF"));
         Assert.True(GameHost.Click("HOME ALL"));
-        Assert.Equal("Go Home: 1/1 wolves", Toast());
+        Assert.Equal("Go Home: 1/1 wolves", Play.LastToast());
         Assert.Equal(Stay, wolf.WolfPetCommand);
     }
 

@@ -17,8 +17,15 @@ static class Play
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
     }
 
-    public static EntityPlayerLocal Start()
+    static int games;
+
+    /// <summary>
+    /// A new game under a save name of its own, so the mod's files of an earlier game (remembered
+    /// wolves, bowl stock) stay out of it; naming a save starts a new session of that save instead.
+    /// </summary>
+    public static EntityPlayerLocal Start(string save = null)
     {
+        GamePrefs.SetString(EnumGamePrefs.GameName, save ?? "TestGame" + ++games);
         GameHost.Start(AppContext.BaseDirectory);
         return GameHost.Player;
     }
@@ -58,4 +65,29 @@ static class Play
     {
         return StandIn.Drawn.Where(c => c.Owner is WolfPetCareToast && c.Kind == "Box").Select(c => c.Text).ToArray();
     }
+
+    public static string LastToast() { return Toasts().LastOrDefault(); }
+
+    /// <summary>Opens the wolf's status window on a tab.</summary>
+    public static void Status(EntityWolfPetK23G1C wolf, string tab)
+    {
+        GameHost.Use(wolf, "wolfpet_status");
+        GameHost.Step();
+        Assert.True(GameHost.Click(tab));
+    }
+
+    /// <summary>Steps until the condition holds (true) or the game time runs out (false).</summary>
+    public static bool WaitFor(Func<bool> done, float seconds)
+    {
+        for (float t = 0f; t < seconds; t += GameHost.Dt) { if (done()) return true; GameHost.Step(); }
+        return done();
+    }
+
+    /// <summary>Distance on the ground, heights left out.</summary>
+    public static float Flat(Vector3 a, Vector3 b) { a.y = b.y = 0f; return Vector3.Distance(a, b); }
+
+    public static bool Logged(string text) { return StandIn.Log.Any(l => l.Contains(text)); }
+    public static bool Shown(string text) { return StandIn.Drawn.Any(c => c.Text == text); }
+    public static int Carried(string item) { return GameHost.Player.bag.GetItemCount(ItemClass.GetItem(item)); }
+    public static string Pose(Entity e) { return e.GetComponentInChildren<Animator>(true).gameObject.StandInPose; }
 }

@@ -126,7 +126,7 @@ public class StatusTests
         Assert.True(wolf.WolfPetAnchorSet);
         Assert.True(Vector3.Distance(at, wolf.WolfPetAnchor) < 0.5f);
         Assert.Empty(Window());
-        Assert.Equal("Wolf released. It will stay here and can be claimed again.", CareTests.LastToast());
+        Assert.Equal("Wolf released. It will stay here and can be claimed again.", Play.LastToast());
         Assert.Equal(new[] { "wolfpet_hold_e", "wolfpet_tame", "wolfpet_feed", "wolfpet_water", "wolfpet_heal" }, Play.MenuIds(wolf));
     }
 
@@ -161,7 +161,7 @@ public class StatusTests
         foreach (string[] c in clicks)
         {
             Assert.True(GameHost.Click(c[0]), c[0]);
-            if (c[1] != null) Assert.Equal(c[1], CareTests.LastToast());
+            if (c[1] != null) Assert.Equal(c[1], Play.LastToast());
         }
         Assert.True(wolf.WolfPetBreedingEnabled);
         foreach (string mode in new[] { "STAY", "ROAM", "FOLLOW" })

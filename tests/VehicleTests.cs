@@ -11,7 +11,6 @@ public class VehicleTests
     /// <summary>Drives the boarded vehicle along +x.</summary>
     static void DriveAhead(float metres) { Assert.True(GameHost.Drive(GameHost.Player.position + new Vector3(metres, 0f, 0f))); }
 
-    static float Flat(Vector3 a, Vector3 b) { a.y = 0f; b.y = 0f; return Vector3.Distance(a, b); }
 
     /// <summary>Hidden and frozen: no renderer or collider on, bodies kinematic without gravity, no controller moves.</summary>
     static bool Parked(EntityWolfPetK23G1C w)
@@ -41,13 +40,13 @@ public class VehicleTests
         GameHost.Wait(9f);
         // Carried along behind the owner, never left where it boarded.
         Assert.True(wolf.position.x > start + 40f && wolf.position.x < GameHost.Player.position.x);
-        Assert.True(Flat(wolf.position, GameHost.Player.position) < 28f);
+        Assert.True(Play.Flat(wolf.position, GameHost.Player.position) < 28f);
         Assert.True(Parked(wolf));
         GameHost.Leave();
         GameHost.Wait(2f);
         Assert.True(Shown(wolf));
-        Assert.True(Flat(wolf.position, bike.position) >= 4f);
-        Assert.True(Flat(wolf.position, GameHost.Player.position) <= 7.5f);
+        Assert.True(Play.Flat(wolf.position, bike.position) >= 4f);
+        Assert.True(Play.Flat(wolf.position, GameHost.Player.position) <= 7.5f);
         Assert.True(Mathf.Abs(wolf.position.y) < 0.2f);
     }
 
@@ -66,7 +65,7 @@ public class VehicleTests
         for (int x = px - 9; x <= px + 9; x++)
             for (int z = pz - 9; z <= pz + 9; z++)
             {
-                float d = Flat(new Vector3(x + 0.5f, 0f, z + 0.5f), p);
+                float d = Play.Flat(new Vector3(x + 0.5f, 0f, z + 0.5f), p);
                 if (d >= 2.5f && d <= 8.5f) for (int y = 0; y < 2; y++) GameHost.PlaceBlock(Block.TerrainName, new Vector3i(x, y, z));
             }
         Vector3 parked = wolf.position;
@@ -77,7 +76,7 @@ public class VehicleTests
         for (int i = 0; i < 80 && !Shown(wolf); i++) GameHost.Step();
         Assert.True(Shown(wolf));
         Assert.Contains(StandIn.Log, l => l.Contains("RIDE_UNHIDE_FALLBACK wolf=" + wolf.entityId));
-        Assert.True(Flat(wolf.position, parked) < 1.5f);
+        Assert.True(Play.Flat(wolf.position, parked) < 1.5f);
     }
 
     [Fact]
@@ -127,7 +126,7 @@ public class VehicleTests
         Assert.Equal((int)WolfPetK23G1C.Mode.Stay, wolf.WolfPetCommand);
         Assert.True(Shown(wolf));
         Assert.Contains(StandIn.Log, l => l.Contains("RIDE_INTERRUPTED wolf=" + wolf.entityId + " relocatedNearOwner=False"));
-        Assert.True(Flat(wolf.position, parked) < 0.5f);
+        Assert.True(Play.Flat(wolf.position, parked) < 0.5f);
         // Told to follow it boards again; downed on the ride it is shown again.
         GameHost.Use(wolf, "wolfpet_follow");
         GameHost.Wait(1f);

@@ -9,12 +9,9 @@ using Xunit;
 public class WildTests
 {
     static string PlayerKey { get { return "platform:" + GameHost.LocalPlatformId; } }
-    static bool Logged(string text) { return StandIn.Log.Any(l => l.Contains(text)); }
     static int LogCount(string text) { return StandIn.Log.Count(l => l.Contains(text)); }
     static bool InWorld(Entity e) { return ReferenceEquals(GameHost.World.GetEntity(e.entityId), e); }
     static EntityWolfPetK23G1C Loaded(int id) { return GameHost.World.GetEntity(id) as EntityWolfPetK23G1C; }
-    static float Flat(Vector3 a, Vector3 b) { a.y = b.y; return Vector3.Distance(a, b); }
-    static int Bones() { return GameHost.Player.bag.GetItemCount(ItemClass.GetItem("wolfpetChewBone")); }
 
     static FieldInfo[] WolfFields()
     {
@@ -168,7 +165,7 @@ public class WildTests
         EntityWolfPetK23G1C wolf = Play.Wolf(3, 0);
         Vector3 centre = new Vector3(3, 0, 0);
         float furthest = 0f;
-        for (int i = 0; i < 120; i++) { GameHost.Wait(0.5f); furthest = Mathf.Max(furthest, Flat(wolf.position, centre)); }
+        for (int i = 0; i < 120; i++) { GameHost.Wait(0.5f); furthest = Mathf.Max(furthest, Play.Flat(wolf.position, centre)); }
         Assert.InRange(furthest, 2f, 8.2f);
     }
 
@@ -180,7 +177,7 @@ public class WildTests
         wolf.WolfPetAnchorSet = true;               // a released wolf's centre is its anchor
         wolf.WolfPetAnchor = new Vector3(30, 0, 0);
         GameHost.Wait(14f);
-        Assert.True(Flat(wolf.position, wolf.WolfPetAnchor) < 8.2f);
+        Assert.True(Play.Flat(wolf.position, wolf.WolfPetAnchor) < 8.2f);
         wolf.WolfPetAnchorSet = false;
         wolf.WolfPetWildTameTreats = 4;
         int id = wolf.entityId;
@@ -249,7 +246,7 @@ public class WildTests
             GameHost.Use(wolf, "wolfpet_tame");
             GameHost.Step();
             Assert.Equal(i, wolf.WolfPetWildTameTreats);
-            Assert.Equal(4 - i, Bones());
+            Assert.Equal(4 - i, Play.Carried("wolfpetChewBone"));
             Assert.EndsWith("Trust " + i + "/4" + (i == 4 ? " - ready to claim!" : ""), Play.Toasts().Last());
             GameHost.Wait(31f);
         }
@@ -272,18 +269,18 @@ public class WildTests
         GameHost.Use(wolf, "wolfpet_tame");          // cooling down
         GameHost.Step();
         Assert.Matches("^The wolf is wary - wait 2[01]s$", Play.Toasts().Last());
-        Assert.Equal((1, 2), (wolf.WolfPetWildTameTreats, Bones()));
+        Assert.Equal((1, 2), (wolf.WolfPetWildTameTreats, Play.Carried("wolfpetChewBone")));
         // A downed wolf is refused; an owned one offers no Tame at all.
         GameHost.Wait(21f);
         GameHost.Hit(wolf, null, 5000);
         Assert.True(wolf.WolfPetDowned);
         GameHost.Use(wolf, "wolfpet_tame");
-        Assert.True(Logged("TAME_DENIED wolf=" + wolf.entityId));
-        Assert.Equal((1, 2), (wolf.WolfPetWildTameTreats, Bones()));
+        Assert.True(Play.Logged("TAME_DENIED wolf=" + wolf.entityId));
+        Assert.Equal((1, 2), (wolf.WolfPetWildTameTreats, Play.Carried("wolfpetChewBone")));
         EntityWolfPetK23G1C owned = Play.Wolf(-3, 0);
         owned.WolfPetOwnerKey = PlayerKey;
         Assert.False(GameHost.Use(owned, "wolfpet_tame"));
-        Assert.Equal(2, Bones());
+        Assert.Equal(2, Play.Carried("wolfpetChewBone"));
     }
 
     [Fact]
@@ -328,7 +325,7 @@ public class WildTests
         GameHost.Menu(wolf);
         wolf.WolfPetOwnerKey = "platform:Someone";
         Assert.True(GameHost.Use(wolf, "wolfpet_claim"));
-        Assert.True(Logged("STALE_CLAIM_BLOCKED wolf=" + wolf.entityId));
+        Assert.True(Play.Logged("STALE_CLAIM_BLOCKED wolf=" + wolf.entityId));
         wolf.WolfPetOwnerKey = "";
         OpenClaim(wolf);
         GameHost.Press(KeyCode.Return);
