@@ -125,14 +125,14 @@ public static class Program
         foreach (EntityActivationCommand c in GameHost.Menu(e)) Say("  " + n++ + ". " + c.Id + (c.enabled ? "" : " (disabled)"));
     }
 
-    // The entity's state as the player could learn it: position, health, model scale and tint, pose,
+    // The entity's state as the player could learn it: position, health, model scale, tilt and tint, pose,
     // and every field the mod keeps on the wolf.
     static void Show(Entity e)
     {
         Say(Describe(e));
         if (e is EntityAlive) Say("attack time " + ((EntityAlive)e).GetMaxAttackTime() + " ticks, native max health " + ((EntityAlive)e).Stats.Health.ModifiedMax);
         Animator anim = e.GetComponentInChildren<Animator>(true);
-        if (anim != null) Say("model scale " + anim.transform.localScale.ToString("F2") + " pose " + (anim.gameObject.StandInPose ?? "-"));
+        if (anim != null) Say("model scale " + anim.transform.localScale.ToString("F2") + " tilt " + anim.transform.localRotation.eulerAngles.z.ToString("F0") + " pose " + (anim.gameObject.StandInPose ?? "-"));
         SkinnedMeshRenderer skin = e.GetComponentInChildren<SkinnedMeshRenderer>(true);
         if (skin != null && skin.sharedMaterials.Length > 0 && skin.sharedMaterials[0] != null)
         {

@@ -47,14 +47,20 @@ public class CombatTests
     [Fact]
     public void D1_DownedInsteadOfDead()
     {
-        Play.Start();
+        EntityPlayerLocal player = Play.Start();
         EntityWolfPetK23G1C wolf = Play.OwnedWolf();
+        GameHost.Goto(new Vector3(3f, 0f, 80f));
+        GameHost.Wait(1f);                              // the wolf runs after its owner
         Assert.Equal(0, GameHost.Hit(wolf, null, 5000));
         Assert.True(wolf.WolfPetDowned);
         Assert.Equal(1, wolf.Health);
         Assert.False(wolf.IsDead());
+        Vector3 fell = wolf.position;
         GameHost.Step();
         Assert.StartsWith("animal_wolf_death", Play.Pose(wolf));
+        GameHost.Wait(3f);
+        Assert.True(Play.Flat(fell, wolf.position) < 0.5f);     // it lies where it fell, on its side
+        Assert.Equal(82f, wolf.GetComponentInChildren<Animator>(true).transform.localRotation.eulerAngles.z, 1f);
         Assert.Equal(0, GameHost.Hit(wolf, null, 50));
         EntityZombie zombie = Zombie(wolf.position + new Vector3(0f, 0f, 1f));
         GameHost.Wait(3f);
@@ -64,6 +70,7 @@ public class CombatTests
         GameHost.Use(wolf, "wolfpet_heal");
         Assert.False(wolf.WolfPetDowned);
         Assert.Equal(40, wolf.Health);
+        Assert.True(Play.WaitFor(() => Play.Flat(wolf.position, player.position) < 5f, 30f));   // it follows again
     }
 
     [Fact]

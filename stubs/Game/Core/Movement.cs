@@ -15,14 +15,16 @@ public class EntityMoveHelper
     private Vector3 moveTo;
     private float moveSpeed, stopDistance;
     public bool IsActive;
+    /// <summary>True while the path navigator drives the move (not a move ordered directly).</summary>
+    internal bool FromPath;
 
     public EntityMoveHelper(EntityAlive _entity) { entity = _entity; }
 
     private void SetMoveTo(Vector3 _pos, bool _canBreakBlocks, float _speed) { Go(_pos, _speed, 0.1f); }
 
-    internal void Go(Vector3 _pos, float _speed, float _stopDistance)
+    internal void Go(Vector3 _pos, float _speed, float _stopDistance, bool _fromPath = false)
     {
-        moveTo = _pos; moveSpeed = _speed; stopDistance = _stopDistance; IsActive = true;
+        moveTo = _pos; moveSpeed = _speed; stopDistance = _stopDistance; IsActive = true; FromPath = _fromPath;
     }
 
     public void Stop() { IsActive = false; }
@@ -59,7 +61,12 @@ namespace GamePath
         public PathNavigate(EntityAlive _entity) { theEntity = _entity; }
         public bool isPlanningPath() { return planning; }
         public bool HasPath() { return path != null && index < path.Count; }
-        public void clearPath() { path = null; planning = false; }
+        /// <summary>Drops the route; a move the route was driving ends with it, as the game's walks a node at a time.</summary>
+        public void clearPath()
+        {
+            path = null; planning = false;
+            if (theEntity.MoveHelper.FromPath) theEntity.MoveHelper.Stop();
+        }
 
         internal void Request(Vector3 _goal, float _speed) { goal = _goal; speed = _speed; planning = true; path = null; }
 
@@ -79,7 +86,7 @@ namespace GamePath
             if (!HasPath()) return;
             Vector3 d = path[index] - theEntity.position; d.y = 0f;
             if (d.magnitude < 0.5f && ++index >= path.Count) { path = null; theEntity.MoveHelper.Stop(); return; }
-            theEntity.MoveHelper.Go(path[index], speed, 0.1f);
+            theEntity.MoveHelper.Go(path[index], speed, 0.1f, true);
         }
     }
 
