@@ -85,7 +85,7 @@ namespace GamePath
         {
             if (!HasPath()) return;
             Vector3 d = path[index] - theEntity.position; d.y = 0f;
-            if (d.magnitude < 0.5f && ++index >= path.Count) { path = null; theEntity.MoveHelper.Stop(); return; }
+            if (d.magnitude < 0.5f && ++index >= path.Count) { clearPath(); return; }
             theEntity.MoveHelper.Go(path[index], speed, 0.1f, true);
         }
     }

@@ -30,30 +30,31 @@ public partial class GameHost
     public static List<string> BlockCommands(Vector3i _pos)
     {
         List<string> texts = new List<string>();
-        World w = World;
-        BlockValue v = w == null ? BlockValue.Air : w.GetBlock(_pos);
-        Block b = v.Block;
-        EntityPlayerLocal player = Player;
-        if (v.type == 0 || b == null || !b.HasBlockActivationCommands(w, v, _pos, player)) return texts;
-        BlockActivationCommand[] cmds = b.GetBlockActivationCommands(w, v, _pos, player);
-        if (cmds != null) foreach (BlockActivationCommand c in cmds) texts.Add(c.enabled ? c.text : c.text + " (disabled)");
+        Block b; BlockValue v;
+        foreach (BlockActivationCommand c in BlockMenu(_pos, out b, out v)) texts.Add(c.enabled ? c.text : c.text + " (disabled)");
         return texts;
     }
 
     /// <summary>Picks a command of the block's menu (by id, or by its 1-based number); false when not offered.</summary>
     public static bool UseBlock(Vector3i _pos, string _command)
     {
-        World w = World;
-        BlockValue v = w == null ? BlockValue.Air : w.GetBlock(_pos);
-        Block b = v.Block;
-        EntityPlayerLocal player = Player;
-        if (v.type == 0 || b == null || player == null || !b.HasBlockActivationCommands(w, v, _pos, player)) return false;
-        BlockActivationCommand[] cmds = b.GetBlockActivationCommands(w, v, _pos, player) ?? new BlockActivationCommand[0];
+        Block b; BlockValue v;
+        BlockActivationCommand[] cmds = BlockMenu(_pos, out b, out v);
         int number;
         for (int i = 0; i < cmds.Length; i++)
             if (cmds[i].enabled && (cmds[i].text == _command || (int.TryParse(_command, out number) && number == i + 1)))
-                return b.OnBlockActivated(cmds[i].text, w, _pos, v, player);
+                return b.OnBlockActivated(cmds[i].text, World, _pos, v, Player);
         return false;
+    }
+
+    /// <summary>The block in the cell, its value and its menu for the player; an empty menu for air or a block that offers none.</summary>
+    private static BlockActivationCommand[] BlockMenu(Vector3i _pos, out Block _b, out BlockValue _v)
+    {
+        World w = World;
+        _v = w == null ? BlockValue.Air : w.GetBlock(_pos);
+        _b = _v.Block;
+        if (_v.type == 0 || _b == null || Player == null || !_b.HasBlockActivationCommands(w, _v, _pos, Player)) return new BlockActivationCommand[0];
+        return _b.GetBlockActivationCommands(w, _v, _pos, Player) ?? new BlockActivationCommand[0];
     }
 
     /// <summary>Removes (destroys) the block in the cell; false when it is air.</summary>
