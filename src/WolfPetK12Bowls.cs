@@ -925,7 +925,7 @@ public static class WolfPetK12Bowls
             // horizontally, +x is used so there is no division by a near-zero length.
             Vector3 stand = center + (awayLength > 0.1f ? away / awayLength : new Vector3(1f, 0f, 0f)) * 1.15f;
             stand.y = center.y + 0.2f;
-            WolfPetK23G1C.OrderNativeFollow(pet, stand, false, now);
+            if (!WolfPetK23G1C.OrderNativeFollow(pet, stand, false, now)) WolfPetK23G1C.Move(pet, stand, false);
             return true;
         }
         // On the first tick in range the arrival time is recorded and following and running stop.

@@ -386,8 +386,8 @@ public static class WolfPetK16jVehicle
     }
 
     /// <summary>
-    /// Reads at most 15 primary and 24 extra probe members from the owner; a read that throws is
-    /// recorded as ERR with the exception type instead of ending the loop.
+    /// Reads at most 15 primary and 24 extra probe members from the owner and logs them; a read
+    /// that throws is recorded as ERR with the exception type instead of ending the loop.
     /// </summary>
     private static void SnapshotMountState(EntityPlayer owner, bool mounted)
     {
@@ -406,6 +406,7 @@ public static class WolfPetK16jVehicle
             try { states.Add(member.DeclaringType.Name + "." + member.Name + "=" + DescribeMountValue(ReadMember(member, owner))); }
             catch (Exception ex) { states.Add(member.Name + "=ERR:" + ex.GetType().Name); }
         }
+        Debug.Log("[WolfPet K16k5] VEHICLE_MOUNT_SNAPSHOT owner=" + owner.entityId + " mounted=" + (mounted ? "true" : "false") + " " + (states.Count == 0 ? "none" : string.Join(",", states.ToArray())));
     }
 
     /// <summary>

@@ -573,7 +573,7 @@ public sealed class WolfPetBowlInventoryPanel : MonoBehaviour
         float bagY = bowlY + slotSize + 85;
         float bagWidth = BagColumns * step - gap;
         Rect bowlRect = new Rect(left, bowlY, 4 * step - gap, slotSize);
-        Rect bagRect = new Rect(left, bagY, bagWidth, BagRows * step - gap - gap);
+        Rect bagRect = new Rect(left, bagY, bagWidth, BagRows * step - gap);
         GUI.Label(new Rect(left, bowlY - 37, 320, 30), "BOWL STORAGE", sectionStyle);
         GUI.Label(new Rect(left + 340, bowlY - 34, Mathf.Max(90, width - 410), 25), "Capacity: 64 items total", smallStyle);
         GUI.Label(new Rect(left, bagY - 36, 300, 30), "BACKPACK", sectionStyle);

@@ -1682,8 +1682,8 @@ public static class WolfPetK23G1C {
         if (!Anchors.TryGetValue(id, out anchor)) { anchor = wolf.position; Anchors[id] = anchor; }
         Vector3 anchorDelta = wolf.position - anchor; anchorDelta.y = 0f;
         // 324 is 18 squared; beyond 18 m horizontally the wolf is pathed back toward the anchor at
-        // a walk before any roaming.
-        if (anchorDelta.sqrMagnitude > 324f) { OrderNativeFollow(wolf, anchor, false, now); return; } // 18 m hard tether
+        // a walk before any roaming, or walked there by legacy Move while no native path runs.
+        if (anchorDelta.sqrMagnitude > 324f) { if (!OrderNativeFollow(wolf, anchor, false, now)) Move(wolf, anchor, false); return; } // 18 m hard tether
 
         float next;
         if (!NextTargetTime.TryGetValue(id, out next)) next = 0f;
@@ -1708,8 +1708,9 @@ public static class WolfPetK23G1C {
                 if (moved.sqrMagnitude < 0.25f) { Targets.Remove(id); NextTargetTime[id] = now + 1.5f; ClearNativeFollow(wolf); Move(wolf, wolf.position, false); hasTarget = false; }
                 LastPosition[id] = wolf.position; LastMovementCheck[id] = now;
             }
-            // A live target keeps being pursued through native pathing at a walk.
-            if (hasTarget) { OrderNativeFollow(wolf, target, false, now); return; }
+            // A live target keeps being pursued through native pathing at a walk, else by legacy
+            // Move.
+            if (hasTarget) { if (!OrderNativeFollow(wolf, target, false, now)) Move(wolf, target, false); return; }
         }
         if (now < next) return;
 
@@ -1726,9 +1727,9 @@ public static class WolfPetK23G1C {
         // a shorter pause.
         NextTargetTime[id] = now + 16f;
         // The old path is cleared and a legacy halt issued before native pathing toward the new
-        // target is requested.
+        // target is requested; without a native path a legacy Move walks there instead.
         ClearNativeFollow(wolf);
         Move(wolf, wolf.position, false);
-        OrderNativeFollow(wolf, candidate, false, now);
+        if (!OrderNativeFollow(wolf, candidate, false, now)) Move(wolf, candidate, false);
     }
 }

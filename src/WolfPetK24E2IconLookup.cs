@@ -68,11 +68,11 @@ public static class WolfPetK24E2IconLookup
                 string atlasName = atlas == null ? "<null>" : atlas.name;
                 foreach (string key in keys)
                 {
-                    // Each key has its own try so one failing lookup does not stop the rest; only
-                    // a throwing call is reported, and the returned sprite is not inspected.
+                    // Each key has its own try so one failing lookup does not stop the rest; a
+                    // missing sprite and a throwing call are both reported.
                     try
                     {
-                        getSprite.Invoke(atlas, new object[] { key });
+                        if (getSprite.Invoke(atlas, new object[] { key }) == null) Debug.LogWarning("[WOLFPET_ICON_E2] LOOKUP_MISSING atlas=" + atlasName + " key=" + key);
                     }
                     catch (Exception ex)
                     {

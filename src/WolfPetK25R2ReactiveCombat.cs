@@ -51,7 +51,12 @@ public static class WolfPetK25R2ReactiveCombat
         // Remote copies are skipped, so only the side that owns the wolf changes its target.
         if (wolf == null || owner == null || wolf.isEntityRemote || wolf.IsDead()) return false;
         EntityWolfPetK23G1C pet = wolf as EntityWolfPetK23G1C;
-        if (pet == null || pet.WolfPetDowned) return false;
+        if (pet == null) return false;
+        if (pet.WolfPetDowned)
+        {
+            Forget(wolf.entityId);
+            return false;
+        }
         if (WolfPetK25R13Orders.IsRecalling(pet))
         {
             Forget(wolf.entityId);

@@ -419,9 +419,11 @@ public static class WolfPetK8Fur {
 		if (AppliedFur.TryGetValue(id, out already) && already == pet.WolfPetFur) return;
 		float retry;
 		if (RetryAt.TryGetValue(id, out retry) && now < retry) return;
-		// Forget restores any earlier tint and also clears RetryAt, so the new retry time must be
-		// set after it.
+		// Forget restores any earlier tint and also clears RetryAt and Warned, so the new retry
+		// time and the once-only warning flag must be set again after it.
+		bool warned = Warned.Contains(id);
 		Forget(id); RetryAt[id] = now + 8f;
+		if (warned) Warned.Add(id);
 		try {
 			SkinnedMeshRenderer[] renderers = pet.transform.GetComponentsInChildren<SkinnedMeshRenderer>(true);
 			List<RenderState> states = new List<RenderState>();

@@ -76,6 +76,22 @@ public class CareTests
     }
 
     [Fact]
+    public void Free_RoamsInAPenNoPathLeavesBy()
+    {
+        Play.Start();
+        EntityWolfPetK23G1C wolf = Play.OwnedWolf();
+        // A pen two blocks high, 4 m about the wolf: every roam target (5-11 m out) lies past it.
+        int cx = Mathf.FloorToInt(wolf.position.x), cz = Mathf.FloorToInt(wolf.position.z);
+        for (int y = 0; y < 2; y++)
+            for (int i = -4; i <= 4; i++)
+                foreach (Vector3i p in new[] { new Vector3i(cx + i, y, cz - 4), new Vector3i(cx + i, y, cz + 4), new Vector3i(cx - 4, y, cz + i), new Vector3i(cx + 4, y, cz + i) })
+                    GameHost.PlaceBlock("terrainDirt", p);
+        GameHost.Use(wolf, "wolfpet_free");
+        Vector3 at = wolf.position;
+        Assert.True(Sometime(10f, () => Play.Flat(wolf.position, at) > 1f));
+    }
+
+    [Fact]
     public void C2_FeedWaterHeal()
     {
         Play.Start();
