@@ -270,7 +270,7 @@ public static class WolfPetK23G1C {
     }
     /// <summary>
     /// Resolves the owner key used by every ownership check. Sources are tried in order: reflection
-    /// on the player entity; for a non-local player, WolfPetK15MpFoundation.RemotePlayerKey; for
+    /// on the player entity; for a non-local player, WolfPetMpFoundation.RemotePlayerKey; for
     /// the local player, the object returned by GameManager's GetPersistentLocalPlayer. When all
     /// fail the result is null, with no entityId fallback, and claiming, ownership and placement
     /// all refuse.
@@ -278,7 +278,7 @@ public static class WolfPetK23G1C {
     public static string PlayerKey(EntityPlayer player) {
         if (player == null) return null;
         string stable = StableIdFromObject(player, "player", 0); if (!string.IsNullOrEmpty(stable)) return stable;
-        if (!(player is EntityPlayerLocal)) { stable = WolfPetK15MpFoundation.RemotePlayerKey(player); if (!string.IsNullOrEmpty(stable)) return stable; }
+        if (!(player is EntityPlayerLocal)) { stable = WolfPetMpFoundation.RemotePlayerKey(player); if (!string.IsNullOrEmpty(stable)) return stable; }
         EntityPlayerLocal local = player as EntityPlayerLocal;
         if (local != null) {
             try {
@@ -315,7 +315,7 @@ public static class WolfPetK23G1C {
     /// <summary>
     /// Claims an unowned, locally simulated wolf for the local player. Refusals happen in order:
     /// not a pet, remote, or already owned; taming not complete according to
-    /// WolfPetK13WildTaming.CanClaim; no stable key. Only after every check passes does it write:
+    /// WolfPetWildTaming.CanClaim; no stable key. Only after every check passes does it write:
     /// owner key, stray flag, taming fields, ensured traits, a bond floor, Follow mode and a
     /// dropped interaction menu cache.
     /// </summary>
@@ -325,12 +325,12 @@ public static class WolfPetK23G1C {
         string key = PlayerKey(player);
         // CanClaim receives the key even when it is null; the null-key refusal comes right after
         // it.
-        if (!WolfPetK13WildTaming.CanClaim(pet, key)) { Debug.LogWarning("[WolfPet K13] CLAIM_DENIED_NOT_TAMED wolf=" + pet.entityId + " progress=" + pet.WolfPetWildTameTreats + "/" + (byte)4); return false; }
+        if (!WolfPetWildTaming.CanClaim(pet, key)) { Debug.LogWarning("[WolfPet K13] CLAIM_DENIED_NOT_TAMED wolf=" + pet.entityId + " progress=" + pet.WolfPetWildTameTreats + "/" + (byte)4); return false; }
         if (string.IsNullOrEmpty(key)) { Debug.LogWarning("[WolfPet K2.3G1C] Cannot claim: stable player ID unavailable; no auto-binding. PlayerType=" + (player == null ? "null" : player.GetType().FullName)); return false; }
         // The wolf counts as newly tamed from the wild when it is not a stray; this flag only
         // decides the WILD_TAMED log line.
         bool wasWild = !pet.WolfPetStray;
-        WolfPetK13bWildWander.Forget(pet.entityId); pet.WolfPetOwnerKey = key;
+        WolfPetWildWander.Forget(pet.entityId); pet.WolfPetOwnerKey = key;
         pet.WolfPetStray = false;
         // Claim replaces the wild taming state instead of retaining it.
         pet.WolfPetWildTameTreats = 4;
@@ -338,7 +338,7 @@ public static class WolfPetK23G1C {
         if (wasWild) Debug.Log("[WolfPet K13] WILD_TAMED wolf=" + pet.entityId + " success=true");
         // Trait systems are run with reason "claim" so the wolf carries complete genetics, sex,
         // size, genome and loyalty data from its first owned tick.
-        WolfPetK8Genetics.Ensure(pet, "claim"); WolfPetK11SexSize.Ensure(pet, "claim"); WolfPetK11Family.EnsureGenome(pet); WolfPetK9Loyalty.Ensure(pet);
+        WolfPetGenetics.Ensure(pet, "claim"); WolfPetSexSize.Ensure(pet, "claim"); WolfPetFamily.EnsureGenome(pet); WolfPetLoyalty.Ensure(pet);
         // Bond floor: a wolf claimed with bond 10 starts owned at 25, while a higher bond is kept.
         if (pet.WolfPetBond < 25f) pet.WolfPetBond = 25f;
         SetMode(pet, Mode.Follow);
@@ -357,15 +357,15 @@ public static class WolfPetK23G1C {
     public static bool TryUnclaim(EntityWolfPetK23G1C pet, EntityPlayerLocal player) {
         if (pet == null || player == null || pet.isEntityRemote || GameManager.Instance == null || GameManager.Instance.World == null || GameManager.Instance.World.GetEntity(pet.entityId) != pet || !IsOwner(pet, player)) { Debug.LogWarning("[WolfPet K2.5J] UNCLAIM_DENIED wolf=" + (pet == null ? -1 : pet.entityId)); return false; }
         int id = pet.entityId;
-        WolfPetK13bWildWander.Forget(pet.entityId);
+        WolfPetWildWander.Forget(pet.entityId);
         SetMode(pet, Mode.Free);
-        WolfPetK3ILastKnown.Forget(pet, player, "unclaim");
-        WolfPetK4Survival.Forget(id);
-        WolfPetK5Infection.Forget(id);
-        WolfPetK6Treat.Forget(id);
-        WolfPetK9Loyalty.Forget(id);
-        WolfPetK10Kennel.Forget(id);
-        WolfPetK10NativeAnimations.Forget(id);
+        WolfPetLastKnown.Forget(pet, player, "unclaim");
+        WolfPetSurvival.Forget(id);
+        WolfPetZombieInfection.Forget(id);
+        WolfPetTreat.Forget(id);
+        WolfPetLoyalty.Forget(id);
+        WolfPetHome.Forget(id);
+        WolfPetNativeAnimations.Forget(id);
         pet.WolfPetKennelSet = false;
         pet.WolfPetKennelPos = Vector3.zero;
         pet.WolfPetBreedingEnabled = false;
@@ -418,10 +418,10 @@ public static class WolfPetK23G1C {
     /// be null. Stay and Free end with a walk order to the wolf's own position, which halts it.
     /// </summary>
     public static void SetMode(EntityAlive wolf, Mode mode) {
-        WolfPetK16jVehicle.Forget(wolf);
-        WolfPetK12Bowls.Cancel(wolf.entityId);
-        WolfPetK25R13Orders.Cancel(wolf.entityId);
-        WolfPetK10Kennel.CancelGo(wolf.entityId);
+        WolfPetVehicle.Forget(wolf);
+        WolfPetBowls.Cancel(wolf.entityId);
+        WolfPetOrders.Cancel(wolf.entityId);
+        WolfPetHome.CancelGo(wolf.entityId);
         var pet = wolf as EntityWolfPetK23G1C; if (pet != null) { pet.WolfPetCommand = (byte)mode; pet.WolfPetHomeLifeEnabled = false; pet.WolfPetAnchor = wolf.position; pet.WolfPetAnchorSet = true; }
         Modes[wolf.entityId] = mode;
         Anchors[wolf.entityId] = wolf.position;
@@ -470,7 +470,7 @@ public static class WolfPetK23G1C {
         float speed = running ? 1.15f : 0.6f;
         var movePet = wolf as EntityWolfPetK23G1C;
         if (movePet != null && (movePet.WolfPetRarity > 0)) speed *= Mathf.Clamp(movePet.WolfPetGeneSpeed, 0.8f, 1.35f);
-        if (movePet != null && movePet.WolfPetBornPup) speed *= WolfPetK11Family.StageSpeedFactor(movePet);
+        if (movePet != null && movePet.WolfPetBornPup) speed *= WolfPetFamily.StageSpeedFactor(movePet);
         MoveMethod.Invoke(helper, new object[] { target, false, speed });
     }
 
@@ -578,7 +578,7 @@ public static class WolfPetK23G1C {
         // don't drop in one large step.
         if (dt <= 0f || dt > 10f) return;
         // K13: a loaded ownerless wolf only gets its wild upkeep and taming tick.
-        if (string.IsNullOrEmpty(pet.WolfPetOwnerKey)) { WolfPetK8Genetics.Ensure(pet, "wild_loaded_tick"); WolfPetK11SexSize.Ensure(pet, "wild_loaded_tick"); WolfPetK11Family.EnsureGenome(pet); WolfPetK11SexSize.ApplyVisual(pet, now); WolfPetK8Fur.Apply(pet, now); WolfPetK13WildTaming.Tick(pet, dt); return; }
+        if (string.IsNullOrEmpty(pet.WolfPetOwnerKey)) { WolfPetGenetics.Ensure(pet, "wild_loaded_tick"); WolfPetSexSize.Ensure(pet, "wild_loaded_tick"); WolfPetFamily.EnsureGenome(pet); WolfPetSexSize.ApplyVisual(pet, now); WolfPetFurTint.Apply(pet, now); WolfPetWildTaming.Tick(pet, dt); return; }
         // K2.5E applies hunger/thirst only in the loaded update path.
         // A claimed wolf that despawns freezes its metabolism until it
         // reloads.
@@ -586,22 +586,22 @@ public static class WolfPetK23G1C {
         // Both meters floor at 0; at full, a 0.35 s tick takes off about 0.003 hunger and 0.004
         // thirst.
         pet.WolfPetThirst = Mathf.Max(0f, pet.WolfPetThirst - dt / 90f);
-        WolfPetK12Bowls.Tick(pet, now);
-        WolfPetK8Genetics.Ensure(pet, "loaded_tick");
-        WolfPetK11SexSize.Ensure(pet, "loaded_tick");
-        WolfPetK11Family.EnsureGenome(pet);
-        WolfPetK11Family.Tick(pet, dt, now);
-        WolfPetK11SexSize.ApplyVisual(pet, now);
-        WolfPetK9Loyalty.Ensure(pet);
-        WolfPetK8Fur.Apply(pet, now);
-        WolfPetK4Survival.Tick(pet, dt);
-        WolfPetK5Infection.Tick(pet, dt);
+        WolfPetBowls.Tick(pet, now);
+        WolfPetGenetics.Ensure(pet, "loaded_tick");
+        WolfPetSexSize.Ensure(pet, "loaded_tick");
+        WolfPetFamily.EnsureGenome(pet);
+        WolfPetFamily.Tick(pet, dt, now);
+        WolfPetSexSize.ApplyVisual(pet, now);
+        WolfPetLoyalty.Ensure(pet);
+        WolfPetFurTint.Apply(pet, now);
+        WolfPetSurvival.Tick(pet, dt);
+        WolfPetZombieInfection.Tick(pet, dt);
         // Loyalty and kennel care advance only when this very wolf is
         // resident and valid in the current world.
         World world = GameManager.Instance == null ? null : GameManager.Instance.World;
         if (world == null || world.GetEntity(pet.entityId) != pet) return;
-        WolfPetK9Loyalty.Tick(pet, dt);
-        if (!string.IsNullOrEmpty(pet.WolfPetOwnerKey)) WolfPetK10Kennel.Tick(pet, dt, now);
+        WolfPetLoyalty.Tick(pet, dt);
+        if (!string.IsNullOrEmpty(pet.WolfPetOwnerKey)) WolfPetHome.Tick(pet, dt, now);
     }
 
     // Defensive backup for old saves or future edits: never let native
@@ -906,7 +906,7 @@ public static class WolfPetK23G1C {
             // Health must read back identically; a mismatch empties the slot and keeps the wolf.
             if (!typedHpMatches) { bag.SetSlot(index, ItemStack.Empty); Debug.LogError("[WolfPet K2.5N] TAKE_ABORT_HP_METADATA_MISMATCH wolf preserved"); return; }
             // K2.4H6/K2.5B: the packed max must be readable from the bag, as number or as its independent text copy.
-            WolfPetK24bMaxHpAudit.Take(pet, sourceHp, sourceMax);
+            WolfPetMaxHpAudit.Take(pet, sourceHp, sourceMax);
             // The max must survive in at least one form: a slot whose number is missing but whose
             // text copy matches still passes.
             if (sourceMax > 0 && !typedNumeric && !typedString) { bag.SetSlot(index, ItemStack.Empty); Debug.LogError("[WolfPet K2.5L] TAKE_ABORT_MAX_NOT_IN_BAG wolf preserved"); return; }
@@ -922,7 +922,7 @@ public static class WolfPetK23G1C {
                 }
                 // Only after confirmed removal are last-known tracking and all runtime
                 // dictionaries cleared, so nothing keyed by this id survives the Take.
-                WolfPetK3ILastKnown.Forget(pet, player, "take");
+                WolfPetLastKnown.Forget(pet, player, "take");
                 ClearRuntimeForUnload(wolf);
             } catch (Exception removeError) {
                 // An exception during removal also deletes the packed copy by its token and logs
@@ -1157,7 +1157,7 @@ public static class WolfPetK23G1C {
             created.WolfPetExpectedLitter = (byte)Mathf.Clamp(expectedLitter, 0, 3);
             created.WolfPetNextConceptionTick = nextConception;
             // The last world tick is set to the current tick rather than to any packed value.
-            created.WolfPetLastWorldTick = WolfPetK11Family.WorldTick();
+            created.WolfPetLastWorldTick = WolfPetFamily.WorldTick();
             created.WolfPetGeneSpeed = Mathf.Clamp(geneSpeed, 0.8f, 1.35f);
             created.WolfPetGeneDamage = Mathf.Clamp(geneDamage, 0.8f, 1.48f);
             created.WolfPetGeneAttackSpeed = Mathf.Clamp(geneAttack, 0.8f, 1.35f);
@@ -1235,9 +1235,9 @@ public static class WolfPetK23G1C {
                 return;
             }
             // The health trace, spawn guard and audit start only after the item was consumed.
-            WolfPetK25OHealthTrace.Start(created, desiredHealth, actualMax, sourceEntity);
-            WolfPetK25PSpawnHealthGuard.Start(created, desiredHealth, actualMax, sourceEntity);
-            WolfPetK24bMaxHpAudit.Place(created, hp, typedMax);
+            WolfPetHealthTrace.Start(created, desiredHealth, actualMax, sourceEntity);
+            WolfPetSpawnHealthGuard.Start(created, desiredHealth, actualMax, sourceEntity);
+            WolfPetMaxHpAudit.Place(created, hp, typedMax);
         } catch (Exception ex) {
             // Any exception removes the new wolf if it is in the world.
             Debug.LogError("[WolfPet K2.4F2] PLACE_ERROR " + ex);
@@ -1295,7 +1295,7 @@ public static class WolfPetK23G1C {
         // The first carried item in CareItems order is chosen; raw meat is therefore used before
         // grilled meat.
         for (int i = 0; i < c.Length; i++) { if (HasCareItem(player, c[i])) { selected = c[i]; break; } }
-        label = selected == null ? "appropriate wolf food/water" : (command == "wolfpet_heal" ? "First Aid Bandage" : WolfPetK12Bowls.CareLabel(selected));
+        label = selected == null ? "appropriate wolf food/water" : (command == "wolfpet_heal" ? "First Aid Bandage" : WolfPetBowls.CareLabel(selected));
         int fixedMax = WolfMaxHealth(wolf);
         // Healing first forces the native stat to the fixed cap; if that fails no bandage is used.
         if (command == "wolfpet_heal" && (fixedMax <= 0 || !SyncNativeHealthStat(pet, fixedMax, "k24_before_heal"))) { Debug.LogWarning("[WolfPet K16k24] HEAL_DENIED_NATIVE_CAP_UNAVAILABLE wolf=" + wolf.entityId); WolfPetCareToast.Show("Wolf health maximum not ready - try again", false); return; }
@@ -1312,14 +1312,14 @@ public static class WolfPetK23G1C {
         // Feeding and watering add the chosen item's CareValue, capped at 100. Healing in the next
         // branch adds 40 to current health, or to 0 for a downed wolf, capped by StageMaxHealth,
         // and clears downed; a downed wolf with stage max 750 comes back at 40.
-        if (command == "wolfpet_feed") pet.WolfPetHunger = Mathf.Min(100f, pet.WolfPetHunger + WolfPetK12Bowls.CareValue(false, selected));
-        else if (command == "wolfpet_water") pet.WolfPetThirst = Mathf.Min(100f, pet.WolfPetThirst + WolfPetK12Bowls.CareValue(true, selected));
-        else { wolf.Health = Math.Min(WolfPetK11Family.StageMaxHealth(pet), (wasDowned ? 0 : wolf.Health) + 40); if (wasDowned) pet.WolfPetDowned = false; WolfPetK25PSpawnHealthGuard.NotifyExplicitHeal(wolf.entityId); WolfPetK24HealthIntegrity.NoteHeal(pet); if (wolf.Health <= 0 || wolf.Health > fixedMax) Debug.LogError("[WolfPet K16k24] HEAL_POSTCONDITION_FAILED wolf=" + wolf.entityId + " actual=" + wolf.Health + " max=" + fixedMax); }
+        if (command == "wolfpet_feed") pet.WolfPetHunger = Mathf.Min(100f, pet.WolfPetHunger + WolfPetBowls.CareValue(false, selected));
+        else if (command == "wolfpet_water") pet.WolfPetThirst = Mathf.Min(100f, pet.WolfPetThirst + WolfPetBowls.CareValue(true, selected));
+        else { wolf.Health = Math.Min(WolfPetFamily.StageMaxHealth(pet), (wasDowned ? 0 : wolf.Health) + 40); if (wasDowned) pet.WolfPetDowned = false; WolfPetSpawnHealthGuard.NotifyExplicitHeal(wolf.entityId); WolfPetHealthIntegrity.NoteHeal(pet); if (wolf.Health <= 0 || wolf.Health > fixedMax) Debug.LogError("[WolfPet K16k24] HEAL_POSTCONDITION_FAILED wolf=" + wolf.entityId + " actual=" + wolf.Health + " max=" + fixedMax); }
         float after = command == "wolfpet_feed" ? pet.WolfPetHunger : command == "wolfpet_water" ? pet.WolfPetThirst : wolf.Health;
         // Health gain is shown as a whole number, hunger and thirst gains with one decimal.
         float gain = after - before; string amount = command == "wolfpet_heal" ? ((int)gain).ToString() : gain.ToString("0.#");
         WolfPetCareToast.Show(label + " -1  |  Wolf " + metric + " +" + amount, true);
-        WolfPetK9Loyalty.OnCare(pet, command);
+        WolfPetLoyalty.OnCare(pet, command);
     }
 
     /// <summary>
@@ -1381,7 +1381,7 @@ public static class WolfPetK23G1C {
                 if (force || runChanged) { nav.clearPath(); NavPendingSince.Remove(id); NavRouteAcquiredLog.Remove(id); }
                 float speed = running ? 1.15f : 0.6f;
                 var navPet = wolf as EntityWolfPetK23G1C;
-                if (navPet != null && navPet.WolfPetBornPup) speed *= WolfPetK11Family.StageSpeedFactor(navPet);
+                if (navPet != null && navPet.WolfPetBornPup) speed *= WolfPetFamily.StageSpeedFactor(navPet);
                 wolf.MovementRunning = running;
                 wolf.FindPath(destination, speed, false, null);
                 NavForceRepath.Remove(id);
@@ -1441,7 +1441,7 @@ public static class WolfPetK23G1C {
         // K17k2: forget the R2 combat phase/timers so a transfer,
         // home life, native animation or Go order cannot inherit a
         // stale withdrawal/attack phase.
-        WolfPetK25R2ReactiveCombat.Forget(id);
+        WolfPetReactiveCombat.Forget(id);
         ClearNativeFollow(wolf);
         NavLastMessage.Remove(id); NavDisabled.Remove(id); NavUnsupportedLogged.Remove(id); NavStuckLastRepath.Remove(id); NavStuckRepathAttempts.Remove(id);
         FollowAuditPosition.Remove(id); FollowAuditTime.Remove(id); FollowAuditLastLog.Remove(id);
@@ -1455,17 +1455,17 @@ public static class WolfPetK23G1C {
     public static void ClearRuntimeForUnload(EntityAlive wolf) {
         if (wolf == null) return;
         int id = wolf.entityId;
-        WolfPetK16jVehicle.Forget(wolf);
-        WolfPetK25R13Orders.Cancel(id);
-        WolfPetK12Bowls.Cancel(id);
-        WolfPetK13bWildWander.Forget(id);
-        WolfPetK11Family.Forget(id);
+        WolfPetVehicle.Forget(wolf);
+        WolfPetOrders.Cancel(id);
+        WolfPetBowls.Cancel(id);
+        WolfPetWildWander.Forget(id);
+        WolfPetFamily.Forget(id);
         NativeStatNextAudit.Remove(id);
-        WolfPetK25OHealthTrace.Forget(id);
-        WolfPetK25PSpawnHealthGuard.Forget(id);
+        WolfPetHealthTrace.Forget(id);
+        WolfPetSpawnHealthGuard.Forget(id);
         ClearNavigationCaches(wolf);
         Modes.Remove(id); Anchors.Remove(id); Targets.Remove(id); NextTargetTime.Remove(id); LastTick.Remove(id); CareLastTick.Remove(id);
-        WolfPetK4Survival.Forget(id); WolfPetK8Fur.Forget(id); WolfPetK11SexSize.Forget(id); WolfPetK9Loyalty.Forget(id); WolfPetK10Kennel.Forget(id); WolfPetK10NativeAnimations.Forget(id);
+        WolfPetSurvival.Forget(id); WolfPetFurTint.Forget(id); WolfPetSexSize.Forget(id); WolfPetLoyalty.Forget(id); WolfPetHome.Forget(id); WolfPetNativeAnimations.Forget(id);
         LastPosition.Remove(id); LastMovementCheck.Remove(id); OwnerSamplePosition.Remove(id); OwnerSampleTime.Remove(id); OwnerSpeed.Remove(id);
         SprintStates.Remove(id); CatchupStates.Remove(id); RunningStates.Remove(id); LastDiagnostic.Remove(id); Warned.Remove(id); Bound.Remove(id);
     }
@@ -1589,7 +1589,7 @@ public static class WolfPetK23G1C {
         if (pet != null && pet.WolfPetDowned) {
             // K12: a downed wolf cannot be commanded, defend, follow,
             // go home, ride vehicles or chase anything.
-            WolfPetK16jVehicle.Forget(wolf);
+            WolfPetVehicle.Forget(wolf);
             // A downed wolf is held at exactly 1 health, with no target, no running and no native
             // path.
             if (wolf.Health != 1) { wolf.Health = 1; }
@@ -1602,21 +1602,21 @@ public static class WolfPetK23G1C {
         // Without a loaded owner, ownerless wolves wander and can be tamed, while an owned wolf
         // whose owner isn't present does nothing this tick.
         if (owner == null) {
-            WolfPetK16jVehicle.Forget(wolf);
+            WolfPetVehicle.Forget(wolf);
             // K13: ownerless wolves wander and can be tamed.
-            if (pet != null && string.IsNullOrEmpty(pet.WolfPetOwnerKey)) WolfPetK13bWildWander.Tick(pet, now);
+            if (pet != null && string.IsNullOrEmpty(pet.WolfPetOwnerKey)) WolfPetWildWander.Tick(pet, now);
             return;
         }
-        if (pet != null && WolfPetK16jVehicle.Tick(pet, owner, now)) return;
-        if (pet != null && WolfPetK11Family.TickDefense(pet, now)) return;
+        if (pet != null && WolfPetVehicle.Tick(pet, owner, now)) return;
+        if (pet != null && WolfPetFamily.TickDefense(pet, now)) return;
         // In-world combat pursuit outranks follow/stay leash.
-        if (pet != null && WolfPetK25R13Orders.HasManualAttack(pet)) { WolfPetK10Kennel.CancelGo(pet.entityId); if (WolfPetK25R13Orders.TickAttackMovement(pet, now)) return; }
-        if (WolfPetK25R13Orders.TickRecall(wolf, owner, now)) return;
-        if (WolfPetK25R2ReactiveCombat.Update(wolf, owner, now)) return;
-        if (pet != null && WolfPetK10Kennel.TickGo(pet, owner, now)) return;
-        if (pet != null && WolfPetK12Bowls.TickMovement(pet, now)) return;
-        WolfPetK25RCombatAudit.Sample(wolf, owner, now);
-        WolfPetK25R4CombatDiagnostics.Sample(wolf, now);
+        if (pet != null && WolfPetOrders.HasManualAttack(pet)) { WolfPetHome.CancelGo(pet.entityId); if (WolfPetOrders.TickAttackMovement(pet, now)) return; }
+        if (WolfPetOrders.TickRecall(wolf, owner, now)) return;
+        if (WolfPetReactiveCombat.Update(wolf, owner, now)) return;
+        if (pet != null && WolfPetHome.TickGo(pet, owner, now)) return;
+        if (pet != null && WolfPetBowls.TickMovement(pet, now)) return;
+        WolfPetCombatAudit.Sample(wolf, owner, now);
+        WolfPetCombatDiagnostics.Sample(wolf, now);
         int id = wolf.entityId;
         Mode mode;
         EntityWolfPetK23G1C originMode = wolf as EntityWolfPetK23G1C;
@@ -1627,7 +1627,7 @@ public static class WolfPetK23G1C {
             Modes[id] = mode = (Mode)restored;
             if (originMode != null && originMode.WolfPetAnchorSet) Anchors[id] = originMode.WolfPetAnchor;
         }
-        if (WolfPetK25R13Orders.TickAttackMovement(wolf, now)) return;
+        if (WolfPetOrders.TickAttackMovement(wolf, now)) return;
         if (mode == Mode.Stay) return;
 
         if (mode == Mode.Follow) {

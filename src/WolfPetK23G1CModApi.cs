@@ -18,13 +18,13 @@ public class WolfPetK23G1CModApi : IModApi
         // Patches every Harmony-annotated class in this assembly; TryInstall then adds its own
         // patches to the same instance.
         harmony.PatchAll(Assembly.GetExecutingAssembly());
-        WolfPetK12cEscGate.TryInstall(harmony);
-        WolfPetK15MpFoundation.ReportStatus();
-        WolfPetK16jVehicle.Report();
+        WolfPetEscGate.TryInstall(harmony);
+        WolfPetMpFoundation.ReportStatus();
+        WolfPetVehicle.Report();
         UnityEngine.Debug.Log(
             "[WolfPet K16k4] HOME_REGISTRY_AND_CLEAR_READY: Wolf Bed recognition + Stats remove-home; SP QA pending.");
-        WolfPetK3HNavMarkers.Report();
-        WolfPetK3ILastKnown.Report();
+        WolfPetNavMarkers.Report();
+        WolfPetLastKnown.Report();
         UnityEngine.Debug.Log(
             "[WolfPet K16k24d] PROXIMITY_DEFENSE_ALL_MODES STRICT_J_STAY_HOME_LIFE_SEPARATE V16_HOME_INTENT_PERSISTED K_ORDER_UNTIL_TARGET_DEAD BOWL_SESSION_DIAGNOSTICS STOCK_PREVIOUS_BACKUP; hp/event integrity retained.");
         UnityEngine.Debug.Log(

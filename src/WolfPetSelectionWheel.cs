@@ -57,7 +57,7 @@ public sealed class WolfPetSelectionWheel : MonoBehaviour {
         instance.wheelScroll = Vector2.zero;
         foreach (EntityWolfPetK23G1C pet in pets) {
             instance.ids.Add(pet.entityId);
-            instance.names.Add(WolfPetK25R13Orders.WolfLabel(pet));
+            instance.names.Add(WolfPetOrders.WolfLabel(pet));
         }
         // Paired with WolfPetModalInput.Release in Close.
         WolfPetModalInput.Acquire(instance, player);
@@ -88,9 +88,9 @@ public sealed class WolfPetSelectionWheel : MonoBehaviour {
         // Everything Choose needs is copied first, because Close clears owner and both lists.
         EntityPlayerLocal p = owner; int id = ids[index]; int target = targetId; bool attack = isAttack; bool stay = isStay; bool home = isHome;
         Close();
-        if (home) WolfPetK25R13Orders.GoHomeOne(p, id);
-        else if (stay) WolfPetK25R13Orders.StayOne(p, id);
-        else if (attack) WolfPetK25R13Orders.AttackOne(p, id, target); else WolfPetK25R13Orders.RecallOne(p, id);
+        if (home) WolfPetOrders.GoHomeOne(p, id);
+        else if (stay) WolfPetOrders.StayOne(p, id);
+        else if (attack) WolfPetOrders.AttackOne(p, id, target); else WolfPetOrders.RecallOne(p, id);
     }
     void OnGUI() {
         if (owner == null) return;
@@ -126,7 +126,7 @@ public sealed class WolfPetSelectionWheel : MonoBehaviour {
         // Stay and home modes get an "all" button beside Cancel; the other modes show a single
         // centered Cancel.
         if (isHome || isStay) {
-            if (GUI.Button(new Rect(panel.x + width * 0.5f - 190f, panel.y + height - 74f, 180f, 51f), isHome ? "HOME ALL" : "STAY ALL", centerStyle)) { EntityPlayerLocal p = owner; bool home=isHome; Close(); if(home) WolfPetK25R13Orders.GoHomeAll(p); else WolfPetK25R13Orders.StayAll(p); return; }
+            if (GUI.Button(new Rect(panel.x + width * 0.5f - 190f, panel.y + height - 74f, 180f, 51f), isHome ? "HOME ALL" : "STAY ALL", centerStyle)) { EntityPlayerLocal p = owner; bool home=isHome; Close(); if(home) WolfPetOrders.GoHomeAll(p); else WolfPetOrders.StayAll(p); return; }
             if (GUI.Button(new Rect(panel.x + width * 0.5f + 10f, panel.y + height - 74f, 180f, 51f), "CANCEL", centerStyle)) Close();
         } else if (GUI.Button(new Rect(panel.x + width * 0.5f - 92f, panel.y + height - 74f, 184f, 51f), "CANCEL", centerStyle)) Close();
     }

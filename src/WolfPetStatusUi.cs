@@ -414,11 +414,11 @@ public class WolfPetStatusUi : MonoBehaviour
         Paint(r, Card); Outline(r, new Color(0.25f, 0.36f, 0.40f, 1f));
         Label(new Rect(r.x + 14f, r.y + 11f, r.width - 28f, 22f), "GENETIC GRADE", dashboardLabel);
         GUIStyle value = new GUIStyle(dashboardValue); value.alignment = TextAnchor.UpperRight; value.fontSize = 18;
-        Label(new Rect(r.x + 14f, r.y + 8f, r.width - 28f, 24f), WolfPetK8Genetics.RarityShort(wolf.WolfPetRarity), value);
+        Label(new Rect(r.x + 14f, r.y + 8f, r.width - 28f, 24f), WolfPetGenetics.RarityShort(wolf.WolfPetRarity), value);
         Paint(new Rect(r.x + 14f, r.y + 48f, r.width - 28f, 1f), Edge);
         Label(new Rect(r.x + 14f, r.y + 59f, r.width - 28f, 25f), "LIFE STAGE", dashboardLabel);
-        string stage = WolfPetK11Family.Stage(wolf);
-        if (wolf.WolfPetBornPup) stage += " (" + WolfPetK11Family.DaysOld(wolf).ToString("0.0") + "d)";
+        string stage = WolfPetFamily.Stage(wolf);
+        if (wolf.WolfPetBornPup) stage += " (" + WolfPetFamily.DaysOld(wolf).ToString("0.0") + "d)";
         // Reuses the same style object at a smaller size for the second value.
         value.fontSize = 16;
         Label(new Rect(r.x + 14f, r.y + 57f, r.width - 28f, 26f), stage, value);
@@ -478,9 +478,9 @@ public class WolfPetStatusUi : MonoBehaviour
         // Falls back to a default display name when no custom name is set.
         string name = string.IsNullOrEmpty(wolf.WolfPetCustomName) ? "Wolf Companion" : wolf.WolfPetCustomName;
         Label(new Rect(rect.x + 18f, y, rect.width - 36f, 37f), name, dashboardIdentity); y += 44f;
-        Label(new Rect(rect.x + 19f, y, rect.width - 38f, 24f), "RARITY  " + WolfPetK8Genetics.RarityShort(wolf.WolfPetRarity) + "    " + WolfPetK8Genetics.StarGrade(wolf.WolfPetRarity), dashboardLabel); y += 29f;
-        Label(new Rect(rect.x + 19f, y, rect.width - 38f, 22f), "COAT  " + WolfPetK8Fur.FurName(wolf.WolfPetFur).ToUpperInvariant(), dashboardLabel); y += 28f;
-        Label(new Rect(rect.x + 19f, y, rect.width - 38f, 22f), "SEX  " + WolfPetK11SexSize.SexName(wolf.WolfPetSex) + "  /  " + WolfPetK11SexSize.Percent(wolf), dashboardLabel); y += 28f;
+        Label(new Rect(rect.x + 19f, y, rect.width - 38f, 24f), "RARITY  " + WolfPetGenetics.RarityShort(wolf.WolfPetRarity) + "    " + WolfPetGenetics.StarGrade(wolf.WolfPetRarity), dashboardLabel); y += 29f;
+        Label(new Rect(rect.x + 19f, y, rect.width - 38f, 22f), "COAT  " + WolfPetFurTint.FurName(wolf.WolfPetFur).ToUpperInvariant(), dashboardLabel); y += 28f;
+        Label(new Rect(rect.x + 19f, y, rect.width - 38f, 22f), "SEX  " + WolfPetSexSize.SexName(wolf.WolfPetSex) + "  /  " + WolfPetSexSize.Percent(wolf), dashboardLabel); y += 28f;
         Paint(new Rect(rect.x + 18f, y, rect.width - 36f, 1f), Edge);
         Label(new Rect(rect.x + 19f, y + 9f, rect.width - 38f, 24f), "CURRENT ORDER   " + CommandMode(wolf), dashboardLabel);
     }
@@ -512,11 +512,11 @@ public class WolfPetStatusUi : MonoBehaviour
         // Four buttons with three 10-pixel gaps, so each is (width - 30) / 4 wide.
         float button_width = (width - 30f) / 4f;
         // The buttons only pass on the request with an action key. Item use and its outcome are
-        // decided by UseCare and WolfPetK6Treat.Give.
+        // decided by UseCare and WolfPetTreat.Give.
         if (Action(new Rect(x, y, button_width, 43f), "FEED", new Color(0.37f, 0.29f, 0.17f, 1f))) WolfPetK23G1C.UseCare(wolf, owner, "wolfpet_feed");
         if (Action(new Rect(x + button_width + 10f, y, button_width, 43f), "WATER", Card)) WolfPetK23G1C.UseCare(wolf, owner, "wolfpet_water");
         if (Action(new Rect(x + (button_width + 10f) * 2f, y, button_width, 43f), "HEAL", Card)) WolfPetK23G1C.UseCare(wolf, owner, "wolfpet_heal");
-        if (Action(new Rect(x + (button_width + 10f) * 3f, y, button_width, 43f), "WOLF TREAT", new Color(0.24f, 0.39f, 0.33f, 1f))) WolfPetK6Treat.Give(wolf, owner);
+        if (Action(new Rect(x + (button_width + 10f) * 3f, y, button_width, 43f), "WOLF TREAT", new Color(0.24f, 0.39f, 0.33f, 1f))) WolfPetTreat.Give(wolf, owner);
     }
 
     /// <summary>
@@ -533,15 +533,15 @@ public class WolfPetStatusUi : MonoBehaviour
         if (Action(new Rect(x, y, button_width, 52f), "FEED", Card)) WolfPetK23G1C.UseCare(wolf, owner, "wolfpet_feed");
         if (Action(new Rect(x + button_width + 12f, y, button_width, 52f), "WATER", Card)) WolfPetK23G1C.UseCare(wolf, owner, "wolfpet_water");
         if (Action(new Rect(x + (button_width + 12f) * 2f, y, button_width, 52f), "HEAL", Card)) WolfPetK23G1C.UseCare(wolf, owner, "wolfpet_heal");
-        if (Action(new Rect(x + (button_width + 12f) * 3f, y, button_width, 52f), "WOLF TREAT", new Color(0.24f, 0.39f, 0.33f, 1f))) WolfPetK6Treat.Give(wolf, owner);
+        if (Action(new Rect(x + (button_width + 12f) * 3f, y, button_width, 52f), "WOLF TREAT", new Color(0.24f, 0.39f, 0.33f, 1f))) WolfPetTreat.Give(wolf, owner);
         y += 80f; Paint(new Rect(x, y, width, 106f), Card);
         Label(new Rect(x + 18f, y + 13f, width - 30f, 28f), "INFECTION CONTROL", dashboardValue);
         Label(new Rect(x + 18f, y + 55f, width - 35f, 26f), "Infection: " + wolf.WolfPetInfection.ToString("0.0") + "%", dashboardLabel);
         // Three buttons with two 12-pixel gaps, hence (width - 24) / 3.
         y += 123f; button_width = (width - 24f) / 3f;
-        if (Action(new Rect(x, y, button_width, 50f), "HONEY", Card)) WolfPetK5Infection.Treat(wolf, owner, "honey");
-        if (Action(new Rect(x + button_width + 12f, y, button_width, 50f), "HERBAL ANTIBIOTICS", Card)) WolfPetK5Infection.Treat(wolf, owner, "herbal");
-        if (Action(new Rect(x + (button_width + 12f) * 2f, y, button_width, 50f), "ANTIBIOTICS", Card)) WolfPetK5Infection.Treat(wolf, owner, "antibiotic");
+        if (Action(new Rect(x, y, button_width, 50f), "HONEY", Card)) WolfPetZombieInfection.Treat(wolf, owner, "honey");
+        if (Action(new Rect(x + button_width + 12f, y, button_width, 50f), "HERBAL ANTIBIOTICS", Card)) WolfPetZombieInfection.Treat(wolf, owner, "herbal");
+        if (Action(new Rect(x + (button_width + 12f) * 2f, y, button_width, 50f), "ANTIBIOTICS", Card)) WolfPetZombieInfection.Treat(wolf, owner, "antibiotic");
         Label(new Rect(x, y + 75f, width, 40f), "CARE TIP   A healthy wolf must be fed and watered regularly.", dashboardLabel);
     }
 
@@ -553,8 +553,8 @@ public class WolfPetStatusUi : MonoBehaviour
     {
         Paint(new Rect(x, y, width, 137f), Card);
         Label(new Rect(x + 20f, y + 9f, width - 40f, 29f), "GENETIC PROFILE", dashboardValue);
-        Label(new Rect(x + 20f, y + 43f, width - 40f, 26f), "GRADE   " + WolfPetK8Genetics.RarityShort(wolf.WolfPetRarity) + "     " + WolfPetK8Genetics.StarGrade(wolf.WolfPetRarity), dashboardValue);
-        Label(new Rect(x + 20f, y + 84f, width - 40f, 25f), "MOTHER   " + WolfPetK11Family.ParentDisplay(wolf, true) + "     FATHER   " + WolfPetK11Family.ParentDisplay(wolf, false), dashboardLabel);
+        Label(new Rect(x + 20f, y + 43f, width - 40f, 26f), "GRADE   " + WolfPetGenetics.RarityShort(wolf.WolfPetRarity) + "     " + WolfPetGenetics.StarGrade(wolf.WolfPetRarity), dashboardValue);
+        Label(new Rect(x + 20f, y + 84f, width - 40f, 25f), "MOTHER   " + WolfPetFamily.ParentDisplay(wolf, true) + "     FATHER   " + WolfPetFamily.ParentDisplay(wolf, false), dashboardLabel);
         y += 147f;
         float card_width = (width - 14f) / 2f;
         // For example, a speed gene of 1.10 gives (1.10 - 1) / 0.20 = 0.5, a half bar. Values at
@@ -563,13 +563,13 @@ public class WolfPetStatusUi : MonoBehaviour
         StatCard(new Rect(x + card_width + 14f, y, card_width, 88f), "BITE POWER", "x" + wolf.WolfPetGeneDamage.ToString("0.00"), Mathf.Clamp01((wolf.WolfPetGeneDamage - 1f) / 0.28f), Mint);
         y += 98f;
         StatCard(new Rect(x, y, card_width, 88f), "ATTACK SPEED", "x" + wolf.WolfPetGeneAttackSpeed.ToString("0.00"), Mathf.Clamp01((wolf.WolfPetGeneAttackSpeed - 1f) / 0.20f), new Color(0.82f, 0.61f, 0.28f, 1f));
-        TraitCard(new Rect(x + card_width + 14f, y, card_width, 88f), "FUR VARIANT", WolfPetK8Fur.FurName(wolf.WolfPetFur).ToUpperInvariant());
+        TraitCard(new Rect(x + card_width + 14f, y, card_width, 88f), "FUR VARIANT", WolfPetFurTint.FurName(wolf.WolfPetFur).ToUpperInvariant());
         y += 100f;
         Paint(new Rect(x, y, width, 85f), CardDark); Outline(new Rect(x, y, width, 85f), Edge);
-        Label(new Rect(x + 19f, y + 10f, width - 36f, 28f), "SEX / BODY SIZE   " + WolfPetK11SexSize.SexName(wolf.WolfPetSex) + "  " + WolfPetK11SexSize.Percent(wolf), dashboardValue);
+        Label(new Rect(x + 19f, y + 10f, width - 36f, 28f), "SEX / BODY SIZE   " + WolfPetSexSize.SexName(wolf.WolfPetSex) + "  " + WolfPetSexSize.Percent(wolf), dashboardValue);
         // Only wolves born as pups show their stage health limit against GetMaxHealth. Other
         // wolves show a fixed lineage note instead.
-        Label(new Rect(x + 19f, y + 42f, width - 36f, 26f), wolf.WolfPetBornPup ? "AGE HP LIMIT   " + WolfPetK11Family.StageMaxHealth(wolf) + " / " + wolf.GetMaxHealth() + "     STAGE   " + WolfPetK11Family.Stage(wolf) : "LINEAGE   Original wolf / parents not recorded", dashboardLabel);
+        Label(new Rect(x + 19f, y + 42f, width - 36f, 26f), wolf.WolfPetBornPup ? "AGE HP LIMIT   " + WolfPetFamily.StageMaxHealth(wolf) + " / " + wolf.GetMaxHealth() + "     STAGE   " + WolfPetFamily.Stage(wolf) : "LINEAGE   Original wolf / parents not recorded", dashboardLabel);
     }
 
     /// <summary>
@@ -587,8 +587,8 @@ public class WolfPetStatusUi : MonoBehaviour
         // before the button label is chosen.
         if (removeHomePending && (Time.time > removeHomeUntil || !wolf.WolfPetKennelSet)) removeHomePending = false;
         // Every other home action disarms a pending removal.
-        if (Action(new Rect(x, y, button_width, 57f), "ASSIGN HOME", Card)) { removeHomePending = false; WolfPetK10Kennel.Assign(wolf, owner); }
-        if (Action(new Rect(x + button_width + 14f, y, button_width, 57f), "GO HOME", new Color(0.15f, 0.36f, 0.39f, 1f))) { removeHomePending = false; WolfPetK10Kennel.GoTo(wolf, owner); }
+        if (Action(new Rect(x, y, button_width, 57f), "ASSIGN HOME", Card)) { removeHomePending = false; WolfPetHome.Assign(wolf, owner); }
+        if (Action(new Rect(x + button_width + 14f, y, button_width, 57f), "GO HOME", new Color(0.15f, 0.36f, 0.39f, 1f))) { removeHomePending = false; WolfPetHome.GoTo(wolf, owner); }
         string removeLabel = removeHomePending ? "CONFIRM REMOVE" : "REMOVE HOME";
         Color removeFill = removeHomePending ? new Color(0.52f, 0.22f, 0.22f, 1f) : Card;
         // The first press arms removal and a second press within 8 seconds removes the home. For
@@ -610,10 +610,10 @@ public class WolfPetStatusUi : MonoBehaviour
             else
             {
                 removeHomePending = false;
-                WolfPetK10Kennel.RemoveHome(wolf, owner);
+                WolfPetHome.RemoveHome(wolf, owner);
             }
         }
-        if (Action(new Rect(x + (button_width + 14f) * 3f, y, button_width, 57f), wolf.WolfPetBreedingEnabled ? "BREEDING: ON" : "BREEDING: OFF", wolf.WolfPetBreedingEnabled ? new Color(0.20f, 0.45f, 0.38f, 1f) : Card)) WolfPetK11Family.ToggleBreeding(wolf, owner);
+        if (Action(new Rect(x + (button_width + 14f) * 3f, y, button_width, 57f), wolf.WolfPetBreedingEnabled ? "BREEDING: ON" : "BREEDING: OFF", wolf.WolfPetBreedingEnabled ? new Color(0.20f, 0.45f, 0.38f, 1f) : Card)) WolfPetFamily.ToggleBreeding(wolf, owner);
         y += 78f; Label(new Rect(x, y, width, 26f), "MOVEMENT COMMANDS", dashboardLabel); y += 37f; button_width = (width - 28f) / 3f;
         if (Action(new Rect(x, y, button_width, 54f), "FOLLOW", Card)) WolfPetK23G1C.SetMode(wolf, WolfPetK23G1C.Mode.Follow);
         if (Action(new Rect(x + button_width + 14f, y, button_width, 54f), "STAY", Card)) WolfPetK23G1C.SetMode(wolf, WolfPetK23G1C.Mode.Stay);
@@ -622,7 +622,7 @@ public class WolfPetStatusUi : MonoBehaviour
         Label(new Rect(x + 19f, y + 12f, width - 35f, 28f), "RESTING CONDITIONS", dashboardValue);
         // One-line summary. The age suffix and the expecting note follow the same rules as
         // GeneticStageCard and the status line above.
-        Label(new Rect(x + 19f, y + 43f, width - 35f, 28f), "HOME: " + WolfPetK10HomeLife.Status(wolf) + "  |  AGE: " + WolfPetK11Family.Stage(wolf) + (wolf.WolfPetBornPup ? " (" + WolfPetK11Family.DaysOld(wolf).ToString("0.0") + "d)" : "") + ((wolf.WolfPetSex == 2 && wolf.WolfPetGestationSeconds >= 0f) ? "  |  EXPECTING PUPPIES" : ""), dashboardLabel);
+        Label(new Rect(x + 19f, y + 43f, width - 35f, 28f), "HOME: " + WolfPetHomeLife.Status(wolf) + "  |  AGE: " + WolfPetFamily.Stage(wolf) + (wolf.WolfPetBornPup ? " (" + WolfPetFamily.DaysOld(wolf).ToString("0.0") + "d)" : "") + ((wolf.WolfPetSex == 2 && wolf.WolfPetGestationSeconds >= 0f) ? "  |  EXPECTING PUPPIES" : ""), dashboardLabel);
     }
 
     /// <summary>

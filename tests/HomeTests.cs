@@ -70,7 +70,7 @@ public class HomeTests
         EntityWolfPetK23G1C mine = HomedWolf();
         EntityPlayer other = GameHost.AddRemotePlayer("Steam_76561190000000002", Spot + new Vector3(-4f, 0f, 0f));
         EntityWolfPetK23G1C theirs = Play.Wolf(Spot.x - 3f, Spot.z);
-        theirs.WolfPetOwnerKey = WolfPetK15MpFoundation.RemotePlayerKey(other);
+        theirs.WolfPetOwnerKey = WolfPetMpFoundation.RemotePlayerKey(other);
         theirs.WolfPetKennelSet = true;
         theirs.WolfPetKennelPos = mine.WolfPetKennelPos;
         Assert.False(GameHost.UseBlock(Cell, "wolfpet_kennel_pickup"));
@@ -311,7 +311,7 @@ public class HomeTests
         List<string> wrong = new List<string>();
         Assert.True(Play.WaitFor(() =>
         {
-            string phase = WolfPetK10HomeLife.Status(wolf).Split(' ')[0], pose = Play.Pose(wolf), want;
+            string phase = WolfPetHomeLife.Status(wolf).Split(' ')[0], pose = Play.Pose(wolf), want;
             seen.Add(phase);
             if (clip.TryGetValue(phase, out want) ? pose == null || !pose.StartsWith(want + " @") : pose != null) wrong.Add(phase + ": " + pose);
             return seen.IsSupersetOf(new[] { "IDLE", "STROLL", "SLEEP", "WAKE", "SIT" });
@@ -326,14 +326,14 @@ public class HomeTests
         Play.Start();
         EntityWolfPetK23G1C wolf = HomedWolf("wolfpetBed");
         GameHost.Use(wolf, "wolfpet_kennel_go");
-        Assert.True(Play.WaitFor(() => WolfPetK10HomeLife.Status(wolf).StartsWith("BEDAPPROACH"), 1200f));
-        Assert.True(Play.WaitFor(() => WolfPetK10HomeLife.Status(wolf).StartsWith("SLEEP"), 28f));
+        Assert.True(Play.WaitFor(() => WolfPetHomeLife.Status(wolf).StartsWith("BEDAPPROACH"), 1200f));
+        Assert.True(Play.WaitFor(() => WolfPetHomeLife.Status(wolf).StartsWith("SLEEP"), 28f));
         Assert.True(Play.Flat(wolf.position, wolf.WolfPetKennelPos) < 0.8f);
         GameHost.Step();
         Assert.StartsWith("animal_wolf_idleSleep @", Play.Pose(wolf));
         GameHost.Use(wolf, "wolfpet_follow");                  // leaving home gives the model back
         GameHost.Step();
         Assert.Null(Play.Pose(wolf));
-        Assert.Equal("INACTIVE", WolfPetK10HomeLife.Status(wolf));
+        Assert.Equal("INACTIVE", WolfPetHomeLife.Status(wolf));
     }
 }

@@ -69,6 +69,6 @@ public class LifecycleTests
         EntityWolfPetK23G1C wolf = Play.Wolf(3, 0);
         GameHost.Use(wolf, "wolfpet_hold_e");
         GameHost.Step();
-        Assert.Equal(new[] { wolf.GetActivationText() + " | Health 300/300 | " + WolfPetK8Genetics.RarityShort(wolf.WolfPetRarity) }, Play.Toasts());
+        Assert.Equal(new[] { wolf.GetActivationText() + " | Health 300/300 | " + WolfPetGenetics.RarityShort(wolf.WolfPetRarity) }, Play.Toasts());
     }
 }

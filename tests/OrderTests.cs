@@ -43,8 +43,8 @@ public class OrderTests
         GameHost.Press(KeyCode.X);
         Assert.Equal("Whistle! Come back! (1)", Play.LastToast());
         Assert.Contains("WolfPet_HumanStyleWhistle_R16 1.00s", StandIn.Sounds);
-        Assert.True(WolfPetK25R13Orders.IsRecalling(wolf));
-        Play.WaitFor(() => !WolfPetK25R13Orders.IsRecalling(wolf), 15f);
+        Assert.True(WolfPetOrders.IsRecalling(wolf));
+        Play.WaitFor(() => !WolfPetOrders.IsRecalling(wolf), 15f);
         Assert.True(Gap(wolf, player) < 2.8f);
         Assert.Equal(Follow, wolf.WolfPetCommand);
 
@@ -53,7 +53,7 @@ public class OrderTests
         Assert.Contains(GameHost.ScreenText(), l => l.Contains("WHISTLE - CHOOSE WOLF"));
         Assert.True(GameHost.Click("Wolf #" + wolf.entityId));
         Assert.Equal("Come back, Wolf #" + wolf.entityId + "!", Play.LastToast());
-        Assert.True(WolfPetK25R13Orders.IsRecalling(wolf));
+        Assert.True(WolfPetOrders.IsRecalling(wolf));
         Assert.Equal(2, StandIn.Sounds.Count);
     }
 
@@ -69,8 +69,8 @@ public class OrderTests
         Assert.True(Gap(w[0], player) > 35f);
         GameHost.HoldKey(KeyCode.X, 0.4f);                           // released before 0.42 s: a tap
         Assert.Equal("Whistle! Come back! (1)", Play.LastToast());
-        Assert.True(WolfPetK25R13Orders.IsRecalling(w[1]));
-        Assert.False(WolfPetK25R13Orders.IsRecalling(w[0]));
+        Assert.True(WolfPetOrders.IsRecalling(w[1]));
+        Assert.False(WolfPetOrders.IsRecalling(w[0]));
 
         GameHost.Goto(player.position + new Vector3(-50f, 0f, 0f));  // nobody within 35 m
         GameHost.HoldKey(KeyCode.X, 0.5f);
@@ -114,10 +114,10 @@ public class OrderTests
         GameHost.Face(zombie);
         GameHost.Press(KeyCode.K);
         Assert.Equal("Pack ATTACK: 2/2 wolves", Play.LastToast());
-        Assert.All(w, x => { Assert.True(WolfPetK25R13Orders.HasManualAttack(x)); Assert.Same(zombie, x.GetAttackTarget()); });
+        Assert.All(w, x => { Assert.True(WolfPetOrders.HasManualAttack(x)); Assert.Same(zombie, x.GetAttackTarget()); });
         GameHost.Hit(zombie, player, 1000);
         GameHost.Wait(0.5f);                                          // the wolf's tick runs every 0.35 s
-        Assert.All(w, x => { Assert.False(WolfPetK25R13Orders.HasManualAttack(x)); Assert.Null(x.GetAttackTarget()); });
+        Assert.All(w, x => { Assert.False(WolfPetOrders.HasManualAttack(x)); Assert.Null(x.GetAttackTarget()); });
 
         EntityAlive second = (EntityAlive)GameHost.Spawn("zombieBoe", player.position + new Vector3(0f, 0f, 15f));
         GameHost.Face(second);
@@ -125,8 +125,8 @@ public class OrderTests
         Assert.Contains(GameHost.ScreenText(), l => l.Contains("ATTACK - CHOOSE WOLF"));
         Assert.True(GameHost.Click("Wolf #" + w[0].entityId));
         Assert.StartsWith("Wolf #" + w[0].entityId + ": Attack!", Play.LastToast());
-        Assert.True(WolfPetK25R13Orders.HasManualAttack(w[0]));
-        Assert.False(WolfPetK25R13Orders.HasManualAttack(w[1]));
+        Assert.True(WolfPetOrders.HasManualAttack(w[0]));
+        Assert.False(WolfPetOrders.HasManualAttack(w[1]));
 
         GameHost.Hit(second, player, 1000);
         GameHost.Spawn("zombieBoe", player.position + new Vector3(0f, 0f, 20f));
@@ -148,7 +148,7 @@ public class OrderTests
         GameHost.Face(zombie);
         GameHost.Press(KeyCode.K);                                    // player 34 m, wolf 44 m away
         Assert.Equal("No wolf able to attack (check distance / puppy defense)", Play.LastToast());
-        Assert.False(WolfPetK25R13Orders.HasManualAttack(wolf));
+        Assert.False(WolfPetOrders.HasManualAttack(wolf));
 
         EntityAlive near = (EntityAlive)GameHost.Spawn("zombieBoe", wolf.position + new Vector3(0f, 0f, 12f));
         GameHost.Face(near);
@@ -183,7 +183,7 @@ public class OrderTests
         Play.WaitFor(() => Gap(wolf, player) < 2.8f, 20f);
         GameHost.Press(KeyCode.L);
         Assert.Equal("Go Home: 1/1 wolves", Play.LastToast());
-        Play.WaitFor(() => !WolfPetK10Kennel.IsHeadingHome(wolf.entityId), 20f);
+        Play.WaitFor(() => !WolfPetHome.IsHeadingHome(wolf.entityId), 20f);
         Assert.True((wolf.position - wolf.WolfPetKennelPos).magnitude < 3f);
         Assert.Equal(Stay, wolf.WolfPetCommand);
 
@@ -209,7 +209,7 @@ public class OrderTests
         Assert.Equal(toasts, Play.Toasts().Length);
         Assert.Empty(StandIn.Sounds);
         Assert.Equal(Follow, wolf.WolfPetCommand);
-        Assert.False(WolfPetK25R13Orders.HasManualAttack(wolf));
+        Assert.False(WolfPetOrders.HasManualAttack(wolf));
         Assert.DoesNotContain(GameHost.ScreenText(), l => l.Contains("CHOOSE WOLF"));
 
         GameHost.Press(KeyCode.Escape);   // closes the status window

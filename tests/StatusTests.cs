@@ -26,9 +26,9 @@ public class StatusTests
         Assert.Contains("OVERVIEW", w);
         Assert.Contains(wolf.Health + " / " + wolf.GetMaxHealth(), w);
         Assert.Equal(new[] { "HEALTH", wolf.Health + " / " + wolf.GetMaxHealth(), "HUNGER", Mathf.RoundToInt(wolf.WolfPetHunger) + "%", "THIRST", Mathf.RoundToInt(wolf.WolfPetThirst) + "%",
-            "BOND", Mathf.RoundToInt(wolf.WolfPetBond) + "%", "INFECTION", "0.0%", "GENETIC GRADE", WolfPetK8Genetics.RarityShort(wolf.WolfPetRarity), "LIFE STAGE", "ADULT" },
+            "BOND", Mathf.RoundToInt(wolf.WolfPetBond) + "%", "INFECTION", "0.0%", "GENETIC GRADE", WolfPetGenetics.RarityShort(wolf.WolfPetRarity), "LIFE STAGE", "ADULT" },
             w.SkipWhile(t => t != "HEALTH").Take(14));
-        Assert.Contains("COAT  " + WolfPetK8Fur.FurName(wolf.WolfPetFur).ToUpperInvariant(), w);
+        Assert.Contains("COAT  " + WolfPetFurTint.FurName(wolf.WolfPetFur).ToUpperInvariant(), w);
         Assert.Contains("CURRENT ORDER   FOLLOW", w);
         Assert.True(GameHost.Click("CARE"));
         Assert.Contains("NUTRITION & RECOVERY", Window());
@@ -36,11 +36,11 @@ public class StatusTests
         Assert.True(GameHost.Click("GENETICS"));
         w = Window();
         Assert.Contains("x" + wolf.WolfPetGeneSpeed.ToString("0.00"), w);
-        Assert.Contains("MOTHER   " + WolfPetK11Family.ParentDisplay(wolf, true) + "     FATHER   " + WolfPetK11Family.ParentDisplay(wolf, false), w);
-        Assert.Contains("SEX / BODY SIZE   " + WolfPetK11SexSize.SexName(wolf.WolfPetSex) + "  " + WolfPetK11SexSize.Percent(wolf), w);
+        Assert.Contains("MOTHER   " + WolfPetFamily.ParentDisplay(wolf, true) + "     FATHER   " + WolfPetFamily.ParentDisplay(wolf, false), w);
+        Assert.Contains("SEX / BODY SIZE   " + WolfPetSexSize.SexName(wolf.WolfPetSex) + "  " + WolfPetSexSize.Percent(wolf), w);
         Assert.True(GameHost.Click("HOME"));
         Assert.Contains("ASSIGNMENT   NOT ASSIGNED", Window());
-        Assert.Contains("HOME: " + WolfPetK10HomeLife.Status(wolf) + "  |  AGE: ADULT", Window());
+        Assert.Contains("HOME: " + WolfPetHomeLife.Status(wolf) + "  |  AGE: ADULT", Window());
         Assert.True(GameHost.Click("X  CLOSE"));
         Assert.Empty(Window());
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);

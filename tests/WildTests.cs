@@ -216,19 +216,19 @@ public class WildTests
         Assert.Equal(wolf.GetMaxHealth(), wolf.Health);
         Assert.Equal(1f + (wolf.WolfPetRarity - 1) * 0.08f, wolf.WolfPetGeneDamage, 4);
         // Size: the model is scaled by sex and size gene.
-        float scale = WolfPetK11SexSize.AdultScale(wolf);
+        float scale = WolfPetSexSize.AdultScale(wolf);
         Assert.InRange(scale, wolf.WolfPetSex == 1 ? 1.08f : 0.96f, wolf.WolfPetSex == 1 ? 1.12f : 1f);
         Assert.Equal(scale, wolf.GetComponentInChildren<Animator>(true).transform.localScale.x, 3);   // rewritten only when it is off by more than 0.001
         // Fur tint: the wolf wears its own recoloured copy; the shared material is left as it was.
         Material worn = skin.sharedMaterials[0];
         Assert.NotSame(shared, worn);
-        Assert.EndsWith("WolfPet " + WolfPetK8Fur.FurName(wolf.WolfPetFur), worn.name);
+        Assert.EndsWith("WolfPet " + WolfPetFurTint.FurName(wolf.WolfPetFur), worn.name);
         Assert.NotEqual(furBefore, ((Texture2D)worn.mainTexture).GetPixels32());
         Assert.Equal(furBefore, ((Texture2D)shared.mainTexture).GetPixels32());
         // Shown when inspected, and rolled only once.
         GameHost.Use(wolf, "wolfpet_hold_e");
         GameHost.Step();
-        Assert.EndsWith("| " + WolfPetK8Genetics.RarityShort(wolf.WolfPetRarity), Play.Toasts().Last());
+        Assert.EndsWith("| " + WolfPetGenetics.RarityShort(wolf.WolfPetRarity), Play.Toasts().Last());
         object[] traits = WolfFields().Select(f => f.GetValue(wolf)).ToArray();
         GameHost.Wait(5f);
         Assert.Equal(traits, WolfFields().Select(f => f.GetValue(wolf)).ToArray());
