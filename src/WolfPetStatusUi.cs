@@ -24,7 +24,7 @@ public class WolfPetStatusUi : MonoBehaviour
     /// <summary>
     /// Set on the first Open so the runtime log line is written only once per process.
     /// </summary>
-    private static bool K16h1RuntimeLogged;
+    private static bool runtimeLogged;
     /// <summary>
     /// Wolf being shown. Null means the window is closed, and both OnGUI and LateUpdate return at
     /// once.
@@ -125,9 +125,9 @@ public class WolfPetStatusUi : MonoBehaviour
         }
 
         instance.target = wolf;
-        if (!K16h1RuntimeLogged)
+        if (!runtimeLogged)
         {
-            K16h1RuntimeLogged = true;
+            runtimeLogged = true;
             Debug.Log("[WolfPet K16k22] STATS_RUNTIME_ACTIVE: discrete traits + stable profile art");
         }
         // Acquire receives the owner cast to EntityPlayerLocal, which is null when FindOwner
@@ -646,7 +646,7 @@ public class WolfPetStatusUi : MonoBehaviour
             // The release button is enabled only if the GUI is already enabled and the trimmed
             // phrase matches exactly. The previous enabled state is restored right after, so later
             // controls are unaffected.
-            bool releaseEnabled = !GUI.enabled ? false : string.Equals((unclaimPhrase ?? "").Trim(), "RELEASE", StringComparison.Ordinal);
+            bool releaseEnabled = GUI.enabled && string.Equals((unclaimPhrase ?? "").Trim(), "RELEASE", StringComparison.Ordinal);
             bool previousEnabled = GUI.enabled; GUI.enabled = releaseEnabled;
             if (Action(new Rect(x + 15f, y + 129f, 214f, 36f), "RELEASE WOLF", new Color(0.54f, 0.22f, 0.22f, 1f))) ConfirmUnclaim();
             GUI.enabled = previousEnabled;
