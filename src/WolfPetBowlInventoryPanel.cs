@@ -555,7 +555,7 @@ public sealed class WolfPetBowlInventoryPanel : MonoBehaviour
         if (!WolfPetAtlas.Draw("UIAtlas", "ui_game_panel_header", header, Color.white)) Fill(header, Header);
         Fill(new Rect(panel.x + 3, header.yMax - 1, width - 6, 2), new Color(.50f, .51f, .50f, 1));
         GUI.Label(new Rect(panel.x + 24, header.y + 8, width - 190, 40), water ? "WATER BOWL" : "FOOD BOWL", titleStyle);
-        GUI.Label(new Rect(panel.x + width - 205, header.y + 14, 125, 30), stored + " / " + 64, sectionStyle);
+        GUI.Label(new Rect(panel.x + width - 205, header.y + 14, 125, 30), stored + " / " + WolfPetBowls.Capacity, sectionStyle);
         if (GUI.Button(new Rect(panel.xMax - 54, header.y + 8, 40, 36), "X", buttonStyle)) { Close(); return; }
 
         float gap = 4;
@@ -716,7 +716,7 @@ public abstract class BlockWolfPetBowlBase : Block
     {
         World w = GameManager.Instance == null ? null : GameManager.Instance.World;
         int p = w == null ? -1 : WolfPetBowls.Portions(w, pos, Water);
-        return (Water ? "Water" : "Food") + " Bowl (" + (p < 0 ? "?" : p.ToString()) + "/" + 64 + ")";
+        return (Water ? "Water" : "Food") + " Bowl (" + (p < 0 ? "?" : p.ToString()) + "/" + WolfPetBowls.Capacity + ")";
     }
     public override bool OnBlockActivated(string command, WorldBase world, Vector3i pos, BlockValue value, EntityPlayerLocal player)
     {
@@ -731,7 +731,7 @@ public abstract class BlockWolfPetBowlBase : Block
         {
             World w = GameManager.Instance == null ? null : GameManager.Instance.World;
             int p = w == null ? -1 : WolfPetBowls.Portions(w, pos, Water);
-            WolfPetCareToast.Show((Water ? "Water" : "Food") + " Bowl: " + (p < 0 ? "?" : p.ToString()) + "/" + 64 + " items. Open inventory with E.", p >= 0);
+            WolfPetCareToast.Show((Water ? "Water" : "Food") + " Bowl: " + (p < 0 ? "?" : p.ToString()) + "/" + WolfPetBowls.Capacity + " items. Open inventory with E.", p >= 0);
             return true;
         }
         // Pickup goes ahead only when the stock is exactly 0. A negative stock reports a read
