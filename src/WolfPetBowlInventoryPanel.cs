@@ -37,7 +37,7 @@ public static class WolfPetAtlas
     /// </summary>
     private static readonly BindingFlags Members = BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic;
     private static Type atlasType;
-    private static MethodInfo getter;
+    private static MethodInfo getSprite;
     /// <summary>
     /// Filled by the last successful Scan. Once it is non-empty, Scan never runs again.
     /// </summary>
@@ -109,9 +109,9 @@ public static class WolfPetAtlas
                 }
             }
             if (atlasType == null) return;
-            if (getter == null)
-                getter = atlasType.GetMethod("GetSprite", Members, null, new Type[] { typeof(string) }, null);
-            if (getter == null) return;
+            if (getSprite == null)
+                getSprite = atlasType.GetMethod("GetSprite", Members, null, new Type[] { typeof(string) }, null);
+            if (getSprite == null) return;
             // FindObjectsOfTypeAll also returns inactive objects and loaded assets, not only
             // active scene objects.
             atlases = Resources.FindObjectsOfTypeAll(atlasType);
@@ -146,12 +146,12 @@ public static class WolfPetAtlas
         float missUntil;
         if (MissUntil.TryGetValue(key, out missUntil) && Time.unscaledTime < missUntil) return null;
         Scan();
-        if (atlases == null || getter == null) return null;
+        if (atlases == null || getSprite == null) return null;
         foreach (UnityEngine.Object o in atlases)
         {
             if (o == null || o.name.IndexOf(atlasName, StringComparison.OrdinalIgnoreCase) < 0) continue;
             object sprite;
-            try { sprite = getter.Invoke(o, new object[] { spriteName }); }
+            try { sprite = getSprite.Invoke(o, new object[] { spriteName }); }
             catch { continue; }
             if (sprite == null) continue;
             // The texture comes from spriteMaterial, then material, and finally from a texture
@@ -276,7 +276,7 @@ public sealed class WolfPetBowlInventoryPanel : MonoBehaviour
     /// Reuses the singleton for each opening. Opening again while already open retargets it to the
     /// new bowl, resets to backpack page 0 and clears any drag or feedback.
     /// </summary>
-    public static void Open(EntityPlayerLocal player, Vector3i bowl, bool drinks)
+    public static void Open(EntityPlayerLocal player, Vector3i bowl, bool water)
     {
         if (player == null) return;
         if (instance == null)
@@ -290,7 +290,7 @@ public sealed class WolfPetBowlInventoryPanel : MonoBehaviour
         // Reinitialize the singleton only when it belongs to this player or
         // another WolfPet modal is not already foreground.
         if (WolfPetModalInput.Active && instance.owner == null) return;
-        instance.owner = player; instance.pos = bowl; instance.water = drinks; instance.bagPage = 0;
+        instance.owner = player; instance.pos = bowl; instance.water = water; instance.bagPage = 0;
         instance.dragging = false; instance.feedback = ""; instance.feedbackUntil = 0;
         // The modal input lock is taken after all fields are set, so the first OnGUI pass sees a
         // complete state.
@@ -589,10 +589,10 @@ public sealed class WolfPetBowlInventoryPanel : MonoBehaviour
         }
 
         string hoverText = ""; int hoverCount = 0;
-        int drinks = WolfPetBowls.ChoicesCount(water);
+        int choiceCount = WolfPetBowls.ChoicesCount(water);
         // Shows one slot per item the bowl accepts, including empty ones, which are drawn as ghost
         // icons with no count. The drop zone defined above spans four slots.
-        for (int i = 0; i < drinks; i++)
+        for (int i = 0; i < choiceCount; i++)
         {
             string item = WolfPetBowls.ChoiceName(water, i);
             int count = WolfPetBowls.Stored(world, pos, water, item);
@@ -626,10 +626,10 @@ public sealed class WolfPetBowlInventoryPanel : MonoBehaviour
         {
             // Converts the on-page cell to an absolute slot. Example: page 1, cell 3 gives 48.
             // Cells past SlotCount on the last page are drawn empty.
-            int actual = bagPage * BagPageSize + i;
+            int slotIndex = bagPage * BagPageSize + i;
             int row = i / BagColumns, column = i % BagColumns;
             Rect r = new Rect(left + column * step, bagY + row * step, slotSize, slotSize);
-            ItemStack stack = actual < bag.SlotCount ? bag.ItemGrid.GetItem(actual) : null;
+            ItemStack stack = slotIndex < bag.SlotCount ? bag.ItemGrid.GetItem(slotIndex) : null;
             bool filled = HasStack(stack);
             string item = ItemKey(stack);
             int count = filled ? stack.count : 0;
@@ -647,9 +647,9 @@ public sealed class WolfPetBowlInventoryPanel : MonoBehaviour
             if (filled && e.type == EventType.MouseDown && hover)
             {
                 if (!available) Message("This item does not belong in this bowl.");
-                else if (e.shift) PutFromBag(actual, item, count);
-                else if (e.button == 1) PutFromBag(actual, item, 1);
-                else if (e.button == 0) StartDrag(true, actual, item, Request(count, e));
+                else if (e.shift) PutFromBag(slotIndex, item, count);
+                else if (e.button == 1) PutFromBag(slotIndex, item, 1);
+                else if (e.button == 0) StartDrag(true, slotIndex, item, Request(count, e));
                 e.Use();
             }
         }
