@@ -492,7 +492,7 @@ public static class WolfPetBowls
                     if (Total(stock) > 0) loaded[Key(new Vector3i(x, y, z))] = stock;
                 }
             }
-            foreach (var item in loaded) Stocks[item.Key] = item.Value;
+            foreach (var station in loaded) Stocks[station.Key] = station.Value;
         }
         catch (Exception ex)
         {
@@ -518,15 +518,15 @@ public static class WolfPetBowls
             {
                 writer.Write(StockMagic); writer.Write(StockFormat); writer.Write(sessionScope);
                 writer.Write(Stocks.Count);
-                foreach (var item in Stocks)
+                foreach (var station in Stocks)
                 {
                     // Keys are always built by Key, so they split into three integers here.
-                    string[] parts = item.Key.Split(',');
+                    string[] parts = station.Key.Split(',');
                     if (parts.Length != 3) throw new InvalidDataException("Bad bowl position");
                     writer.Write(int.Parse(parts[0])); writer.Write(int.Parse(parts[1])); writer.Write(int.Parse(parts[2]));
-                    writer.Write(item.Value.Water);
-                    writer.Write(item.Value.Items.Count);
-                    foreach (var entry in item.Value.Items) { writer.Write(entry.Key); writer.Write(entry.Value); }
+                    writer.Write(station.Value.Water);
+                    writer.Write(station.Value.Items.Count);
+                    foreach (var entry in station.Value.Items) { writer.Write(entry.Key); writer.Write(entry.Value); }
                 }
                 writer.Flush(); fs.Flush();
             }
