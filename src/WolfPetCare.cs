@@ -13,7 +13,7 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
-// WolfPet K5: infection from verified zombie attacks and item-based treatment.
+// Infection from verified zombie attacks and item-based treatment.
 public static class WolfPetZombieInfection {
 	const float RatePerSecond = 0.05f;
 	const int ChancePercent = 20;
@@ -178,7 +178,7 @@ public static class WolfPetZombieInfection {
 	}
 }
 
-// WolfPet K6: consumable bond restoration.
+// Consumable bond restoration.
 public static class WolfPetTreat {
 	public const string ItemName = "wolfpetChewBone";
 	const float Increase = 10f;
@@ -215,7 +215,7 @@ public static class WolfPetTreat {
 	}
 }
 
-// WolfPet K8: rarity genes rolled once per wolf.
+// Rarity genes rolled once per wolf.
 public static class WolfPetGenetics {
 	static readonly System.Random Rng = new System.Random();
 

@@ -12,7 +12,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// K10 native clips.
+/// Native clips.
 /// </summary>
 public static class WolfPetNativeAnimations
 {

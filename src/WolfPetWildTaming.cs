@@ -7,7 +7,7 @@
  */
 using UnityEngine;
 
-// WolfPet K13: wild taming through trust earned with chew bones.
+// Wild taming through trust earned with chew bones.
 public static class WolfPetWildTaming
 {
     /// <summary>

@@ -10,7 +10,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-// WolfPet K13b: wild wolves wander about their spot.
+// Wild wolves wander about their spot.
 public static class WolfPetWildWander
 {
     /// <summary>

@@ -12,7 +12,7 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
-/// <summary>K2.5R12: one 50% zombie response per bite.</summary>
+/// <summary>One 50% zombie response per bite.</summary>
 public static class WolfPetZombieRetaliation
 {
     /// <summary>
