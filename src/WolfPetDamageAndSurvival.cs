@@ -29,7 +29,7 @@ public static class WolfPetAnimalDamageGuard
         __state = new DamageBefore
         {
             Health = __instance.Health,
-            Downed = (__instance as EntityWolfPetK23G1C) != null && ((EntityWolfPetK23G1C)(object)__instance).WolfPetDowned
+            Downed = __instance is EntityWolfPetK23G1C && ((EntityWolfPetK23G1C)__instance).WolfPetDowned
         };
         // A false result skips the original method and leaves __result as the downed logic set it.
         return WolfPetDownedDamage.BeforeDamage(__instance, _strength, ref __result);
