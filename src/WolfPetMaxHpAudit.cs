@@ -34,12 +34,12 @@ public static class WolfPetMaxHpAudit
             ReferenceEquals(previous.Wolf, wolf) && previous.Max == maximum) return;
         // If a different instance holds the same id, the entry is overwritten with a plain log,
         // not a warning.
-        bool replaced = previous != null && ReferenceEquals(previous.Wolf, wolf);
+        bool maxChanged = previous != null && ReferenceEquals(previous.Wolf, wolf);
         Written[wolf.entityId] = new Sample { Wolf = wolf, Max = maximum };
         string message = "[WolfPet K16k24b] HP_MAX_WORLD_SAVE wolf=" + wolf.entityId +
             " name=" + wolf.WolfPetCustomName + " hp=" + hp + " fixedMax=" + maximum +
             " rarity=" + wolf.WolfPetRarity + " genome=" + wolf.WolfPetGenomeId;
-        if (replaced) Debug.LogWarning(message + " PREVIOUS_SAVED_MAX=" + previous.Max);
+        if (maxChanged) Debug.LogWarning(message + " PREVIOUS_SAVED_MAX=" + previous.Max);
         else Debug.Log(message);
     }
 

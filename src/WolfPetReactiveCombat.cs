@@ -79,9 +79,9 @@ public static class WolfPetReactiveCombat
 
             // Distances are compared squared. 2.5 squared is 6.25, so a zombie 2 units away (4)
             // qualifies and one 2.6 away (6.76) does not.
-            float range = ProximityRange * ProximityRange;
+            float rangeSquared = ProximityRange * ProximityRange;
             EntityAlive best = null;
-            float bestDistance = range;
+            float bestDistance = rangeSquared;
             foreach (object row in list)
             {
                 EntityAlive entity = row as EntityAlive;

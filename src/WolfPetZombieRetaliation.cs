@@ -102,10 +102,10 @@ public static class WolfPetZombieRetaliation
             // The bite's eligibility is rechecked here, and any failure ends the trial for good.
             if (wolf == null || WolfPetOrders.IsRecalling(wolf) || wolf.WolfPetDowned || wolf.IsDead() || wolf.isEntityRemote || (zombie.position - wolf.position).magnitude > MaxRange)
             { trial.Active = false; return; }
-            EntityAlive now = zombie.GetAttackTarget();
+            EntityAlive currentTarget = zombie.GetAttackTarget();
             // The target is rewritten only when the AI has moved off the wolf, passing 25 rather
             // than 30.
-            if (now != wolf)
+            if (currentTarget != wolf)
             {
                 zombie.SetAttackTarget(wolf, 25);
                 trial.Reinforcements++;
