@@ -165,11 +165,11 @@ public static class WolfPetNativeAnimations
         Rig r = GetRig(wolf); if (r == null || r.Animator == null) return null;
         foreach (string n in r.Clips.Keys)
         {
-            string l = n.ToLowerInvariant();
-            if (l.IndexOf("sit", StringComparison.Ordinal) >= 0 &&
-                (l.IndexOf("idle", StringComparison.Ordinal) >= 0 || l.IndexOf("loop", StringComparison.Ordinal) >= 0) &&
-                l.IndexOf("toidle", StringComparison.Ordinal) < 0 &&
-                l.IndexOf("stand", StringComparison.Ordinal) < 0) return n;
+            string lower = n.ToLowerInvariant();
+            if (lower.IndexOf("sit", StringComparison.Ordinal) >= 0 &&
+                (lower.IndexOf("idle", StringComparison.Ordinal) >= 0 || lower.IndexOf("loop", StringComparison.Ordinal) >= 0) &&
+                lower.IndexOf("toidle", StringComparison.Ordinal) < 0 &&
+                lower.IndexOf("stand", StringComparison.Ordinal) < 0) return n;
         }
         return null;
     }

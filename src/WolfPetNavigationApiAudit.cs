@@ -22,10 +22,10 @@ public static class WolfPetNavigationApiAudit
             {
                 // Guards against null entries before calling IndexOf on the name.
                 if (t == null || t.Name == null) continue;
-                string nm = t.Name;
-                if (nm.IndexOf("Navigator", StringComparison.OrdinalIgnoreCase) < 0 &&
-                    nm.IndexOf("PathFinder", StringComparison.OrdinalIgnoreCase) < 0 &&
-                    nm.IndexOf("Pathing", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                string name = t.Name;
+                if (name.IndexOf("Navigator", StringComparison.OrdinalIgnoreCase) < 0 &&
+                    name.IndexOf("PathFinder", StringComparison.OrdinalIgnoreCase) < 0 &&
+                    name.IndexOf("Pathing", StringComparison.OrdinalIgnoreCase) < 0) continue;
                 // The counter rises before the check, so the 13th matching type ends the scan and
                 // at most 12 are examined.
                 if (++n > 12) break;

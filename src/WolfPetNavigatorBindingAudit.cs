@@ -23,30 +23,30 @@ public static class WolfPetNavigatorBindingAudit
             FieldInfo navField = AccessTools.Field(typeof(EntityAlive), "navigator");
             Type[] types = typeof(EntityAlive).Assembly.GetTypes();
             string[] wanted = { "PathNavigate", "ASPPathNavigate" };
-            foreach (string wn in wanted)
+            foreach (string wantedName in wanted)
             {
                 Type target = null;
                 // Linear search by exact simple name; if two types share the name, the first one
                 // in assembly order wins.
-                foreach (Type tt in types) { if (tt != null && tt.Name == wn) { target = tt; break; } }
+                foreach (Type type in types) { if (type != null && type.Name == wantedName) { target = type; break; } }
                 // A class absent from this build is skipped, and the other name is still tried.
                 if (target == null) continue;
-                int mm = 0;
+                int listed = 0;
                 foreach (MethodInfo mi in target.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
                 {
-                    string mn = mi.Name.ToLowerInvariant();
+                    string lowerName = mi.Name.ToLowerInvariant();
                     // The name is lower-cased first, so MoveTo or SetPath match just as movetarget
                     // would.
-                    if (!(mn.Contains("path") || mn.Contains("move") || mn.Contains("target") || mn.Contains("navigate"))) continue;
+                    if (!(lowerName.Contains("path") || lowerName.Contains("move") || lowerName.Contains("target") || lowerName.Contains("navigate"))) continue;
                     // Only methods that pass the filter count toward the 22 limit.
-                    if (++mm > 22) break;
+                    if (++listed > 22) break;
                     StringBuilder sb = new StringBuilder();
                     sb.Append(mi.ReturnType.Name).Append(' ').Append(mi.Name).Append('(');
-                    ParameterInfo[] pa = mi.GetParameters();
+                    ParameterInfo[] parameters = mi.GetParameters();
                     // For a method with one bool parameter named force and no return value, the
                     // builder yields "Void SetPath(Boolean force)". Type.Name gives the short CLR
                     // names, and commas appear only between parameters.
-                    for (int k = 0; k < pa.Length; k++) { if (k > 0) sb.Append(", "); sb.Append(pa[k].ParameterType.Name).Append(' ').Append(pa[k].Name); }
+                    for (int k = 0; k < parameters.Length; k++) { if (k > 0) sb.Append(", "); sb.Append(parameters[k].ParameterType.Name).Append(' ').Append(parameters[k].Name); }
                     sb.Append(')');
                 }
             }
