@@ -134,7 +134,7 @@ public static class WolfPetHome
     /// Works the same way as FindBedBlockId, but for the wolfpetKennel block. It also writes a
     /// single warning per session when the block is not found or the lookup throws.
     /// </summary>
-    private static int FindBlockId()
+    private static int FindKennelBlockId()
     {
         if (kennelType >= 0) return kennelType;
         if (Time.time < nextRegistryScan) return -1;
@@ -362,14 +362,14 @@ public static class WolfPetHome
             bed = string.Equals(actualName, "wolfpetBed", StringComparison.OrdinalIgnoreCase);
             return true;
         }
-        int kennel = FindBlockId();
+        int kennel = FindKennelBlockId();
         int bedType = FindBedBlockId();
         // The bed id is tested before the kennel id, so if the two were ever equal the block would
         // be reported as a bed.
         if (actual > 0 && bedType > 0 && actual == bedType) { bed = true; return true; }
         return actual > 0 && kennel > 0 && actual == kennel;
     }
-    private static bool IsKennel(World world, Vector3i pos)
+    private static bool IsHomeBlock(World world, Vector3i pos)
     {
         bool bed;
         return IsRecognizedHome(world, pos, out bed);
@@ -458,7 +458,7 @@ public static class WolfPetHome
         World world = GameManager.Instance == null ? null : GameManager.Instance.World;
         Vector3 w = pet.WolfPetKennelPos;
         Vector3i pos = new Vector3i(Mathf.FloorToInt(w.x), Mathf.FloorToInt(w.y), Mathf.FloorToInt(w.z));
-        if (IsKennel(world, pos)) return true;
+        if (IsHomeBlock(world, pos)) return true;
         int type; string name;
         // A block that is unreadable keeps the assignment and logs a warning. Only a readable
         // block that is not a home clears it.
@@ -485,7 +485,7 @@ public static class WolfPetHome
                 for (int z = -5; z <= 5; z++)
                 {
                     Vector3 p = new Vector3(ox + x + 0.5f, oy + y + 0.5f, oz + z + 0.5f);
-                    if ((p - center).sqrMagnitude <= 36f && IsKennel(world, new Vector3i(ox + x, oy + y, oz + z)))
+                    if ((p - center).sqrMagnitude <= 36f && IsHomeBlock(world, new Vector3i(ox + x, oy + y, oz + z)))
                     {
                         found = p;
                         return true;
@@ -531,7 +531,7 @@ public static class WolfPetHome
         if (world == null || !(FindNearby(world, owner.position, out found) || FindNearby(world, pet.position, out found)))
         {
             WolfPetCareToast.Show("No Wolf Home (Kennel or Bed) within 6m of you or wolf.", false);
-            Debug.LogWarning("[WolfPet K10FIX] KENNEL_ASSIGN_FAILED wolf=" + pet.entityId + " ownerPos=" + owner.position + " wolfPos=" + pet.position + " kennelId=" + FindBlockId() + " bedId=" + FindBedBlockId());
+            Debug.LogWarning("[WolfPet K10FIX] KENNEL_ASSIGN_FAILED wolf=" + pet.entityId + " ownerPos=" + owner.position + " wolfPos=" + pet.position + " kennelId=" + FindKennelBlockId() + " bedId=" + FindBedBlockId());
             return;
         }
         pet.WolfPetKennelPos = found;
@@ -559,7 +559,7 @@ public static class WolfPetHome
         NextCheck[pet.entityId] = now + 8f;
         // If the home block is not found, this check counts no rest. Validation then decides
         // whether the assignment survives.
-        if (!IsKennel(world, new Vector3i(Mathf.FloorToInt(pet.WolfPetKennelPos.x), Mathf.FloorToInt(pet.WolfPetKennelPos.y), Mathf.FloorToInt(pet.WolfPetKennelPos.z)))) { ValidateNearbyAssignment(pet, now); return; }
+        if (!IsHomeBlock(world, new Vector3i(Mathf.FloorToInt(pet.WolfPetKennelPos.x), Mathf.FloorToInt(pet.WolfPetKennelPos.y), Mathf.FloorToInt(pet.WolfPetKennelPos.z)))) { ValidateNearbyAssignment(pet, now); return; }
         float rest = 0f; RestSeconds.TryGetValue(pet.entityId, out rest); rest += 8f;
         // Adding 8 seconds per check, the eighth check reaches 64 and earns an award, leaving 4
         // over. Each later award then comes after another 7 checks, once 4 + 56 reaches 60.
@@ -637,7 +637,7 @@ public static class WolfPetHome
         }
         World world = GameManager.Instance == null ? null : GameManager.Instance.World;
         Vector3 p = pet.WolfPetKennelPos;
-        if (!IsKennel(world, new Vector3i(Mathf.FloorToInt(p.x), Mathf.FloorToInt(p.y), Mathf.FloorToInt(p.z))))
+        if (!IsHomeBlock(world, new Vector3i(Mathf.FloorToInt(p.x), Mathf.FloorToInt(p.y), Mathf.FloorToInt(p.z))))
         {
             if (notify) WolfPetCareToast.Show("Assigned Wolf Home is missing. Please assign again.", false);
             return false;
