@@ -279,13 +279,13 @@ public static class WolfPetFamily {
     /// within squared distance 3.
     /// </summary>
     private static bool KennelSafeForLitter(EntityWolfPetK23G1C mother) {
-        int adults = 0;
+        int pups = 0;
         foreach (EntityWolfPetK23G1C w in NearbyWolves(mother.WolfPetKennelPos, 9f)) {
             if (w == mother || w.WolfPetOwnerKey != mother.WolfPetOwnerKey || !w.WolfPetKennelSet || (w.WolfPetKennelPos - mother.WolfPetKennelPos).sqrMagnitude > 3f) continue;
             if (w.WolfPetSex == 2 && w.WolfPetGestationSeconds >= 0f) return false;
-            if (w.WolfPetBornPup && Stage(w) != "ADULT") adults++;
+            if (w.WolfPetBornPup && Stage(w) != "ADULT") pups++;
         }
-        return adults < 3;
+        return pups < 3;
     }
 
     /// <summary>
@@ -438,7 +438,7 @@ public static class WolfPetFamily {
                 w.WolfPetSex = Chance(.5f) ? (byte)1 : (byte)2;
                 w.WolfPetOwnerKey = mother.WolfPetOwnerKey;
                 w.WolfPetCustomName = "Wolf Pup";
-                w.WolfPetCommand = 1; w.WolfPetAnchorSet = true; w.WolfPetAnchor = spawnPos;
+                w.WolfPetCommand = (byte)WolfPetK23G1C.Mode.Stay; w.WolfPetAnchorSet = true; w.WolfPetAnchor = spawnPos;
                 w.WolfPetRarity = (byte)rarity; w.WolfPetFur = sireFur ? mother.WolfPetSireFur : mother.WolfPetFur;
                 w.WolfPetGeneSpeed = OffspringStat(mother.WolfPetGeneSpeed, mother.WolfPetSireSpeed, rarity, .05f, 1.35f);
                 w.WolfPetGeneDamage = OffspringStat(mother.WolfPetGeneDamage, mother.WolfPetSireDamage, rarity, .08f, 1.48f);
