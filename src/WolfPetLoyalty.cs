@@ -89,10 +89,10 @@ public static class WolfPetLoyalty
         EntityPlayer owner = WolfPetK23G1C.FindOwner(pet);
         // Together means within 24 units, compared as squared distance to avoid a square root.
         bool together = owner != null && (pet.position - owner.position).sqrMagnitude <= 24f * 24f;
-        // Kennel rest needs command 1, home life on, hunger and thirst of at least 30, and the pet
+        // Kennel rest needs Stay mode, home life on, hunger and thirst of at least 30, and the pet
         // within 5 units of the kennel, since 25 is 5 squared.
         bool home = pet.WolfPetKennelSet &&
-                    pet.WolfPetCommand == 1 &&
+                    pet.WolfPetCommand == (int)WolfPetK23G1C.Mode.Stay &&
                     pet.WolfPetHomeLifeEnabled &&
                     !pet.WolfPetDowned &&
                     pet.WolfPetHunger >= 30f && pet.WolfPetThirst >= 30f &&
