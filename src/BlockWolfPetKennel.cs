@@ -105,9 +105,9 @@ public sealed class WolfPetKennelInfoPanel : MonoBehaviour
         GUI.Label(new Rect(box.x + 20f, box.y + 56f, w - 40f, 28f), "Loaded: " + loaded.Count + "   |   Last-known distant: " + last.Count, rowStyle);
         // Columns are fractions of the inner width. At w = 790, lw is 712, so status starts near
         // 192, food near 370, water near 456 and pregnancy near 541.
-        float lw = w - 78f; float attentionX = lw * .27f; float foodX = lw * .52f, waterX = lw * .64f, pregnancyX = lw * .76f;
+        float lw = w - 78f; float statusX = lw * .27f; float foodX = lw * .52f, waterX = lw * .64f, pregnancyX = lw * .76f;
         GUI.Label(new Rect(box.x + 31f, box.y + 91f, lw * .30f, 23f), "WOLF", rowStyle);
-        GUI.Label(new Rect(box.x + 31f + attentionX, box.y + 91f, lw * .25f, 23f), "ORDER / STATUS", rowStyle);
+        GUI.Label(new Rect(box.x + 31f + statusX, box.y + 91f, lw * .25f, 23f), "ORDER / STATUS", rowStyle);
         GUI.Label(new Rect(box.x + 31f + foodX, box.y + 91f, lw * .16f, 23f), "FOOD", rowStyle);
         GUI.Label(new Rect(box.x + 31f + waterX, box.y + 91f, lw * .11f, 23f), "WATER", rowStyle);
         GUI.Label(new Rect(box.x + 31f + pregnancyX, box.y + 91f, lw * .23f, 23f), "PREGNANCY", rowStyle);
@@ -120,12 +120,12 @@ public sealed class WolfPetKennelInfoPanel : MonoBehaviour
         {
             // Names longer than 21 characters are cut to 20 characters plus "...".
             EntityWolfPetK23G1C wolf = loaded[i]; string name = WolfPetOrders.WolfLabel(wolf); if (name.Length > 21) name = name.Substring(0, 20) + "...";
-            // The status is chosen in this order: downed, heading home, command 0 as Follow,
-            // command 2 as Free, and otherwise stay. A staying wolf within 6 m of its kennel (36
+            // The status is chosen in this order: downed, heading home, Follow mode,
+            // Free mode, and otherwise stay. A staying wolf within 6 m of its kennel (36
             // is 6 squared) counts as at home.
-            string attention = wolf.WolfPetDowned ? "Downed" : WolfPetHome.IsHeadingHome(wolf.entityId) ? "Going Home" : wolf.WolfPetCommand == 0 ? "Follow" : wolf.WolfPetCommand == 2 ? "Free" : ((wolf.position - wolf.WolfPetKennelPos).sqrMagnitude <= 36f ? "Stay / At Home" : "Stay / Away");
+            string status = wolf.WolfPetDowned ? "Downed" : WolfPetHome.IsHeadingHome(wolf.entityId) ? "Going Home" : wolf.WolfPetCommand == (int)WolfPetK23G1C.Mode.Follow ? "Follow" : wolf.WolfPetCommand == (int)WolfPetK23G1C.Mode.Free ? "Free" : ((wolf.position - wolf.WolfPetKennelPos).sqrMagnitude <= 36f ? "Stay / At Home" : "Stay / Away");
             int food = Mathf.RoundToInt(Mathf.Clamp(wolf.WolfPetHunger, 0f, 100f)); int water = Mathf.RoundToInt(Mathf.Clamp(wolf.WolfPetThirst, 0f, 100f)); int y = i * 42;
-            GUI.Box(new Rect(0f, y, lw - 3f, 38f), GUIContent.none); GUI.Label(new Rect(10f, y + 4f, attentionX - 14f, 30f), name, rowStyle); GUI.Label(new Rect(attentionX, y + 4f, foodX - attentionX - 8f, 30f), attention, rowStyle);
+            GUI.Box(new Rect(0f, y, lw - 3f, 38f), GUIContent.none); GUI.Label(new Rect(10f, y + 4f, statusX - 14f, 30f), name, rowStyle); GUI.Label(new Rect(statusX, y + 4f, foodX - statusX - 8f, 30f), status, rowStyle);
             // Food and water below 25 are tinted orange, and the previous color is restored after
             // each label.
             Color old = GUI.color; if (food < 25) GUI.color = new Color(1f, .62f, .35f, 1f); GUI.Label(new Rect(foodX, y + 4f, waterX - foodX - 8f, 30f), food + "%", rowStyle); GUI.color = old;
@@ -139,7 +139,7 @@ public sealed class WolfPetKennelInfoPanel : MonoBehaviour
         {
             // Last-known rows continue below the live rows, and a null name is shown as "Unknown".
             int y = (loaded.Count + i) * 42; WolfPetLastKnown.KennelRecord record = last[i]; string name = record.Name ?? "Unknown"; if (name.Length > 21) name = name.Substring(0, 20) + "...";
-            GUI.Box(new Rect(0f, y, lw - 3f, 38f), GUIContent.none); GUI.Label(new Rect(10f, y + 4f, attentionX - 14f, 30f), name, rowStyle); GUI.Label(new Rect(attentionX, y + 4f, foodX - attentionX - 8f, 30f), record.Downed ? "LAST Downed" : "LAST", rowStyle);
+            GUI.Box(new Rect(0f, y, lw - 3f, 38f), GUIContent.none); GUI.Label(new Rect(10f, y + 4f, statusX - 14f, 30f), name, rowStyle); GUI.Label(new Rect(statusX, y + 4f, foodX - statusX - 8f, 30f), record.Downed ? "LAST Downed" : "LAST", rowStyle);
             // Saved records carry no live food, water or pregnancy values, so those columns show
             // "--".
             GUI.Label(new Rect(foodX, y + 4f, waterX - foodX - 8f, 30f), "--", rowStyle); GUI.Label(new Rect(waterX, y + 4f, pregnancyX - waterX - 6f, 30f), "--", rowStyle);
