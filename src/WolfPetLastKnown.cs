@@ -16,9 +16,9 @@ using System.Text;
 using HarmonyLib;
 using UnityEngine;
 
-// K3I WolfPet last-known cache. Player-scoped only. Persists a tiny binary
+// WolfPet last-known cache. Player-scoped only. Persists a tiny binary
 // record for currently loaded owned wolves. The cache never creates wolves,
-// vanilla Waypoints, or reads opaque SaveInformation metadata. K3A's GUIDs
+// vanilla Waypoints, or reads opaque SaveInformation metadata. Wolf GUIDs
 // remain birth-time/potential identities only.
 public static class WolfPetLastKnown {
     /// <summary>
@@ -88,7 +88,7 @@ public static class WolfPetLastKnown {
     /// </summary>
     private static bool didApiScan;
 
-    // K3J: deterministic FIXED markers for missing cached wolves. Owner-only,
+    // Deterministic FIXED markers for missing cached wolves. Owner-only,
     // cleared on owner/world/scope changes, never vanilla Waypoints.
     sealed class Ghost { public object Nav; public Vector3 Position; public string Label; }
     /// <summary>
@@ -427,8 +427,8 @@ public static class WolfPetLastKnown {
         if (!ResolveGhostApi()) return null;
         try {
             Type manager=ghostRegister.DeclaringType;
-            // K3H-H2-A: never allocate the singleton before it exists and never
-            // construct NavObjectManager directly. Only K3J's Register and cleanup
+            // Never allocate the singleton before it exists and never
+            // construct NavObjectManager directly. Only the marker Register and cleanup
             // wrappers execute while the real instance is alive.
             PropertyInfo hasInstance=manager.GetProperty("HasInstance",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static);
             // When the type has HasInstance and it is false, null is returned without reading
@@ -500,7 +500,7 @@ public static class WolfPetLastKnown {
                 // The two name strings depend on the downed state, and no entity is passed.
                 nav = ghostRegister.Invoke(manager, new object[] { k.Downed ? "wolfpet_downed" : "wolfpet_owned", k.Position, k.Downed ? "ui_game_symbol_wolfpet_map_downed" : "ui_game_symbol_wolfpet_map_healthy", true, navId, null });
                 if (nav == null) { Warn("register_null:"+k.Id, "[K3J] GHOST_REGISTER_NULL wolf="+k.Id); continue; }
-                // K3L-H2-A/KInfra-1: the real registry can return one active NavObject
+                // The real registry can return one active NavObject
                 // for multiple equal-position markers. Never cache/bind the same NavObject twice.
                 int reuseOwner=0;
                 // Checks by reference against every stored marker, so a returned object already
@@ -529,7 +529,7 @@ public static class WolfPetLastKnown {
         }
     }
 
-    // K3H-SF-H1-A/K3J: exact game-binding diagnostics for K3J marker integration.
+    // Exact game-binding diagnostics for the marker integration.
     private static void AuditNavApi() {
         // Lists the constructors, methods and fields of the two marker types whose names contain
         // these keywords, up to 14, 45 and 20 per type, and passes each one to Log.
