@@ -205,14 +205,14 @@ public static class WolfPetLastKnown {
     private static string ResolveScope(EntityPlayerLocal player, World world) {
         string owner = WolfPetK23G1C.PlayerKey(player);
         if (string.IsNullOrEmpty(owner) || world == null) return "";
-        string save = Pref("GameName"), instance = Pref("GameWorld");
-        if (string.IsNullOrEmpty(save) || string.IsNullOrEmpty(instance)) {
+        string gameName = Pref("GameName"), worldName = Pref("GameWorld");
+        if (string.IsNullOrEmpty(gameName) || string.IsNullOrEmpty(worldName)) {
             // Without both names, two worlds could map to the same scope, so the cache is turned
             // off instead of shared.
-            Warn("scope", "WORLD_SCOPE_UNAVAILABLE GameName=" + !string.IsNullOrEmpty(save) + " GameWorld=" + !string.IsNullOrEmpty(instance) + "; disk cache disabled to prevent cross-world leaks");
+            Warn("scope", "WORLD_SCOPE_UNAVAILABLE GameName=" + !string.IsNullOrEmpty(gameName) + " GameWorld=" + !string.IsNullOrEmpty(worldName) + "; disk cache disabled to prevent cross-world leaks");
             return "";
         }
-        return Hash("WolfPet-K3I|" + save + "|" + instance + "|" + owner);
+        return Hash("WolfPet-K3I|" + gameName + "|" + worldName + "|" + owner);
     }
 
     /// <summary>
@@ -357,9 +357,9 @@ public static class WolfPetLastKnown {
             // Reaches the loaded entities by reflection through a field named Entities and its
             // inner field list. If either is missing, the pass stops with a one-time warning.
             FieldInfo wf = AccessTools.Field(world.GetType(), "Entities");
-            object list = wf == null ? null : wf.GetValue(world);
-            FieldInfo lf = list == null ? null : AccessTools.Field(list.GetType(), "list");
-            System.Collections.IEnumerable entities = lf == null ? null : lf.GetValue(list) as System.Collections.IEnumerable;
+            object collection = wf == null ? null : wf.GetValue(world);
+            FieldInfo lf = collection == null ? null : AccessTools.Field(collection.GetType(), "list");
+            System.Collections.IEnumerable entities = lf == null ? null : lf.GetValue(collection) as System.Collections.IEnumerable;
             if (entities == null) { Warn("entities", "ENTITY_LIST_UNAVAILABLE"); return; }
             HashSet<int> loaded = new HashSet<int>();
             foreach (object o in entities) {
