@@ -255,12 +255,12 @@ public static class WolfPetNavMarkers
             foreach (int id in gone)
             {
                 EntityWolfPetK23G1C old = Registered[id];
-                bool d = false;
-                RegisteredDowned.TryGetValue(id, out d);
+                bool oldDowned = false;
+                RegisteredDowned.TryGetValue(id, out oldDowned);
                 string oldLabel;
                 if (!RegisteredLabels.TryGetValue(id, out oldLabel)) oldLabel = Label(old);
                 // Detaches using the values stored at attach time, not the wolf's current state.
-                Apply(old, false, oldLabel, d);
+                Apply(old, false, oldLabel, oldDowned);
                 // The entries are dropped even if RemoveNavObject failed, so a failed removal is
                 // not retried.
                 Registered.Remove(id); RegisteredDowned.Remove(id); RegisteredLabels.Remove(id);
