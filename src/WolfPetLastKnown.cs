@@ -18,7 +18,7 @@ using UnityEngine;
 
 // WolfPet last-known cache. Player-scoped only. Persists a tiny binary
 // record for currently loaded owned wolves. The cache never creates wolves,
-// vanilla Waypoints, or reads opaque SaveInformation metadata. Wolf GUIDs
+// vanilla Waypoints, or reads opaque SaveInformation metadata. Wolf genome GUIDs
 // remain birth-time/potential identities only.
 public static class WolfPetLastKnown {
     /// <summary>
