@@ -10,7 +10,7 @@
 using UnityEngine;
 
 /// <summary>
-/// K2.3G1C native wolf pet entity.
+/// Native wolf pet entity.
 ///
 /// Persisted world state follows the vanilla body as a versioned extension block:
 /// - Follow/Stay command, anchor, Hunger/Thirst, optional custom name,

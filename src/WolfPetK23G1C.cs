@@ -526,7 +526,7 @@ public static class WolfPetK23G1C {
         int id = wolf.entityId;
         bool sprint;
         SprintStates.TryGetValue(id, out sprint);
-        // K2.3F hysteresis: no run/walk oscillation around one threshold.
+        // Hysteresis: no run/walk oscillation around one threshold.
         sprint = sprint ? speed >= 3.0f : speed >= 3.7f;
         SprintStates[id] = sprint;
 
@@ -577,9 +577,9 @@ public static class WolfPetK23G1C {
         // A gap of 0 or less, or more than 10 s after a pause or reload, is skipped so the meters
         // don't drop in one large step.
         if (dt <= 0f || dt > 10f) return;
-        // K13: a loaded ownerless wolf only gets its wild upkeep and taming tick.
+        // A loaded ownerless wolf only gets its wild upkeep and taming tick.
         if (string.IsNullOrEmpty(pet.WolfPetOwnerKey)) { WolfPetGenetics.Ensure(pet, "wild_loaded_tick"); WolfPetSexSize.Ensure(pet, "wild_loaded_tick"); WolfPetFamily.EnsureGenome(pet); WolfPetSexSize.ApplyVisual(pet, now); WolfPetFurTint.Apply(pet, now); WolfPetWildTaming.Tick(pet, dt); return; }
-        // K2.5E applies hunger/thirst only in the loaded update path.
+        // Hunger/thirst apply only in the loaded update path.
         // A claimed wolf that despawns freezes its metabolism until it
         // reloads.
         pet.WolfPetHunger = Mathf.Max(0f, pet.WolfPetHunger - dt / 120f);
@@ -630,7 +630,7 @@ public static class WolfPetK23G1C {
         return native;
     }
 
-    // K2.4H7: legacy saves may contain fixedMax=0 before mode sync repairs
+    // Legacy saves may contain fixedMax=0 before mode sync repairs
     // an in-world wolf. Packing both metadata and carried state must use the
     // same positive cap or a fresh wolf with 750/1000 HP is falsely judged to
     // be corrupt on placement.
@@ -905,7 +905,7 @@ public static class WolfPetK23G1C {
             int typedHp = 0; bool typedHpMatches = typedMeta != null && typedMeta.TryGetMetadata("wolfpet_hp", out typedHp) && typedHp == sourceHp;
             // Health must read back identically; a mismatch empties the slot and keeps the wolf.
             if (!typedHpMatches) { bag.SetSlot(index, ItemStack.Empty); Debug.LogError("[WolfPet K2.5N] TAKE_ABORT_HP_METADATA_MISMATCH wolf preserved"); return; }
-            // K2.4H6/K2.5B: the packed max must be readable from the bag, as number or as its independent text copy.
+            // The packed max must be readable from the bag, as number or as its independent text copy.
             WolfPetMaxHpAudit.Take(pet, sourceHp, sourceMax);
             // The max must survive in at least one form: a slot whose number is missing but whose
             // text copy matches still passes.
@@ -963,7 +963,7 @@ public static class WolfPetK23G1C {
         if (world == null) return;
         string owner, token; int hp, sourceEntity, command; float hunger, thirst;
         float infection = 0f, bond = 0f;
-        // K16k24: strict metadata contract. No heal may replace a
+        // Strict metadata contract. No heal may replace a
         // missing/torn restore field. Compatibility is limited to
         // fields genuinely introduced by later releases.
         if (!item.TryGetMetadata("wolfpet_transfer_token", out token) || !item.TryGetMetadata("wolfpet_owner", out owner) || !item.TryGetMetadata("wolfpet_source_entity", out sourceEntity) || !item.TryGetMetadata("wolfpet_hp", out hp) || !item.TryGetMetadata("wolfpet_hunger", out hunger) || !item.TryGetMetadata("wolfpet_thirst", out thirst) || !item.TryGetMetadata("wolfpet_command", out command) || string.IsNullOrEmpty(token)) { Debug.LogWarning("[WolfPet K2.4F2] PLACE_INVALID_METADATA"); return; }
@@ -1015,7 +1015,7 @@ public static class WolfPetK23G1C {
         // Empty or unparseable text leaves the tick counter at 0.
         ulong.TryParse(conceptionRaw, out nextConception);
         ulong.TryParse(lastTickRaw, out lastWorldTick);
-        // K11M: real-time migration from the K2.2E request- count format.
+        // Real-time migration from the older request-count format.
         if (string.IsNullOrEmpty(lastTickRaw)) {
             // A pup age of 900 becomes 900 / 1800 × 32400 = 16200 s.
             if (bornPup == 1) age = UnityEngine.Mathf.Clamp(age / 1800f * 32400f, 0f, 32400f);
@@ -1046,12 +1046,12 @@ public static class WolfPetK23G1C {
         item.TryGetMetadata("wolfpet_kennel_x", out kx);
         item.TryGetMetadata("wolfpet_kennel_y", out ky);
         item.TryGetMetadata("wolfpet_kennel_z", out kz);
-        // K2.3F compatibility: stored rarity==0 implies its decoded
+        // Compatibility: stored rarity==0 implies its decoded
         // genes are neutral by construction.
         if (rarity == 0) { geneSpeed = 1f; geneDamage = 1f; geneAttack = 1f; }
         // Stored health below 1 refuses placement without changes.
         if (hp < 1) { Debug.LogWarning("[WolfPet K2.5E] PLACE_INVALID_HEALTH hp=" + hp); return; }
-        // K2.4H6: tri-state max field. false = malformed/conflicting
+        // Tri-state max field. false = malformed/conflicting
         // (refuse), v0 (absent) = missing (bounded legacy, no spawn),
         // v1 = must equal text copy, v2+ = trusted current contract.
         int typedMax = 0, maxVerified = 0, packSchema = 0; string maxText = ""; int parsedMaxText = 0;
@@ -1182,7 +1182,7 @@ public static class WolfPetK23G1C {
             // kept.
             if (world.GetEntity(created.entityId) != created) { Debug.LogError("[WolfPet K2.4F2] PLACE_SPAWN_UNCONFIRMED – item preserved"); return; }
             ApplyNativeWolfName(created, "place_after_spawn");
-            // K2.5N: any missing cap or positive truth-value mismatch aborts
+            // Any missing cap or positive truth-value mismatch aborts
             // this whole attempt before item consumption.
             if (hasMax && (maxVerifiedRead || packSchema >= 2)) TryRestoreMaxHealth(created, typedMax);
             else {
@@ -1245,7 +1245,7 @@ public static class WolfPetK23G1C {
         }
     }
 
-    // ---------------- K2.4H1 care inventory ----------------
+    // ---------------- Care inventory ----------------
     // Per-resource counts only.
 
     public static Bag PlayerBagForBowls(EntityPlayerLocal player) { return player == null ? null : GetPlayerBag(player); }
@@ -1370,9 +1370,9 @@ public static class WolfPetK23G1C {
             // Due means forced, a run flag change, no request recorded yet, or the 4 s interval
             // has passed.
             bool due = force || runChanged || (!NavNextRequest.TryGetValue(id, out nextRequest) || now >= nextRequest);
-            // K17q.hotfix: a 3.5 m drift of the destination retargets the path.
+            // A 3.5 m drift of the destination retargets the path.
             bool destinationChanged = !NavLastDestination.TryGetValue(id, out lastDestination) || (lastDestination - destination).sqrMagnitude >= 12.25f;
-            // K17q.hotfix2: replanning never starts while a plan is in
+            // Replanning never starts while a plan is in
             // flight; without a fresh reason an existing path is only
             // re-requested 3.5 s after the regular request interval.
             if (due && !planning && (force || runChanged || destinationChanged || !hasPath || now >= nextRequest + 3.5f)) {
@@ -1430,7 +1430,7 @@ public static class WolfPetK23G1C {
         } catch (Exception ex) { Debug.LogWarning("[WolfPet K2.5H] NAV_CLEAR_WARN wolf=" + id + " " + ex.GetType().Name); }
     }
 
-    // K16c: explicit save/unload/teleport invalidation. Native
+    // Explicit save/unload/teleport invalidation. Native
     // navigation/wander caches and command line remain runtime-only;
     // only the persisted mode byte travels in the bag item metadata.
     public static void ClearNavigationCaches(EntityAlive wolf) {
@@ -1438,7 +1438,7 @@ public static class WolfPetK23G1C {
         // navigation re-enabled, and the stuck, follow-audit and recovery state dropped.
         if (wolf == null) return;
         int id = wolf.entityId;
-        // K17k2: forget the R2 combat phase/timers so a transfer,
+        // Forget the reactive combat phase/timers so a transfer,
         // home life, native animation or Go order cannot inherit a
         // stale withdrawal/attack phase.
         WolfPetReactiveCombat.Forget(id);
@@ -1574,7 +1574,7 @@ public static class WolfPetK23G1C {
         float previous;
         if (LastTick.TryGetValue(wolf.entityId, out previous) && now - previous < 0.35f) return;
         LastTick[wolf.entityId] = now;
-        // K24 phase 3: a native divergence resyncs the stat capacity to
+        // A native divergence resyncs the stat capacity to
         // the authoritative fixed value but never touches current health.
         var integrityPet = wolf as EntityWolfPetK23G1C;
         float nextIntegrityAudit;
@@ -1587,7 +1587,7 @@ public static class WolfPetK23G1C {
         TickCare(wolf, now);
         var pet = wolf as EntityWolfPetK23G1C;
         if (pet != null && pet.WolfPetDowned) {
-            // K12: a downed wolf cannot be commanded, defend, follow,
+            // A downed wolf cannot be commanded, defend, follow,
             // go home, ride vehicles or chase anything.
             WolfPetVehicle.Forget(wolf);
             // A downed wolf is held at exactly 1 health, with no target, no running and no native
@@ -1603,7 +1603,7 @@ public static class WolfPetK23G1C {
         // whose owner isn't present does nothing this tick.
         if (owner == null) {
             WolfPetVehicle.Forget(wolf);
-            // K13: ownerless wolves wander and can be tamed.
+            // Ownerless wolves wander and can be tamed.
             if (pet != null && string.IsNullOrEmpty(pet.WolfPetOwnerKey)) WolfPetWildWander.Tick(pet, now);
             return;
         }
@@ -1674,7 +1674,7 @@ public static class WolfPetK23G1C {
             return;
         }
 
-        // K16h tether: free-roam is always measured from the saved
+        // Tether: free-roam is always measured from the saved
         // anchor (command arrival), never a floating per-tick origin.
         Vector3 anchor;
         // Without a stored anchor the current position becomes the anchor and is kept from then

@@ -8,7 +8,7 @@ using System.Reflection;
 using UnityEngine;
 
 /// <summary>
-/// K2.3G1C mod entry point.
+/// Mod entry point.
 /// </summary>
 public class WolfPetK23G1CModApi : IModApi
 {
