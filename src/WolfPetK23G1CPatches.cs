@@ -22,11 +22,11 @@ public static class WolfPetK23G1CTickPatch
     [HarmonyPrefix]
     public static void Prefix(EntityAlive __instance)
     {
-        EntityWolfPetK23G1C prefixWolf = __instance as EntityWolfPetK23G1C;
-        if (prefixWolf != null && !prefixWolf.isEntityRemote)
+        EntityWolfPetK23G1C wolf = __instance as EntityWolfPetK23G1C;
+        if (wolf != null && !wolf.isEntityRemote)
         {
-            WolfPetHealthIntegrity.BeforeVanillaUpdate(prefixWolf);
-            WolfPetHealthTrace.BeforeVanillaUpdate(prefixWolf);
+            WolfPetHealthIntegrity.BeforeVanillaUpdate(wolf);
+            WolfPetHealthTrace.BeforeVanillaUpdate(wolf);
         }
     }
 
@@ -38,13 +38,13 @@ public static class WolfPetK23G1CTickPatch
         EntityZombie zombieInstance = __instance as EntityZombie;
         if (zombieInstance != null && !zombieInstance.isEntityRemote)
             WolfPetZombieRetaliation.Observe(zombieInstance);
-        EntityWolfPetK23G1C postfixWolf = __instance as EntityWolfPetK23G1C;
-        if (postfixWolf != null && !postfixWolf.isEntityRemote)
+        EntityWolfPetK23G1C wolf = __instance as EntityWolfPetK23G1C;
+        if (wolf != null && !wolf.isEntityRemote)
         {
-            WolfPetHealthIntegrity.AfterVanillaUpdate(postfixWolf);
-            WolfPetHealthTrace.AfterVanillaUpdate(postfixWolf);
+            WolfPetHealthIntegrity.AfterVanillaUpdate(wolf);
+            WolfPetHealthTrace.AfterVanillaUpdate(wolf);
         }
-        if (postfixWolf != null && !postfixWolf.isEntityRemote) WolfPetVisualLateUpdate.Ensure(postfixWolf);
+        if (wolf != null && !wolf.isEntityRemote) WolfPetVisualLateUpdate.Ensure(wolf);
         // The local player branch returns early, so nothing below it runs for players. Every input
         // exception is logged, not just the first one.
         EntityPlayerLocal player = __instance as EntityPlayerLocal;
@@ -67,9 +67,9 @@ public static class WolfPetK23G1CTickPatch
         try
         {
             WolfPetK23G1C.ReconcileHealthAfterUpdate(__instance);
-            WolfPetSpawnHealthGuard.AfterUpdate(__instance as EntityWolfPetK23G1C);
+            WolfPetSpawnHealthGuard.AfterUpdate(wolf);
             WolfPetK23G1C.Tick(__instance);
-            WolfPetHealthTrace.AfterWolfPetUpdate(__instance as EntityWolfPetK23G1C);
+            WolfPetHealthTrace.AfterWolfPetUpdate(wolf);
         }
         catch (Exception ex) { if (WolfPetK23G1C.Warned.Add(__instance.entityId)) Debug.LogError("[WolfPet K2.3G1C] Update failure: " + ex); }
     }
@@ -133,8 +133,8 @@ public static class WolfPetK23G1CActivatePatch
         // consumes the activation.
         if (id == "wolfpet_hold_e")
         {
-            EntityWolfPetK23G1C centered = __instance as EntityWolfPetK23G1C;
-            if (centered != null) WolfPetCareToast.Show(centered.GetActivationText() + " | Health " + centered.Health + "/" + centered.GetMaxHealth() + " | " + WolfPetGenetics.RarityShort(centered.WolfPetRarity), true);
+            EntityWolfPetK23G1C inspected = __instance as EntityWolfPetK23G1C;
+            if (inspected != null) WolfPetCareToast.Show(inspected.GetActivationText() + " | Health " + inspected.Health + "/" + inspected.GetMaxHealth() + " | " + WolfPetGenetics.RarityShort(inspected.WolfPetRarity), true);
             return false;
         }
         // Ids outside this set fall through to vanilla activation.
