@@ -209,8 +209,7 @@ public static class WolfPetK23G1C {
     /// </summary>
     public static void ApplyNativeWolfName(EntityWolfPetK23G1C pet, string reason) {
         if (pet == null) return;
-        string cleaned = CleanWolfName(pet.WolfPetCustomName);
-        pet.WolfPetCustomName = cleaned;
+        pet.WolfPetCustomName = CleanWolfName(pet.WolfPetCustomName);
     }
     /// <summary>
     /// Pet identity here rests only on the entity class name, while the other methods cast to
@@ -325,7 +324,7 @@ public static class WolfPetK23G1C {
         string key = PlayerKey(player);
         // CanClaim receives the key even when it is null; the null-key refusal comes right after
         // it.
-        if (!WolfPetWildTaming.CanClaim(pet, key)) { Debug.LogWarning("[WolfPet K13] CLAIM_DENIED_NOT_TAMED wolf=" + pet.entityId + " progress=" + pet.WolfPetWildTameTreats + "/" + (byte)4); return false; }
+        if (!WolfPetWildTaming.CanClaim(pet, key)) { Debug.LogWarning("[WolfPet K13] CLAIM_DENIED_NOT_TAMED wolf=" + pet.entityId + " progress=" + pet.WolfPetWildTameTreats + "/" + 4); return false; }
         if (string.IsNullOrEmpty(key)) { Debug.LogWarning("[WolfPet K2.3G1C] Cannot claim: stable player ID unavailable; no auto-binding. PlayerType=" + (player == null ? "null" : player.GetType().FullName)); return false; }
         // The wolf counts as newly tamed from the wild when it is not a stray; this flag only
         // decides the WILD_TAMED log line.
@@ -371,7 +370,7 @@ public static class WolfPetK23G1C {
         pet.WolfPetBreedingEnabled = false;
         pet.WolfPetAnchor = pet.position;
         pet.WolfPetAnchorSet = true;
-        ((EntityAlive)pet).SetAttackTarget(null, 0);
+        pet.SetAttackTarget(null, 0);
         pet.WolfPetOwnerKey = "";
         pet.WolfPetStray = false;
         // Treats go back to 0, while TryClaim sets 4, so a released wolf starts taming over from
@@ -653,7 +652,7 @@ public static class WolfPetK23G1C {
         // Desired values outside 1..100000 are refused before touching the stat.
         if (pet == null || desired <= 0 || desired > 100000) return false;
         try {
-            EntityStats stats = ((EntityAlive)pet).Stats;
+            EntityStats stats = pet.Stats;
             if (stats == null || stats.Health == null) { Debug.LogWarning("[WolfPet K2.5M] STAT_NOT_READY wolf=" + pet.entityId + " reason=" + reason); return false; }
             Stat s = stats.Health;
             float modified = s.ModifiedMax, baseMax = s.BaseMax;
@@ -1619,13 +1618,12 @@ public static class WolfPetK23G1C {
         WolfPetCombatDiagnostics.Sample(wolf, now);
         int id = wolf.entityId;
         Mode mode;
-        EntityWolfPetK23G1C originMode = wolf as EntityWolfPetK23G1C;
         if (!Modes.TryGetValue(id, out mode)) {
             // The mode is restored from the persisted byte, with values above Free read as Follow,
             // and the saved anchor is restored when one was set.
-            int restored = originMode == null || originMode.WolfPetCommand > (byte)Mode.Free ? 0 : originMode.WolfPetCommand;
+            int restored = pet == null || pet.WolfPetCommand > (byte)Mode.Free ? 0 : pet.WolfPetCommand;
             Modes[id] = mode = (Mode)restored;
-            if (originMode != null && originMode.WolfPetAnchorSet) Anchors[id] = originMode.WolfPetAnchor;
+            if (pet != null && pet.WolfPetAnchorSet) Anchors[id] = pet.WolfPetAnchor;
         }
         if (WolfPetOrders.TickAttackMovement(wolf, now)) return;
         if (mode == Mode.Stay) return;
