@@ -251,7 +251,7 @@ public static class WolfPetK23G1C {
                 else continue;
                 // Null values and members that are neither fields nor properties never contribute.
                 if (value == null || memberType == null) continue;
-                string n = member.Name.ToLowerInvariant();
+                string lowerName = member.Name.ToLowerInvariant();
                 if (memberType.Name.Contains("PlatformUserIdentifier") || memberType.FullName.Contains("PlatformUserIdentifier")) {
                     string nested = StableIdFromObject(value, source + "." + member.Name, depth + 1);
                     if (!string.IsNullOrEmpty(nested)) return nested;
@@ -259,7 +259,7 @@ public static class WolfPetK23G1C {
                 // Strings of 11 characters or fewer are skipped rather than accepted as an id; an
                 // exception from any single member is swallowed below so one failing getter
                 // doesn't end the search.
-                if (depth < 2 && (n.Contains("platform") || n.Contains("primaryid") || n == "userid" || n == "useridentifier")) {
+                if (depth < 2 && (lowerName.Contains("platform") || lowerName.Contains("primaryid") || lowerName == "userid" || lowerName == "useridentifier")) {
                     if (memberType == typeof(string)) { string s = value as string; if (!string.IsNullOrEmpty(s) && s.Length > 11) return "id:" + s; }
                     else if (!memberType.IsPrimitive && memberType != typeof(string)) { string nested = StableIdFromObject(value, source + "." + member.Name, depth + 1); if (!string.IsNullOrEmpty(nested)) return nested; }
                 }
@@ -730,7 +730,7 @@ public static class WolfPetK23G1C {
         Inventory belt = null;
         // The inventory field is looked up on every call; if the lookup fails, belt stays null and
         // only the bag is used.
-        try { FieldInfo inv = AccessTools.Field(typeof(EntityAlive), "inventory"); if (inv != null) belt = inv.GetValue(player) as Inventory; } catch (Exception) { }
+        try { FieldInfo inventoryField = AccessTools.Field(typeof(EntityAlive), "inventory"); if (inventoryField != null) belt = inventoryField.GetValue(player) as Inventory; } catch (Exception) { }
         Bag bag = GetPlayerBag(player);
         try {
             if (bag != null) {
@@ -756,7 +756,7 @@ public static class WolfPetK23G1C {
         for (int i = 0; i < bag.SlotCount; i++) {
             ItemStack stack = bag.ItemGrid.GetItem(i);
             if (stack == null || stack.count != 1 || stack.itemValue == null || stack.itemValue.ItemClass == null || stack.itemValue.ItemClass.GetItemName() != PackedWolfItem) continue;
-            string mine; if (stack.itemValue.TryGetMetadata("wolfpet_transfer_token", out mine) && mine == token) { index = i; return true; }
+            string stackToken; if (stack.itemValue.TryGetMetadata("wolfpet_transfer_token", out stackToken) && stackToken == token) { index = i; return true; }
         }
         return false;
     }
@@ -1030,14 +1030,14 @@ public static class WolfPetK23G1C {
         float neglect = 0f;
         item.TryGetMetadata("wolfpet_loyalty_init", out loyaltyInit);
         item.TryGetMetadata("wolfpet_neglect", out neglect);
-        string sHomeRaw = "", sAwayRaw = "", sPenRaw = "";
-        ulong sHome = 0, sAway = 0, sPen = 0;
+        string socialHomeRaw = "", socialAwayRaw = "", socialPenaltyRaw = "";
+        ulong socialHome = 0, socialAway = 0, socialPenalty = 0;
         // Social counters are parsed only when present and stay 0 otherwise.
-        if (item.TryGetMetadata("wolfpet_social_home", out sHomeRaw)) ulong.TryParse(sHomeRaw, out sHome);
-        if (item.TryGetMetadata("wolfpet_social_away", out sAwayRaw)) ulong.TryParse(sAwayRaw, out sAway);
-        if (item.TryGetMetadata("wolfpet_social_penalty", out sPenRaw)) ulong.TryParse(sPenRaw, out sPen);
-        string sTogetherRaw = ""; ulong sTogether = 0;
-        if (item.TryGetMetadata("wolfpet_social_together", out sTogetherRaw)) ulong.TryParse(sTogetherRaw, out sTogether);
+        if (item.TryGetMetadata("wolfpet_social_home", out socialHomeRaw)) ulong.TryParse(socialHomeRaw, out socialHome);
+        if (item.TryGetMetadata("wolfpet_social_away", out socialAwayRaw)) ulong.TryParse(socialAwayRaw, out socialAway);
+        if (item.TryGetMetadata("wolfpet_social_penalty", out socialPenaltyRaw)) ulong.TryParse(socialPenaltyRaw, out socialPenalty);
+        string socialTogetherRaw = ""; ulong socialTogether = 0;
+        if (item.TryGetMetadata("wolfpet_social_together", out socialTogetherRaw)) ulong.TryParse(socialTogetherRaw, out socialTogether);
         int stray = 0, kennelSet = 0;
         float kx = 0f, ky = 0f, kz = 0f;
         item.TryGetMetadata("wolfpet_stray", out stray);
@@ -1163,10 +1163,10 @@ public static class WolfPetK23G1C {
             created.WolfPetLoyaltyInitialized = loyaltyInit == 1;
             created.WolfPetNeglectSeconds = Mathf.Clamp(neglect, 0f, 100000f);
             // Social tick counters are capped at 24000, 48000, 6000 and 24000 respectively.
-            created.WolfPetSocialHomeTicks = Math.Min(sHome, 24000UL);
-            created.WolfPetSocialAwayTicks = Math.Min(sAway, 48000UL);
-            created.WolfPetSocialPenaltyTicks = Math.Min(sPen, 6000UL);
-            created.WolfPetSocialTogetherTicks = Math.Min(sTogether, 24000UL);
+            created.WolfPetSocialHomeTicks = Math.Min(socialHome, 24000UL);
+            created.WolfPetSocialAwayTicks = Math.Min(socialAway, 48000UL);
+            created.WolfPetSocialPenaltyTicks = Math.Min(socialPenalty, 6000UL);
+            created.WolfPetSocialTogetherTicks = Math.Min(socialTogether, 24000UL);
             created.WolfPetStray = stray == 1;
             created.WolfPetKennelSet = kennelSet == 1;
             created.WolfPetKennelPos = new Vector3(kx, ky, kz);
@@ -1260,8 +1260,8 @@ public static class WolfPetK23G1C {
             if (item == null || item.ItemClass == null) return false;
             Bag bag = GetPlayerBag(player);
             if (bag != null && bag.GetItemCount(item, -1, -1, true) > 0) return true;
-            FieldInfo inv = AccessTools.Field(typeof(EntityAlive), "inventory");
-            Inventory belt = inv == null ? null : inv.GetValue(player) as Inventory;
+            FieldInfo inventoryField = AccessTools.Field(typeof(EntityAlive), "inventory");
+            Inventory belt = inventoryField == null ? null : inventoryField.GetValue(player) as Inventory;
             return belt != null && belt.GetItemCount(item, false, -1, -1, true) > 0;
         } catch (Exception ex) {
             Debug.LogWarning("[WolfPet K2.4H1] CARE_COUNT_FAILED " + ex.Message);
@@ -1289,11 +1289,11 @@ public static class WolfPetK23G1C {
         CareNextUse[key] = Time.time + 1.0f;
         string selected = null, label = "", metric = "";
         // An unknown command returns here, after its cooldown is already armed.
-        string[] c; if (!CareItems.TryGetValue(command, out c)) return;
+        string[] items; if (!CareItems.TryGetValue(command, out items)) return;
         if (command == "wolfpet_feed") metric = "Hunger"; else if (command == "wolfpet_water") metric = "Thirst"; else metric = "HP";
         // The first carried item in CareItems order is chosen; raw meat is therefore used before
         // grilled meat.
-        for (int i = 0; i < c.Length; i++) { if (HasCareItem(player, c[i])) { selected = c[i]; break; } }
+        for (int i = 0; i < items.Length; i++) { if (HasCareItem(player, items[i])) { selected = items[i]; break; } }
         label = selected == null ? "appropriate wolf food/water" : (command == "wolfpet_heal" ? "First Aid Bandage" : WolfPetBowls.CareLabel(selected));
         int fixedMax = WolfMaxHealth(wolf);
         // Healing first forces the native stat to the fixed cap; if that fails no bandage is used.
@@ -1688,10 +1688,10 @@ public static class WolfPetK23G1C {
         Vector3 target;
         bool hasTarget = Targets.TryGetValue(id, out target);
         if (hasTarget) {
-            Vector3 dx = target - wolf.position; dx.y = 0f;
+            Vector3 toTarget = target - wolf.position; toTarget.y = 0f;
             // A target within 2.2 m counts as reached: the wolf halts and the next target is
             // chosen after a random 1–3 s pause.
-            if (dx.sqrMagnitude < 2.2f * 2.2f) {
+            if (toTarget.sqrMagnitude < 2.2f * 2.2f) {
                 Targets.Remove(id);
                 ClearNativeFollow(wolf);
                 Move(wolf, wolf.position, false);
