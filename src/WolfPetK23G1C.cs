@@ -895,20 +895,20 @@ public static class WolfPetK23G1C {
             }
             // The stack is read back from the bag rather than from the local ItemValue, so the
             // checks below see what the bag actually stores.
-            ItemStack typedPacked = bag.ItemGrid.GetItem(index);
-            ItemValue typedMeta = typedPacked == null ? null : typedPacked.itemValue;
+            ItemStack storedStack = bag.ItemGrid.GetItem(index);
+            ItemValue storedValue = storedStack == null ? null : storedStack.itemValue;
             // The numeric max must equal the source max, for example 750 read back as 750.
-            int typedMax = 0; string typedText = ""; bool typedNumeric = typedMeta != null && typedMeta.TryGetMetadata("wolfpet_max_hp", out typedMax) && typedMax == sourceMax;
+            int storedMax = 0; string storedText = ""; bool maxNumberMatches = storedValue != null && storedValue.TryGetMetadata("wolfpet_max_hp", out storedMax) && storedMax == sourceMax;
             // The text copy must equal the decimal text of the source max, for example "750".
-            bool typedString = typedMeta != null && typedMeta.TryGetMetadata("wolfpet_max_hp_text", out typedText) && typedText == sourceMax.ToString();
-            int typedHp = 0; bool typedHpMatches = typedMeta != null && typedMeta.TryGetMetadata("wolfpet_hp", out typedHp) && typedHp == sourceHp;
+            bool maxTextMatches = storedValue != null && storedValue.TryGetMetadata("wolfpet_max_hp_text", out storedText) && storedText == sourceMax.ToString();
+            int storedHp = 0; bool hpMatches = storedValue != null && storedValue.TryGetMetadata("wolfpet_hp", out storedHp) && storedHp == sourceHp;
             // Health must read back identically; a mismatch empties the slot and keeps the wolf.
-            if (!typedHpMatches) { bag.SetSlot(index, ItemStack.Empty); Debug.LogError("[WolfPet K2.5N] TAKE_ABORT_HP_METADATA_MISMATCH wolf preserved"); return; }
+            if (!hpMatches) { bag.SetSlot(index, ItemStack.Empty); Debug.LogError("[WolfPet K2.5N] TAKE_ABORT_HP_METADATA_MISMATCH wolf preserved"); return; }
             // The packed max must be readable from the bag, as number or as its independent text copy.
             WolfPetMaxHpAudit.Take(pet, sourceHp, sourceMax);
             // The max must survive in at least one form: a slot whose number is missing but whose
             // text copy matches still passes.
-            if (sourceMax > 0 && !typedNumeric && !typedString) { bag.SetSlot(index, ItemStack.Empty); Debug.LogError("[WolfPet K2.5L] TAKE_ABORT_MAX_NOT_IN_BAG wolf preserved"); return; }
+            if (sourceMax > 0 && !maxNumberMatches && !maxTextMatches) { bag.SetSlot(index, ItemStack.Empty); Debug.LogError("[WolfPet K2.5L] TAKE_ABORT_MAX_NOT_IN_BAG wolf preserved"); return; }
             try {
                 // Removal uses the reason resolved before the item was added.
                 world.RemoveEntity(wolf.entityId, removeReason);
