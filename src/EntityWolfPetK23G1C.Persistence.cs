@@ -147,7 +147,7 @@ public partial class EntityWolfPetK23G1C : EntityAnimal
         // Version 15: current health, bounded by the fixed cap.
         bw.Write(Mathf.Clamp(Health, 1, Mathf.Max(1, WolfPetK23G1C.ResolveFixedMaxForSave(this))));
         // Version 16: home life is only kept for a Stay wolf with a kennel.
-        bw.Write(WolfPetHomeLifeEnabled && WolfPetKennelSet && WolfPetCommand == 1);
+        bw.Write(WolfPetHomeLifeEnabled && WolfPetKennelSet && WolfPetCommand == (byte)WolfPetK23G1C.Mode.Stay);
     }
 
     public override void Read(byte version, PooledBinaryReader br, StreamModeRead mode)
@@ -343,7 +343,7 @@ public partial class EntityWolfPetK23G1C : EntityAnimal
         WolfPetHomeLifeEnabled = extensionVersion >= 16 && br.ReadBoolean();
         // The owner check exists only here, not in Write, so a wolf saved with the flag but no
         // owner loses it on load.
-        if (WolfPetCommand != 1 || !WolfPetKennelSet || string.IsNullOrEmpty(WolfPetOwnerKey))
+        if (WolfPetCommand != (byte)WolfPetK23G1C.Mode.Stay || !WolfPetKennelSet || string.IsNullOrEmpty(WolfPetOwnerKey))
             WolfPetHomeLifeEnabled = false;
 
         // Any cap outside 1..100000 becomes 0, which makes GetMaxHealth fall back to the native
