@@ -42,7 +42,7 @@ public partial class EntityWolfPetK23G1C
         {
             if (!string.IsNullOrEmpty(name))
                 return name + (WolfPetStray ? " (Stray)" : " (Wild, Trust " + WolfPetWildTameTreats + "/4)");
-            if (!WolfPetStray && WolfPetWildTameTreats < 4)
+            if (!WolfPetStray && WolfPetWildTameTreats < WolfPetWildTaming.TreatsNeeded)
                 return "Wild Wolf (Trust " + WolfPetWildTameTreats + "/4)";
         }
         return !string.IsNullOrEmpty(name) ? name : "Friendly Wolf";

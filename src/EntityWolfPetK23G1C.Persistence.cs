@@ -21,7 +21,7 @@ using UnityEngine;
 /// </summary>
 public partial class EntityWolfPetK23G1C : EntityAnimal
 {
-    public byte WolfPetCommand;       // 0 Follow, 1 Stay.
+    public byte WolfPetCommand;       // 0 Follow, 1 Stay, 2 Free.
     /// <summary>
     /// Saved as true only for a Stay wolf with a kennel. Read also requires an owner.
     /// </summary>

@@ -324,7 +324,7 @@ public static class WolfPetK23G1C {
         string key = PlayerKey(player);
         // CanClaim receives the key even when it is null; the null-key refusal comes right after
         // it.
-        if (!WolfPetWildTaming.CanClaim(pet, key)) { Debug.LogWarning("[WolfPet K13] CLAIM_DENIED_NOT_TAMED wolf=" + pet.entityId + " progress=" + pet.WolfPetWildTameTreats + "/" + 4); return false; }
+        if (!WolfPetWildTaming.CanClaim(pet, key)) { Debug.LogWarning("[WolfPet K13] CLAIM_DENIED_NOT_TAMED wolf=" + pet.entityId + " progress=" + pet.WolfPetWildTameTreats + "/" + WolfPetWildTaming.TreatsNeeded); return false; }
         if (string.IsNullOrEmpty(key)) { Debug.LogWarning("[WolfPet K2.3G1C] Cannot claim: stable player ID unavailable; no auto-binding. PlayerType=" + (player == null ? "null" : player.GetType().FullName)); return false; }
         // The wolf counts as newly tamed from the wild when it is not a stray; this flag only
         // decides the WILD_TAMED log line.
@@ -332,7 +332,7 @@ public static class WolfPetK23G1C {
         WolfPetWildWander.Forget(pet.entityId); pet.WolfPetOwnerKey = key;
         pet.WolfPetStray = false;
         // Claim replaces the wild taming state instead of retaining it.
-        pet.WolfPetWildTameTreats = 4;
+        pet.WolfPetWildTameTreats = WolfPetWildTaming.TreatsNeeded;
         pet.WolfPetWildTamerKey = ""; pet.WolfPetWildTameCooldown = 0f;
         if (wasWild) Debug.Log("[WolfPet K13] WILD_TAMED wolf=" + pet.entityId + " success=true");
         // Trait systems are run with reason "claim" so the wolf carries complete genetics, sex,

@@ -13,7 +13,7 @@ public static class WolfPetWildTaming
     /// <summary>
     /// Bones needed before a wild wolf can be claimed; the activation text counts "Trust n/4".
     /// </summary>
-    private const byte TreatsNeeded = 4;
+    public const byte TreatsNeeded = 4;
     /// <summary>
     /// Seconds between two accepted bones. It stays within the 0..40 range that Write and Read
     /// clamp the saved cooldown to.
