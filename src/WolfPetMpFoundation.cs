@@ -6,7 +6,7 @@
  */
 using UnityEngine;
 
-// WolfPet K15: MP foundation (owner keys and party checks; no RPC sync).
+// MP foundation (owner keys and party checks; no RPC sync).
 public static class WolfPetMpFoundation
 {
     /// <summary>

@@ -14,7 +14,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 
-// K16k3: strict vehicle API (AttachedToEntity must be a vehicle entity).
+// Strict vehicle API (AttachedToEntity must be a vehicle entity).
 // One wolf may ride while mounted. Mounted wolves stay parked/hidden; on
 // disembark the wolf is restored at a safe site near its owner and later
 // bond/grounding is left to the normal retained systems.
@@ -1401,7 +1401,7 @@ public static class WolfPetVehicle
             return true;
         }
 
-        // Be patient after the player dismounts. K24a field testing showed
+        // Be patient after the player dismounts. Field testing showed
         // the mounted render to continue briefly after the player stood, and
         // a premature MoveSafely could replace the eventual dismount position.
         if (ride.DismountStarted <= 0f) ride.DismountStarted = now;
