@@ -277,11 +277,11 @@ public static class WolfPetFirearmBond
         if (string.IsNullOrEmpty(pet.WolfPetOwnerKey)) return;
         if (before.Health <= 0 || before.Downed) return;
 
-        // Lethal means this hit moved the wolf into the downed state.
-        bool tookLethalDamage = pet.WolfPetDowned && !before.Downed;
+        // True when this hit moved the wolf into the downed state.
+        bool downedByHit = pet.WolfPetDowned && !before.Downed;
         // Example: health 80 before and 55 after gives 25; a rise in health clamps to 0.
-        int lethalHealthLoss = Mathf.Max(0, before.Health - pet.Health);
-        if (lethalHealthLoss <= 0 && !tookLethalDamage) return;
+        int healthLoss = Mathf.Max(0, before.Health - pet.Health);
+        if (healthLoss <= 0 && !downedByHit) return;
 
         World world = GameManager.Instance == null ? null : GameManager.Instance.World;
         if (world == null || world.Players == null) return;
@@ -322,7 +322,7 @@ public static class WolfPetFirearmBond
         }
         // The downed charge is paid once per group, so a later pellet in the same group that downs
         // the wolf adds only 30.
-        if (tookLethalDamage && !previous.DownedCharged)
+        if (downedByHit && !previous.DownedCharged)
         {
             previous.DownedCharged = true;
             penalty += DownedExtra;
@@ -331,21 +331,21 @@ public static class WolfPetFirearmBond
         if (penalty <= 0f) return;
 
         WolfPetLoyalty.Ensure(pet);
-        float before_bond = pet.WolfPetBond;
+        float bondBefore = pet.WolfPetBond;
         // Bond stays within 0 to 100; for example, 20 − 60 becomes 0 and marks the wolf in
         // FiredToZero.
-        pet.WolfPetBond = Mathf.Clamp(before_bond - penalty, 0f, 100f);
+        pet.WolfPetBond = Mathf.Clamp(bondBefore - penalty, 0f, 100f);
         if (pet.WolfPetBond <= 0f) FiredToZero.Add(pet.entityId);
 
         string label = WolfPetOrders.WolfLabel(pet);
         WolfPetCareToast.Show("Friendly Fire! " + label +
-            (tookLethalDamage ? " is Downed!  " : " was hurt!  ") +
+            (downedByHit ? " is Downed!  " : " was hurt!  ") +
             "Bond -" + Mathf.RoundToInt(penalty) + "!", false);
         Debug.Log("[WolfPet K16k7] OWNER_GUN_BOND_HIT wolf=" + pet.entityId +
                   " attacker=" + attackerId +
                   " hp=" + before.Health + "->" + pet.Health +
-                  " downed=" + tookLethalDamage +
-                  " bond=" + before_bond.ToString("F1") + "->" +
+                  " downed=" + downedByHit +
+                  " bond=" + bondBefore.ToString("F1") + "->" +
                   pet.WolfPetBond.ToString("F1") +
                   " penalty=" + penalty.ToString("F0") +
                   " grouped=" + grouped + " detection=" + reason);
