@@ -110,11 +110,11 @@ public static class WolfPetOrders
     {
         World w = GameManager.Instance == null ? null : GameManager.Instance.World;
         if (w == null) return null;
-        FieldInfo ef = AccessTools.Field(w.GetType(), "Entities");
-        if (ef == null) return null;
-        object chunk = ef.GetValue(w);
-        FieldInfo lf = chunk == null ? null : AccessTools.Field(chunk.GetType(), "list");
-        return lf == null ? null : lf.GetValue(chunk) as IEnumerable;
+        FieldInfo entitiesField = AccessTools.Field(w.GetType(), "Entities");
+        if (entitiesField == null) return null;
+        object entities = entitiesField.GetValue(w);
+        FieldInfo listField = entities == null ? null : AccessTools.Field(entities.GetType(), "list");
+        return listField == null ? null : listField.GetValue(entities) as IEnumerable;
     }
 
     private static EntityWolfPetK23G1C NearestOwned(EntityPlayerLocal owner)
@@ -163,9 +163,9 @@ public static class WolfPetOrders
             // A camera sitting on the aim point gets -1, which can never pass the camera cone.
             float camDot=distCam>0.01f?Vector3.Dot(toZFromCam/distCam,forward):-1f;
             // The facing test uses flattened foot positions, so the height difference is ignored.
-            Vector3 toZFromT=z.position-owner.position; toZFromT.y=0f;
-            float tDist=toZFromT.magnitude;
-            float facingDot=tDist>0.01f?Vector3.Dot(toZFromT/tDist,playerForward):-1f;
+            Vector3 toZFlat=z.position-owner.position; toZFlat.y=0f;
+            float flatDist=toZFlat.magnitude;
+            float facingDot=flatDist>0.01f?Vector3.Dot(toZFlat/flatDist,playerForward):-1f;
             bool camAccepted=cam!=null && distCam<45f && camDot>=0.97f;
             bool facingAccepted=facingDot>=0.92f;
             if(camAccepted)camPasses++;
@@ -301,9 +301,9 @@ public static class WolfPetOrders
 
     public static void StayAll(EntityPlayerLocal owner)
     {
-        var toms = OwnedForMenu(owner);
+        var pets = OwnedForMenu(owner);
         int n = 0;
-        foreach (var key in toms) { WolfPetK23G1C.SetMode(key, WolfPetK23G1C.Mode.Stay); n++; }
+        foreach (var pet in pets) { WolfPetK23G1C.SetMode(pet, WolfPetK23G1C.Mode.Stay); n++; }
         // The count covers every in-range wolf, because SetMode has no rejection path here.
         WolfPetCareToast.Show(n > 0 ? ("Pack STAY: " + n + " wolves") : "No active owned wolves within 35m", n > 0);
     }
@@ -311,11 +311,11 @@ public static class WolfPetOrders
     public static void StayOne(EntityPlayerLocal owner, int wolfId)
     {
         // Searches only in-range wolves, so a wolf beyond 35 m is reported as unavailable.
-        foreach (var key in OwnedForMenu(owner))
+        foreach (var pet in OwnedForMenu(owner))
         {
-            if (key.entityId != wolfId) continue;
-            WolfPetK23G1C.SetMode(key, WolfPetK23G1C.Mode.Stay);
-            WolfPetCareToast.Show(WolfLabel(key) + ": STAY!", true);
+            if (pet.entityId != wolfId) continue;
+            WolfPetK23G1C.SetMode(pet, WolfPetK23G1C.Mode.Stay);
+            WolfPetCareToast.Show(WolfLabel(pet) + ": STAY!", true);
             return;
         }
         WolfPetCareToast.Show("Wolf unavailable or out of range", false);
@@ -456,7 +456,7 @@ public static class WolfPetOrders
             if (Input.GetKeyDown(KeyCode.J)) { jPressedAt=Time.unscaledTime; jLongHandled=false; }
             if (Input.GetKeyDown(KeyCode.L)) { lPressedAt=Time.unscaledTime; lLongHandled=false; }
             // The target is resolved once, at the moment K goes down.
-            if (Input.GetKeyDown(KeyCode.K)) { kPressedAt=Time.unscaledTime; kLongHandled=false; string diag; var it=LookedAtZombie(owner,out diag); heldAttackTarget=it==null?-1:it.entityId; }
+            if (Input.GetKeyDown(KeyCode.K)) { kPressedAt=Time.unscaledTime; kLongHandled=false; string diag; var aimed=LookedAtZombie(owner,out diag); heldAttackTarget=aimed==null?-1:aimed.entityId; }
             // Once the 0.42 s hold is reached the wheel opens and the press time is reset to -1.
             // This makes the later key-up guard fail, so the pack command does not also fire.
             if (jPressedAt>=0f && Input.GetKey(KeyCode.J) && !jLongHandled && Time.unscaledTime-jPressedAt>=MenuHoldSeconds)
