@@ -552,13 +552,12 @@ public static class WolfPetOrders
         }
         st.AtBiteRange = false;
         Vector3 dir = away.sqrMagnitude > 0.01f ? away.normalized : Vector3.forward;
-        EntityWolfPetK23G1C attackP = wolf as EntityWolfPetK23G1C;
         // Stops 1 m short of the zombie, on the wolf's side.
         Vector3 dest = z.position + dir * 1f;
         // When the wolf is within 6 m horizontally and 1.2 m vertically with a clear line, it
         // moves straight at the target. Otherwise it uses native follow, and falls back to Move
         // when that returns false.
-        if (horiz < 6f && ady < 1.2f && WolfPetVehicle.HomeStrollLineClear(attackP,dest,0.9f))
+        if (horiz < 6f && ady < 1.2f && WolfPetVehicle.HomeStrollLineClear(pet,dest,0.9f))
         {
             WolfPetK23G1C.ClearNativeFollow(wolf);
             WolfPetK23G1C.Move(wolf, dest, true);
