@@ -287,9 +287,9 @@ public static class WolfPetVehicle
         // attach, vehicle, seat, mount or riding, so unrelated objects are never searched.
         if (depth >= 2) return false;
         string rawName = raw.GetType().Name.ToLowerInvariant();
-        bool explanatoryState = rawName.Contains("attach") || rawName.Contains("vehicle") ||
+        bool mountRelatedType = rawName.Contains("attach") || rawName.Contains("vehicle") ||
             rawName.Contains("seat") || rawName.Contains("mount") || rawName.Contains("riding");
-        if (!explanatoryState) return false;
+        if (!mountRelatedType) return false;
         const BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
         foreach (FieldInfo field in raw.GetType().GetFields(flags))
         {
