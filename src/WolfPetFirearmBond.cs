@@ -305,26 +305,26 @@ public static class WolfPetFirearmBond
         if (!IsRangedHit(source, player, out reason))
             return;
 
-        ShotGroup previous;
+        ShotGroup group;
         // Example: a pellet at 10.00 s opens a group and costs 30, a pellet at 10.10 s joins it
         // for free, and one at 10.20 s (0.20 ≥ 0.18) opens a new group. The ≥ 0 check rejects a
         // group time later than the current time.
-        bool grouped = Recent.TryGetValue(pet.entityId, out previous) &&
-                       previous.Attacker == attackerId &&
-                       Time.time - previous.Time >= 0f &&
-                       Time.time - previous.Time < PelletGroupSeconds;
+        bool grouped = Recent.TryGetValue(pet.entityId, out group) &&
+                       group.Attacker == attackerId &&
+                       Time.time - group.Time >= 0f &&
+                       Time.time - group.Time < PelletGroupSeconds;
         float penalty = 0f;
         if (!grouped)
         {
-            previous = new ShotGroup { Time = Time.time, Attacker = attackerId };
-            Recent[pet.entityId] = previous;
+            group = new ShotGroup { Time = Time.time, Attacker = attackerId };
+            Recent[pet.entityId] = group;
             penalty += HitPenalty;
         }
         // The downed charge is paid once per group, so a later pellet in the same group that downs
         // the wolf adds only 30.
-        if (downedByHit && !previous.DownedCharged)
+        if (downedByHit && !group.DownedCharged)
         {
-            previous.DownedCharged = true;
+            group.DownedCharged = true;
             penalty += DownedExtra;
         }
         // A grouped hit that does not newly down the wolf costs nothing and shows no toast.
