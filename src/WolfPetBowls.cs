@@ -826,7 +826,7 @@ public static class WolfPetBowls
     public static void Tick(EntityWolfPetK23G1C pet, float now)
     {
         if (pet == null || pet.isEntityRemote || pet.WolfPetDowned || pet.IsDead()
-            || (pet.WolfPetCommand == 1 && !pet.WolfPetHomeLifeEnabled)
+            || (pet.WolfPetCommand == (byte)WolfPetK23G1C.Mode.Stay && !pet.WolfPetHomeLifeEnabled)
             || !pet.WolfPetKennelSet || string.IsNullOrEmpty(pet.WolfPetOwnerKey)
             || (pet.position - pet.WolfPetKennelPos).sqrMagnitude > HomeDistanceSqr)
         { if (pet != null) Goals.Remove(pet.entityId); return; }
@@ -893,7 +893,7 @@ public static class WolfPetBowls
         Goal goal;
         if (!Goals.TryGetValue(pet.entityId, out goal)) return false;
         if (pet.WolfPetDowned || pet.IsDead() || pet.isEntityRemote
-            || (pet.WolfPetCommand == 1 && !pet.WolfPetHomeLifeEnabled)
+            || (pet.WolfPetCommand == (byte)WolfPetK23G1C.Mode.Stay && !pet.WolfPetHomeLifeEnabled)
             || WolfPetFamily.IsDefending(pet) || WolfPetOrders.IsRecalling(pet) || WolfPetOrders.HasManualAttack(pet)
             || WolfPetHome.IsHeadingHome(pet.entityId)
             || (pet.GetAttackTarget() != null && !pet.GetAttackTarget().IsDead()))

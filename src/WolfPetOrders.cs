@@ -580,7 +580,7 @@ public static class WolfPetOrders
         {
             Recalls.Remove(wolf.entityId);
             EntityWolfPetK23G1C pet = wolf as EntityWolfPetK23G1C;
-            if (pet != null && pet.WolfPetCommand != 0) WolfPetK23G1C.SetMode(wolf, WolfPetK23G1C.Mode.Follow);
+            if (pet != null && pet.WolfPetCommand != (byte)WolfPetK23G1C.Mode.Follow) WolfPetK23G1C.SetMode(wolf, WolfPetK23G1C.Mode.Follow);
             return false;
         }
         // The target is cleared on every tick so nothing pulls the wolf back into a fight during
@@ -595,7 +595,7 @@ public static class WolfPetOrders
             WolfPetK23G1C.ClearNativeFollow(wolf);
             wolf.MovementRunning = false;
             EntityWolfPetK23G1C pet = wolf as EntityWolfPetK23G1C;
-            if (pet != null && pet.WolfPetCommand != 0) WolfPetK23G1C.SetMode(wolf, WolfPetK23G1C.Mode.Follow);
+            if (pet != null && pet.WolfPetCommand != (byte)WolfPetK23G1C.Mode.Follow) WolfPetK23G1C.SetMode(wolf, WolfPetK23G1C.Mode.Follow);
             return true;
         }
         Vector3 dir = flat.sqrMagnitude > 0.01f ? flat.normalized : Vector3.forward;

@@ -448,8 +448,8 @@ public class WolfPetStatusUi : MonoBehaviour
     {
         if (pet.WolfPetDowned) return "DOWNED";
         if (pet.WolfPetStray) return "STRAY";
-        if (pet.WolfPetCommand == 1) return pet.WolfPetHomeLifeEnabled ? "GO HOME" : "STAY";
-        if (pet.WolfPetCommand == 2) return "ROAM";
+        if (pet.WolfPetCommand == (byte)WolfPetK23G1C.Mode.Stay) return pet.WolfPetHomeLifeEnabled ? "GO HOME" : "STAY";
+        if (pet.WolfPetCommand == (byte)WolfPetK23G1C.Mode.Free) return "ROAM";
         return "FOLLOW";
     }
 

@@ -899,7 +899,7 @@ public static class WolfPetVehicle
         ExitWatch watch;
         if (!ExitWatches.TryGetValue(pet.entityId, out watch)) return false;
         if (mounted || !ReferenceEquals(watch.Pet, pet) || !ReferenceEquals(watch.Owner, owner) ||
-            pet.WolfPetDowned || pet.IsDead() || pet.WolfPetCommand != 0)
+            pet.WolfPetDowned || pet.IsDead() || pet.WolfPetCommand != (byte)WolfPetK23G1C.Mode.Follow)
         {
             ExitWatches.Remove(pet.entityId); return false;
         }
@@ -997,7 +997,7 @@ public static class WolfPetVehicle
     private static bool BeginRide(EntityWolfPetK23G1C pet, EntityPlayer owner)
     {
         if (!IsVehicleRide(owner)) return false;
-        if (pet.WolfPetDowned || pet.IsDead() || pet.WolfPetStray || pet.WolfPetCommand != 0 ||
+        if (pet.WolfPetDowned || pet.IsDead() || pet.WolfPetStray || pet.WolfPetCommand != (byte)WolfPetK23G1C.Mode.Follow ||
             WolfPetHome.IsHeadingHome(pet.entityId) || WolfPetFamily.IsDefending(pet) ||
             WolfPetOrders.IsRecalling(pet) || WolfPetOrders.HasManualAttack(pet)) return false;
         if (!WolfPetK23G1C.IsOwner(pet, owner)) return false;
@@ -1343,7 +1343,7 @@ public static class WolfPetVehicle
                 if (pet.WolfPetDowned) denyReason = "downed";
                 else if (pet.IsDead()) denyReason = "dead";
                 else if (pet.WolfPetStray) denyReason = "stray";
-                else if (pet.WolfPetCommand != 0) denyReason = "not_follow";
+                else if (pet.WolfPetCommand != (byte)WolfPetK23G1C.Mode.Follow) denyReason = "not_follow";
                 else if (!WolfPetK23G1C.IsOwner(pet, owner)) denyReason = "not_owner";
                 else if (WolfPetHome.IsHeadingHome(pet.entityId)) denyReason = "heading_home";
                 else if (WolfPetFamily.IsDefending(pet)) denyReason = "defending";
@@ -1367,7 +1367,7 @@ public static class WolfPetVehicle
 
         // The ride ends at once if the wolf is downed, dead or given a command other than 0, or if
         // the owner's key changed; Forget then relocates only when the owner is off the vehicle.
-        if (pet.WolfPetDowned || pet.IsDead() || pet.WolfPetCommand != 0 ||
+        if (pet.WolfPetDowned || pet.IsDead() || pet.WolfPetCommand != (byte)WolfPetK23G1C.Mode.Follow ||
             ride.OwnerKey != WolfPetK23G1C.PlayerKey(owner))
         {
             Debug.LogWarning("[WolfPet K16k11] VEHICLE_RIDE_INTERRUPTED_REASON wolf=" + pet.entityId +
